@@ -1,0 +1,41 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Shapes;
+using System.Diagnostics.CodeAnalysis;
+using GitHub.UI;
+using ReactiveUI;
+
+namespace GitHub.Views
+{
+    public partial class SoftwareUpdateView : UserControl
+    {
+        public SoftwareUpdateView()
+        {
+            this.InitializeComponent();
+            // This must follow InitializeComponent, since both the scroll viewer and the shadow
+            // come from the XAML.
+            UpdateScrollViewer.ShowShadowOnScroll(UpdateShadow);
+        }
+
+        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
+        Grid UpdateAvailable;
+
+        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
+        ScrollViewer UpdateScrollViewer;
+
+        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
+        Rectangle UpdateShadow;
+
+        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
+        Grid UpdateNotAvailable;
+
+        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
+        Button Restart;
+
+        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
+        Button Cancel;
+
+        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
+        Button OkButton;
+    }
+}
