@@ -16,7 +16,7 @@ namespace GitHub.Extensions
         /// </summary>
         public static bool IsSigningCertificateAuthority(this X509Certificate2 cert)
         {
-            Helpers.Ensure.ArgumentNotNull(cert, nameof(cert));
+            Ensure.ArgumentNotNull(cert, nameof(cert));
 
             var isCertificateAuthority = cert.Extensions
                 .OfType<X509BasicConstraintsExtension>()
@@ -32,7 +32,7 @@ namespace GitHub.Extensions
         // https://tools.ietf.org/html/rfc5280#section-4.2.1.6 - Subject Alternate Name
         public static string[] GetUniqueSubjectCommonNames(this X509Certificate2 cert)
         {
-            Helpers.Ensure.ArgumentNotNull(cert, nameof(cert));
+            Ensure.ArgumentNotNull(cert, nameof(cert));
 
             var nameInfo = cert.GetNameInfo(X509NameType.SimpleName, false);
             cert.SubjectName.Format(false);

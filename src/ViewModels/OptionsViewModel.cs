@@ -50,7 +50,7 @@ namespace GitHub.ViewModels
         public OptionsViewModel(IAppContext appContext, ILoginShell loginShell)
             : base(appContext)
         {
-            GitHub.Helpers.Ensure.ArgumentNotNull(loginShell, "loginShell");
+            Ensure.ArgumentNotNull(loginShell, "loginShell");
 
             AppContext = appContext;
             LoginControlViewModel = appContext.Get<ILoginControlViewModel>();
