@@ -4,7 +4,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Windows;
 using ReactiveUI;
-using ReactiveUI.Collections;
 using GitHub.Helpers;
 using GitHub.Models;
 using GitHub.Exports;

@@ -5,7 +5,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows;
 using ReactiveUI;
-using ReactiveUI.Collections;
 using GitHub.Helpers;
 using GitHub.Models;
 using GitHub.Exports;

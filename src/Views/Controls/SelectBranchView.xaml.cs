@@ -13,7 +13,6 @@ using System.Windows.Input;
 using GitHub.Helpers;
 using GitHub.ViewModels;
 using ReactiveUI;
-using ReactiveMarrow;
 using GitHub.UI;
 using GitHub.Extensions;
 
