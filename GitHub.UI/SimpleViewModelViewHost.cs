@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using ReactiveUI;
 
 namespace GitHub.UI
 {
@@ -41,7 +42,7 @@ namespace GitHub.UI
 
             var view = (FrameworkElement)Activator.CreateInstance(viewType);
             view.DataContext = viewModel;
-            ViewForInterface(viewType).GetProperty("ViewModel").SetValue(view, viewModel);
+            ((IViewFor)view).ViewModel = viewModel;
             return view;
         }
 
@@ -75,7 +76,7 @@ namespace GitHub.UI
         static Type ViewForInterface(Type viewType)
         {
             return viewType.GetInterfaces()
-                .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition().Name == "IViewFor`1");
+                .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IViewFor<>));
         }
 
         static Type ViewModelTypeOf(Type viewType)
