@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using NLog;
 using ReactiveUI;
 using GitHub.Extensions;

@@ -9,7 +9,6 @@ using GitHub.Extensions;
 using GitHub.ViewModels;
 using GitHub.Views.Diffs;
 using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Rendering;
 using ReactiveUI;
 
