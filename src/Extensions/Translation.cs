@@ -3,7 +3,6 @@ using GitHub.Helpers;
 using GitHub.Models;
 using GitHub.UI;
 using Octokit;
-using Octokit.Reactive;
 using System;
 using System.Globalization;
 using System.IO;

@@ -5,7 +5,6 @@ using GitHub.Authentication;
 using GitHub.Models;
 using GitHub.Primitives;
 using Octokit;
-using Octokit.Internal;
 
 namespace GitHub.Helpers
 {

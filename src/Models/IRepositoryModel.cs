@@ -9,7 +9,6 @@ using GitHub.Extensions;
 using GitHub.Primitives;
 using GitHub.RepositoryConnections;
 using GitHub.ViewModels;
-using Octokit.Reactive;
 using ReactiveUI;
 using GitHub.UI;
 using GitHub.Helpers;
