@@ -116,7 +116,7 @@ namespace GitHub.Extensions
             {
                 // Only text starting with a brace or bracket is parsed as JSON. A parse failure is
                 // caught below and falls through to the regex check.
-                var error3 = (message.StartsWith('{') || message.StartsWith('[')) ?
+                var error3 = (message.StartsWith("{", StringComparison.Ordinal) || message.StartsWith("[", StringComparison.Ordinal)) ?
                     JsonConvert.DeserializeObject<Octokit.ApiError>(message) : null;
 
                 if (error3 != null && (error3.Message == Original || error3.Errors != null && error3.Errors.Any(e => e.Message == Original)))
