@@ -32,7 +32,7 @@ namespace GitHub.Extensions
             if (ParentShell == null)
                 return;
 
-            ((Caliburn.Micro.IDeactivate)this).Deactivate(true);
+            ((global::Caliburn.Micro.IDeactivate)this).Deactivate(true);
             ((IModalShell)ParentShell).HideModalView();
         }
     }

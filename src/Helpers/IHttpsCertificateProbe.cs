@@ -3,7 +3,6 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Akavache.Deprecated;
 using ReactiveUI;
 
 namespace GitHub.Helpers

@@ -3,6 +3,7 @@ using System.ComponentModel.Composition;
 using System.Globalization;
 using System.Linq;
 using System.Reactive.Linq;
+using Akavache;
 using GitHub.Api;
 using GitHub.Extensions;
 using GitHub.IO;
@@ -77,7 +78,7 @@ namespace GitHub.Helpers
             log.Info("Adding host URI to cached repos.");
 
             // Runs only after the flag is written, so it is not repeated on a later launch.
-            using (var hostCache = HostCacheFactory.Create(GitHubClient.GitHubDotComApiBaseUri))
+            using (var hostCache = HostCacheFactory.Create(HostAddress.GitHubDotComHostAddress))
             {
                 try
                 {

@@ -1,5 +1,6 @@
 using Akavache;
 using GitHub.Api;
+using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.ViewModels;

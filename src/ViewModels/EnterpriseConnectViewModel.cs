@@ -1,4 +1,5 @@
 using GitHub.Api;
+using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Extensions.Caliburn;
 using GitHub.Models;

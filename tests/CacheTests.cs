@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Runtime.Serialization;
+using Akavache;
+using Akavache.Sqlite3;
+using GitHub.Cache;
+using GitHub.Extensions;
+using GitHub.Helpers;
+using GitHub.Models;
+using ReactiveUI;
+using Xunit;
+
+namespace GitHub.Tests
+{
+    // Caches and settings (jobs: credential helper, log in from cached credentials, config, source list
+    // layout kept between runs, mentions cache): what is stored comes back in the next session.
+    public class CacheTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "caches-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(root))
+                Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void LoginIsSavedPerHostReadBackEncryptedAndErased()
+        {
+            var dotCom = HostAddress.GitHubDotComHostAddress;
+            var enterprise = HostAddress.Create(new Uri("https://ghe.example.com/"));
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var logins = new LoginCache(shared);
+                logins.SaveLogin("monalisa", "hunter2-pw", dotCom).Wait();
+                logins.Flush().Wait();
+            }
+
+            Assert.DoesNotContain(Directory.GetFiles(root, "*", SearchOption.AllDirectories), x => File.ReadAllText(x).Contains("hunter2-pw"));
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var logins = new LoginCache(shared);
+                var login = logins.GetLoginAsync(dotCom).Wait();
+                Assert.Equal("monalisa", login.UserName);
+                Assert.Equal("hunter2-pw", login.Password);
+                Assert.Null(logins.GetLoginAsync(enterprise).Wait());
+
+                logins.EraseLogin(dotCom).Wait();
+                Assert.Null(logins.GetLoginAsync(dotCom).Wait());
+            }
+        }
+
+        [Fact]
+        public void UserSettingsAreSavedAndReloadedAndConfigListsTheDataMembers()
+        {
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var settings = new UserSettingsModel(shared);
+                settings.Refresh().Wait();
+                Assert.True(settings.SendUsageData);
+                Assert.Equal("Default", settings.Theme);
+
+                settings.BaseRepositoryDirectory = "/home/monalisa/repos";
+                settings.DefaultGitShell = "Git Bash";
+                settings.HasRunWelcomeWizard = true;
+                settings.SendUsageData = false;
+                settings.Theme = "Dark";
+                settings.ForceSave().Wait();
+            }
+
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var settings = new UserSettingsModel(shared);
+                settings.Refresh().Wait();
+                Assert.Equal("/home/monalisa/repos", settings.GetBaseRepositoryPath());
+                Assert.Equal("Git Bash", settings.DefaultGitShell);
+                Assert.True(settings.HasRunWelcomeWizard);
+                Assert.False(settings.SendUsageData);
+                Assert.Equal("Dark", settings.Theme);
+            }
+
+            var listed = typeof(UserSettingsModel).GetProperties().Where(x => x.IsDefined(typeof(DataMemberAttribute), false)).Select(x => x.Name);
+            Assert.Equal(new[] { "BaseRepositoryDirectory", "CustomShell", "DefaultGitIgnore", "DefaultGitShell", "HasRunWelcomeWizard", "HasSeenTutorial", "SendUsageData" },
+                listed.OrderBy(x => x));
+        }
+
+        [Fact]
+        public void BoundPropertyIsRestoredInTheNextSession()
+        {
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var layout = new Layout();
+                using (shared.RestoreAndBindPropertyToCache(layout, x => x.Width, 210d).Subscribe())
+                {
+                    Assert.Equal(210d, layout.Width);
+                    layout.Width = 300d;
+                }
+            }
+
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var layout = new Layout();
+                using (shared.RestoreAndBindPropertyToCache(layout, x => x.Width, 210d).Subscribe())
+                    Assert.Equal(300d, layout.Width);
+            }
+        }
+
+        [Fact]
+        public void CachedObjectIsRefreshedWhenStaleAndFetchedAgainWhenExpired()
+        {
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var fetches = 0;
+                Func<IObservable<string>> fetch = () => Observable.Return("v" + ++fetches);
+                var cache = shared.LocalMachine;
+
+                Assert.Equal(new[] { "v1" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.FromHours(1), TimeSpan.FromDays(1)).ToList().Wait());
+                Assert.Equal(new[] { "v1" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.FromHours(1), TimeSpan.FromDays(1)).ToList().Wait());
+                // Stale: the cached value, then the fresh one, stored this time with no lifetime left.
+                Assert.Equal(new[] { "v1", "v2" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.Zero, TimeSpan.Zero).ToList().Wait());
+                Assert.Equal(new[] { "v3" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.FromHours(1), TimeSpan.FromDays(1)).ToList().Wait());
+            }
+        }
+
+        class Layout : ReactiveObject
+        {
+            double width;
+
+            public double Width
+            {
+                get { return width; }
+                set { this.RaiseAndSetIfChanged(ref width, value); }
+            }
+        }
+
+        // Opens the cache files under the test's temp folder instead of the application-data folder.
+        sealed class TempBlobCacheFactory : IBlobCacheFactory
+        {
+            readonly string root;
+
+            public TempBlobCacheFactory(string root)
+            {
+                this.root = root;
+            }
+
+            public IBlobCache CreateBlobCache(string path)
+            {
+                return new SQLitePersistentBlobCache(Rebase(path));
+            }
+
+            public ISecureBlobCache CreateSecureBlobCache(string path)
+            {
+                return new SQLiteEncryptedBlobCache(Rebase(path));
+            }
+
+            string Rebase(string path)
+            {
+                return Path.Combine(root, path.Substring(PersistentBlobCache.ApplicationDataPath.Length).TrimStart(Path.DirectorySeparatorChar));
+            }
+        }
+    }
+}
