@@ -6,6 +6,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Reflection;
 using Caliburn.Micro;
+using GitHub.Validation;
 using GitHub.ViewModels;
 using ReactiveUI;
 
@@ -18,8 +19,8 @@ namespace GitHub.Extensions
     /// </summary>
     public class ReactiveScreen : Screen, IReactiveObject, IReactiveNotifyPropertyChanged, IDataErrorInfo
     {
-        static readonly ConcurrentDictionary<Type, IDictionary<string, ValidatedProperty>> validatedPropertiesByType =
-            new ConcurrentDictionary<Type, IDictionary<string, ValidatedProperty>>();
+        static readonly ConcurrentDictionary<Type, ISet<string>> validatedPropertiesByType =
+            new ConcurrentDictionary<Type, ISet<string>>();
 
         readonly IServiceProvider serviceProvider;
         readonly ReactiveChangeNotifier notifier;
@@ -78,7 +79,7 @@ namespace GitHub.Extensions
         /// </summary>
         public bool Validate()
         {
-            foreach (var name in GetValidatedProperties().Keys)
+            foreach (var name in GetValidatedProperties())
                 ValidateProperty(name);
             return IsValid;
         }
@@ -116,17 +117,16 @@ namespace GitHub.Extensions
             base.OnPropertyChanged(e);
             notifier.OnChanged(e.PropertyName);
 
-            if (!string.IsNullOrEmpty(e.PropertyName) && GetValidatedProperties().ContainsKey(e.PropertyName))
+            if (!string.IsNullOrEmpty(e.PropertyName) && GetValidatedProperties().Contains(e.PropertyName))
                 ValidateProperty(e.PropertyName);
         }
 
         string ValidateProperty(string propertyName)
         {
-            ValidatedProperty validated;
-            if (propertyName == null || !GetValidatedProperties().TryGetValue(propertyName, out validated))
+            if (propertyName == null || !GetValidatedProperties().Contains(propertyName))
                 return null;
 
-            var error = GetError(validated);
+            var error = ObjectValidation.GetError(this, propertyName, serviceProvider);
             var wasValid = IsValid;
             if (error == null)
                 errors.Remove(propertyName);
@@ -138,49 +138,12 @@ namespace GitHub.Extensions
             return error;
         }
 
-        string GetError(ValidatedProperty validated)
+        ISet<string> GetValidatedProperties()
         {
-            if (validated.Condition != null && !(bool)validated.Condition.GetValue(this, null))
-                return null;
-
-            var context = new ValidationContext(this, serviceProvider, null) { MemberName = validated.Property.Name };
-            var results = new List<ValidationResult>();
-            return Validator.TryValidateProperty(validated.Property.GetValue(this, null), context, results)
-                ? null
-                : results[0].ErrorMessage;
-        }
-
-        IDictionary<string, ValidatedProperty> GetValidatedProperties()
-        {
-            return validatedPropertiesByType.GetOrAdd(GetType(), type => type
+            return validatedPropertiesByType.GetOrAdd(GetType(), type => new HashSet<string>(type
                 .GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.GetIndexParameters().Length == 0 && x.IsDefined(typeof(ValidationAttribute), true))
-                .ToDictionary(x => x.Name, x => new ValidatedProperty(x, GetCondition(type, x))));
-        }
-
-        /// <summary>
-        /// [ValidateIf("OtherProperty")] (GitHub.Validation) switches a property's checks off while
-        /// the named boolean property is false. It is found by name, through its constructor argument.
-        /// </summary>
-        static PropertyInfo GetCondition(Type type, PropertyInfo property)
-        {
-            var validateIf = property.GetCustomAttributesData()
-                .FirstOrDefault(x => x.AttributeType.Name == "ValidateIfAttribute" && x.ConstructorArguments.Count == 1);
-            return validateIf == null
-                ? null
-                : type.GetProperty((string)validateIf.ConstructorArguments[0].Value, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        }
-
-        sealed class ValidatedProperty
-        {
-            public ValidatedProperty(PropertyInfo property, PropertyInfo condition)
-            {
-                Property = property;
-                Condition = condition;
-            }
-
-            public PropertyInfo Property { get; private set; }
-            public PropertyInfo Condition { get; private set; }
+                .Select(x => x.Name)));
         }
     }
 }
