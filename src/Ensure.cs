@@ -10,7 +10,7 @@ namespace GitHub
     /// </summary>
     public static class Ensure
     {
-        public static void ArgumentNotNull(object value, string name)
+        public static void ArgumentNotNull(this object value, string name)
         {
             if (value == null)
                 throw new ArgumentNullException(name);

@@ -1,7 +1,6 @@
 using System;
 using System.Reactive;
 using Akavache;
-using GitHub.Authentication;
 using GitHub.Primitives;
 
 namespace GitHub.Cache

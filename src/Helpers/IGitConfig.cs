@@ -1,7 +1,6 @@
 using System;
 using System.Reactive;
 using GitHub.Api;
-using GitHub.Authentication;
 using GitHub.Models;
 using GitHub.Primitives;
 using Octokit;

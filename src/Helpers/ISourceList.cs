@@ -4,7 +4,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
-using GitHub.Collections;
 using GitHub.Extensions;
 using GitHub.Models;
 using GitHub.RepositoryConnections;

@@ -14,7 +14,6 @@ using NLog;
 using Newtonsoft.Json;
 using ReactiveUI;
 using System.Globalization;
-using GitHub.Caches;
 using GitHub.Models;
 using GitHub.ViewModels;
 using GitHub.Api;

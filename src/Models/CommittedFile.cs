@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using GitHub.Caches;
 using GitHub.Extensions;
 using NLog;
 using Octokit;

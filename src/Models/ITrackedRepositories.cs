@@ -1,7 +1,6 @@
 using System;
 using System.Reactive;
 using System.Reactive.Linq;
-using GitHub.Exports;
 using GitHub.Extensions;
 using ReactiveUI;
 

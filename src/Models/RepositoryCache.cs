@@ -7,7 +7,6 @@ namespace GitHub.Models
     using System.Reactive;
     using System.Reactive.Linq;
     using Akavache;
-    using GitHub.Exports;
     using GitHub.Extensions;
     using GitHub.Helpers;
     using GitHub.Primitives;

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Composition;
 using System.Reactive.Linq;
 using GitHub.Api;
-using GitHub.Api.Pipes;
 using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.Models;
@@ -10,7 +9,6 @@ using GitHub.Primitives;
 using GitHub.ViewModels;
 using NLog;
 using ReactiveUI;
-using GitHub.Exports;
 using System.Diagnostics.CodeAnalysis;
 
 namespace GitHub.Plugins

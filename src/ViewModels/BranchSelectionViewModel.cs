@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using GitHub.Api;
 using GitHub.Extensions;
 using ReactiveUI;
-using GitHub.Exports;
 using System.ComponentModel.Composition;
 using GitHub.Models;
 using System.Windows;

@@ -7,7 +7,6 @@ using GitHub.Helpers;
 using GitHub.Models;
 using ReactiveUI;
 using LibGit2Sharp;
-using GitHub.Exports;
 using System.Linq.Expressions;
 using GitHub.Api;
 using System.Reactive.Concurrency;

@@ -22,7 +22,6 @@ using GitHub.IO;
 using GitHub.Models;
 using GitHub.Models.Repositories;
 using GitHub.Primitives;
-using GitHub.ViewModels.Dialog.Clone;
 using GitHub.Views;
 using Octokit;
 using ReactiveUI;

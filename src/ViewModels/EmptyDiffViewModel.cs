@@ -6,7 +6,6 @@ using System.Windows;
 using ReactiveUI;
 using GitHub.Helpers;
 using GitHub.Models;
-using GitHub.Exports;
 
 
 namespace GitHub.ViewModels

@@ -7,7 +7,6 @@ using System.Windows;
 using ReactiveUI;
 using GitHub.Helpers;
 using GitHub.Models;
-using GitHub.Exports;
 using GitHub.Extensions;
 
 

@@ -4,14 +4,11 @@ using System.Reactive.Subjects;
 using GitHub.Models;
 using GitHub.Primitives;
 using GitHub.ViewModels;
-using GitHub.Info;
 using GitHub.Models.Repositories;
 using GitHub.Services;
 using GitHub.Validation;
 using ReactiveUI;
 using System.Reactive.Disposables;
-using GitHub.Factories;
-using GitHub.Models.Client;
 using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace GitHub.ViewModels

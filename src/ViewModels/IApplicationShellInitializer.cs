@@ -2,18 +2,13 @@ using System;
 using System.ComponentModel.Composition;
 using System.Reactive.Linq;
 using Caliburn.Micro;
-using GitHub.Exports;
-using GitHub.Info;
 using GitHub.Primitives;
 using GitHub.Services;
 using ReactiveUI;
 using System.Reactive;
 using System.Windows;
-using GitHub.Credentials;
 using GitHub.Extensions;
-using GitHub.Factories;
 using GitHub.Models;
-using GitHub.OAuth;
 using GitHub.UI;
 
 namespace GitHub.ViewModels

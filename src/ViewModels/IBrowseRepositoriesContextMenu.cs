@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using GitHub.Extensions;
 using GitHub.Models;
 using GitHub.Api;
-using GitHub.Exports;
 using GitHub.Services;
 using ReactiveUI;
 

@@ -3,7 +3,6 @@ using System.Reactive;
 using GitHub.Helpers;
 using GitHub.Models;
 using System.ComponentModel.Composition;
-using GitHub.Exports;
 
 namespace GitHub.ViewModels
 {

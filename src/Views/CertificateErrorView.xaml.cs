@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Diagnostics.CodeAnalysis;
 using GitHub.UI;
 using GitHub.ViewModels;
-using GitHub.Exports;
 using GitHub.Extensions;
 using ReactiveUI;
 

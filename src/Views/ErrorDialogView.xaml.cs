@@ -4,7 +4,6 @@ using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
 using GitHub.ViewModels;
-using GitHub.Exports;
 using GitHub.Extensions;
 using ReactiveUI;
 using System.Diagnostics.CodeAnalysis;

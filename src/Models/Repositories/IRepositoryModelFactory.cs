@@ -3,7 +3,6 @@ using System.Reactive;
 using GitHub.Api;
 using Octokit;
 using GitHub.Primitives;
-using GitHub.Info;
 using LibGit2Sharp;
 
 namespace GitHub.Models.Repositories

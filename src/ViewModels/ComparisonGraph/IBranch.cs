@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using GitHub.Models;
 using GitHub.Helpers;
 using LibGit2Sharp;
-using GitHub.App;
 
 namespace GitHub.ViewModels.ComparisonGraph
 {

@@ -3,7 +3,6 @@ using GitHub.Models;
 using GitHub.Helpers;
 using GitHub.Extensions;
 using GitHub.ViewModels;
-using GitHub.App;
 
 namespace GitHub.ViewModels.ComparisonGraph
 {

@@ -8,7 +8,6 @@ using System.Reactive.Linq;
 using GitHub.ViewModels;
 using GitHub.Extensions;
 using System.Reactive.Disposables;
-using GitHub.Exports;
 
 namespace GitHub.Views.Controls
 {

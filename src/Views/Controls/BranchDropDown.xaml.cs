@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;
-using GitHub.Exports;
 using GitHub.ViewModels;
 using GitHub.UI;
 using System.Windows.Controls.Primitives;
