@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.IO;
+using IFile = GitHub.IO.IFile;
 using GitHub.Models;
 using GitHub.Primitives;
 using LibGit2Sharp;

@@ -15,6 +15,7 @@ using System.Security;
 using System.Text;
 using GitHub.Extensions;
 using GitHub.IO;
+using IFile = GitHub.Models.IFile;
 using GitHub.Models;
 using GitHub.PortableGit.Helpers;
 using GitHub.ViewModels;
@@ -401,11 +402,11 @@ namespace GitHub.Helpers
                         return Enumerable.Empty<ICommitModel>().ToArray();
                     }
 
-                    var f = new LibGit2Sharp.Filter
+                    var f = new LibGit2Sharp.CommitFilter
                     {
-                        SortBy = GitSortOptions.Time,
-                        Since = filter.IncludeGlob == null ? (object)filter.Include : repository.Refs.FromGlob(filter.IncludeGlob),
-                        Until = filter.HideGlob == null ? (object)filter.Hide : repository.Refs.FromGlob(filter.HideGlob)
+                        SortBy = CommitSortStrategies.Time,
+                        IncludeReachableFrom = filter.IncludeGlob == null ? (object)filter.Include : repository.Refs.FromGlob(filter.IncludeGlob),
+                        ExcludeReachableFrom = filter.HideGlob == null ? (object)filter.Hide : repository.Refs.FromGlob(filter.HideGlob)
                     };
             
                     return repository.Commits.QueryBy(f)

@@ -6,8 +6,6 @@ using GitHub.Extensions;
 using GitHub.PortableGit.Helpers;
 using GitHub.PortableGit;
 using GitHub.IO;
-using GitHub.PortableGit.Extensions;
-using GitHub.PortableGit.Models;
 using NLog;
 
 namespace GitHub.Helpers

@@ -1,13 +1,10 @@
 using System;
 using System.Reactive;
-using GitHub.Collections;
 using GitHub.Extensions;
 using GitHub.Models;
 using GitHub.Services;
 using System.Reactive.Linq;
-using GitHub.App;
 using System.Diagnostics.Contracts;
-using GitHub.Extensions.Reactive;
 using GitHub.IO;
 
 namespace GitHub.Helpers

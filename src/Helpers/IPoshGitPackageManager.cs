@@ -1,20 +1,15 @@
-using GitHub.Exports.Reactive.Models;
 using System;
 using System.Diagnostics;
 using System.Reactive;
 using System.Reactive.Linq;
-using GitHub.Collections;
 using GitHub.Extensions;
 using System.Runtime.Serialization.Json;
 using GitHub.Models;
 using GitHub.Services;
-using GitHub.App;
 using GitHub.IO;
 using System.Collections.Concurrent;
 using System.Reactive.Subjects;
 using System.Diagnostics.Contracts;
-using GitHub.PortableGit.Model;
-using GitHub.PortableGit.Resources;
 
 namespace GitHub.Helpers
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reactive;
 using System.Reactive.Linq;
 using GitHub.Extensions;
+using GitHub.Helpers;
 using GitHub.IO;
 using NLog;
 using static GitHub.CoreUtility;

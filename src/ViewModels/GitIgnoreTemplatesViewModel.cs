@@ -9,6 +9,7 @@ using System.Reactive.Linq;
 using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.IO;
+using IFile = GitHub.IO.IFile;
 using GitHub.Models;
 using NLog;
 using ReactiveUI;

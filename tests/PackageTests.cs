@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using GitHub.Helpers;
+using GitHub.IO;
+using Xunit;
+
+namespace GitHub.Tests
+{
+    // Packages shipped with the program (.gitignore templates, tutorial): extracted once into the
+    // local application data folder, then found there by their canary file.
+    public class PackageTests
+    {
+        [Fact]
+        public void IgnoreTemplatesAreExtractedOnceThenFoundByTheirCanary()
+        {
+            var appData = Path.Combine(Path.GetTempPath(), "packages-" + Guid.NewGuid().ToString("N"));
+            var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            // Mono takes the local application data folder from XDG_DATA_HOME.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData);
+            try
+            {
+                var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
+                var manager = new IgnoreTemplatesPackageManager(os, new ProgramInfo(), new ZipFileArchive());
+                var destination = ((IIgnoreTemplatesPackageManager)manager).GetPackageDestinationDirectory(false, true);
+                Assert.StartsWith(appData, destination);
+
+                Assert.Equal(100, manager.EnsureIgnoreTemplatesExtracted().ToList().Wait().Last().ProgressValue);
+                Assert.True(File.Exists(Path.Combine(destination, "Node.gitignore")));
+                Assert.True(File.Exists(Path.Combine(destination, "Global", "Windows.gitignore")));
+
+                File.WriteAllText(Path.Combine(destination, "VisualStudio.gitignore"), "kept");
+                Assert.Equal(new[] { 100 }, manager.EnsureIgnoreTemplatesExtracted().ToList().Wait().Select(p => p.ProgressValue));
+                Assert.Equal("kept", File.ReadAllText(Path.Combine(destination, "VisualStudio.gitignore")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+                if (Directory.Exists(appData)) Directory.Delete(appData, true);
+            }
+        }
+    }
+}
