@@ -5,7 +5,6 @@ using GitHub.Models;
 using GitHub.Services;
 using System.Reactive.Linq;
 using System.Diagnostics.Contracts;
-using GitHub.Extensions.Reactive;
 using GitHub.IO;
 
 namespace GitHub.Helpers

@@ -1,4 +1,3 @@
-using GitHub.Exports.Reactive.Models;
 using System;
 using System.Diagnostics;
 using System.Reactive;
@@ -11,8 +10,6 @@ using GitHub.IO;
 using System.Collections.Concurrent;
 using System.Reactive.Subjects;
 using System.Diagnostics.Contracts;
-using GitHub.PortableGit.Model;
-using GitHub.PortableGit.Resources;
 
 namespace GitHub.Helpers
 {
