@@ -16,26 +16,5 @@ namespace GitHub.Views
             // come from the XAML.
             UpdateScrollViewer.ShowShadowOnScroll(UpdateShadow);
         }
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Grid UpdateAvailable;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        ScrollViewer UpdateScrollViewer;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Rectangle UpdateShadow;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Grid UpdateNotAvailable;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Button Restart;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Button Cancel;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Button OkButton;
     }
 }

@@ -19,7 +19,6 @@ namespace GitHub.Views.Controls {
     using System.Windows.Shell;
     using GitHub.UI;
     using System.Diagnostics.CodeAnalysis;
-    using GitHub.Controls;
     using GitHub.Models;
     using ReactiveUI;
     using ReactiveUI.Xaml;

@@ -17,7 +17,6 @@ namespace GitHub.Views.Controls {
     using System.Windows.Media.Media3D;
     using System.Windows.Media.TextFormatting;
     using System.Windows.Shell;
-    using GitHub.Controls;
     using GitHub.Models;
     using GitHub.UI;
     using System.Diagnostics.CodeAnalysis;
@@ -26,7 +25,6 @@ namespace GitHub.Views.Controls {
     using ReactiveUI.Xaml;
     using System.Reactive;
     using System.Reactive.Linq;
-    using GitHub.Commands;
     using GitHub.Extensions;
     
     

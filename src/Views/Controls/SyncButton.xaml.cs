@@ -16,22 +16,5 @@ namespace GitHub.Views.Controls
             // because it is what assigns them.
             this.InitializeComponent();
         }
-
-        /// <summary>
-        /// These fields share the element names in the XAML. The suppression silences the
-        /// unused-private-field analyzer, since nothing in this file reads them.
-        /// </summary>
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Grid Published = null;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Grid InSync = null;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Grid Unknown = null;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        Grid NotInSync = null;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        ToggleButton SyncToggleButton = null;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        BeginStoryboard OnRefreshing_BeginStoryboard = null;
     }
 }
