@@ -138,6 +138,15 @@ namespace GitHub.Extensions
             return ThrowUserError(new UserError(translation.ErrorMessage, cause, innerException: exception));
         }
 
+        /// <summary>
+        /// For an exception that nothing handled: the program closes once the user has read this.
+        /// </summary>
+        public static IObservable<RecoveryOptionResult> ShowUnhandledErrorMessage(this Exception exception)
+        {
+            return ThrowUserError(new UserError("Something went wrong and the program has to close",
+                "An unexpected error occurred. The details are in the log.", innerException: exception));
+        }
+
         static IObservable<RecoveryOptionResult> ThrowUserError(UserError userError)
         {
             userError.UserErrorIcon = StockUserErrorIcon.Error;

@@ -13,6 +13,7 @@ using GitHub.IO;
 using GitHub.Models;
 using GitHub.Native;
 using GitHub.Primitives;
+using Mono.Options;
 using GitHub.Services;
 using GitHub.Threading;
 using GitHub.UI;

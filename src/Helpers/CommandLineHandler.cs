@@ -48,8 +48,8 @@ namespace GitHub.Helpers
 
         public void Handle()
         {
-            // args[0] is always the full path to file being executed.
-            var args = Environment.GetCommandLineArgs() ?? new string[0];
+            // args[0] is always the full path to file being executed, so it is skipped.
+            var args = (Environment.GetCommandLineArgs() ?? new string[0]).Skip(1).ToList();
 
             log.Info("Parsing command line arguments:" + String.Join(System.Environment.NewLine, args));
 
@@ -59,8 +59,8 @@ namespace GitHub.Helpers
             if (args.Any(IsUrlProtocolArgument))
             {
                 // For a protocol activation, only the -u= argument should remain after dropping
-                // /restarted and --cd=. Because args[0] is the executable path, any remaining
-                // extra argument pushes the count over one and the whole command line is ignored.
+                // /restarted and --cd=. Any remaining extra argument pushes the count over one
+                // and the whole command line is ignored.
                 var arguments = args.Where(arg => !arg.Equals("/restarted", StringComparison.OrdinalIgnoreCase) && !arg.StartsWith("--cd=", StringComparison.OrdinalIgnoreCase)).ToList();
                 if (arguments.Count > 1)
                 {

@@ -1,4 +1,5 @@
 using GitHub.Primitives;
+using Mono.Options;
 
 namespace GitHub.Helpers
 {

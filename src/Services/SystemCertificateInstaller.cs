@@ -3,6 +3,7 @@ using System.ComponentModel.Composition;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Security.Cryptography.X509Certificates;
+using GitHub.Helpers;
 
 namespace GitHub.Services
 {

@@ -28,7 +28,7 @@ namespace GitHub.ViewModels
         readonly IPortableGitManager pgit;
         readonly Lazy<IShellViewModel> shell;
         readonly IOperatingSystem os;
-        readonly IAppEmbeddedResources embeddedResources;
+        readonly IGitHubShellSetupHelper shellSetupHelper;
         /// <summary>
         /// A boxed integer used only as the lock object.
         /// </summary>
@@ -37,17 +37,17 @@ namespace GitHub.ViewModels
         AsyncSubject<Unit> ret;
 
         [ImportingConstructor]
-        public GitExtractionVisualHelper(Lazy<IShellViewModel> shell, IOperatingSystem os, IPortableGitManager portableGitManager, IAppEmbeddedResources embeddedResources)
+        public GitExtractionVisualHelper(Lazy<IShellViewModel> shell, IOperatingSystem os, IPortableGitManager portableGitManager, IGitHubShellSetupHelper shellSetupHelper)
         {
             Ensure.ArgumentNotNull(shell, "shell");
             Ensure.ArgumentNotNull(os, "os");
             Ensure.ArgumentNotNull(portableGitManager, "portableGitManager");
-            Ensure.ArgumentNotNull(embeddedResources, "embeddedResources");
+            Ensure.ArgumentNotNull(shellSetupHelper, "shellSetupHelper");
 
             this.shell = shell;
             this.os = os;
             this.pgit = portableGitManager;
-            this.embeddedResources = embeddedResources;
+            this.shellSetupHelper = shellSetupHelper;
         }
 
         /// <summary>
@@ -74,32 +74,33 @@ namespace GitHub.ViewModels
                     Observable.Start(() =>
                     {
                         log.Info("Attempting to extract Portable Git.");
-                        var observable = pgit.ExtractGitIfNeeded();
+                        // Published, so the progress dialog and the subject share one extraction.
+                        var observable = pgit.ExtractGitIfNeeded().Publish();
                         ShowProgressDialog(observable);
                         observable
                             .SelectUnit()
                             .TakeLast(1)
                             .Multicast(ret)
                             .Connect();
+                        observable.Connect();
                     }, RxApp.TaskpoolScheduler);
                 }
                 // The script is written on completion, whether extraction was already done or had
                 // to run first. It is not written if extraction errors.
                 ret.Subscribe(_ => {}, () =>
                 {
-                    new GitHubShellSetupHelper(pgit, os, embeddedResources)
-                        .WriteScriptIfNeeded();
+                    shellSetupHelper.WriteScriptIfNeeded();
                 });
                 return ret;
             }
         }
 
-        void ShowProgressDialog(IObservable<int> progress)
+        void ShowProgressDialog(IObservable<ProgressResult> progress)
         {
             // Guards against opening a second progress dialog if this is called again.
             if (dialogShown) return;
             dialogShown = true;
-            shell.Value.ProgressDialog.Show(progress, "Please wait…", "Extracting Git. This might take a minute or two.");
+            shell.Value.ProgressDialog.Show(progress, "Please wait…", "Extracting Git. This might take a minute or two.").Subscribe();
         }
     }
 }

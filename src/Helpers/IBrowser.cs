@@ -1,0 +1,9 @@
+using System;
+
+namespace GitHub.Helpers
+{
+    public interface IBrowser
+    {
+        void OpenUrl(Uri url);
+    }
+}

@@ -1,0 +1,7 @@
+namespace GitHub.Helpers
+{
+    public interface IRegistry
+    {
+        IRegistryKey CurrentUser { get; }
+    }
+}

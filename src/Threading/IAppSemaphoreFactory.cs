@@ -1,0 +1,7 @@
+namespace GitHub.Threading
+{
+    public interface IAppSemaphoreFactory
+    {
+        IAppSemaphore Create();
+    }
+}
