@@ -2,6 +2,8 @@
 # Builds every project, then runs the xunit tests under Mono; the last line is "N passed, N failed".
 set -o pipefail
 cd "$(dirname "$0")"
+# The public service's address (HostAddress reads it once): the stand-in server that the tests start on this port.
+export GITHUB_HOST_URL="${GITHUB_HOST_URL:-http://127.0.0.1:47321/}"
 dotnet build GitHub.slnx -nologo -clp:ErrorsOnly || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 out=$(mktemp)

@@ -136,7 +136,7 @@ namespace GitHub.Tests
         }
 
         // Opens the cache files under the test's temp folder instead of the application-data folder.
-        sealed class TempBlobCacheFactory : IBlobCacheFactory
+        internal sealed class TempBlobCacheFactory : IBlobCacheFactory
         {
             readonly string root;
 

@@ -1,7 +1,7 @@
 // Stand-in for the hosting service: an HTTP server on 127.0.0.1 that answers the REST calls the program makes under
 // /api/v3/ (the signed-in user, e-mails, organizations, repositories, creating a repository, pull requests,
 // assignees, SSH keys; basic sign-in with a two-factor challenge), the enterprise probe (/site/sha, /api/v3/meta),
-// avatars (/avatars/<login>), and git over HTTP for the repositories it keeps (/<owner>/<name>.git, served by
+// avatars (/avatars/<login>, and a user's by e-mail address at /avatars/u/e?email=), and git over HTTP for the repositories it keeps (/<owner>/<name>.git, served by
 // git http-backend as a CGI; pushing needs a user's basic credentials).
 using System;
 using System.Collections.Generic;
@@ -110,6 +110,10 @@ namespace HostingService
                 else if (path == "/site/sha")
                 {
                     Write(response, 200, "text/plain", Encoding.ASCII.GetBytes(siteSha));
+                }
+                else if (path == "/avatars/u/e" && data.Users.Any(u => string.Equals(u.Email, request.QueryString["email"], StringComparison.OrdinalIgnoreCase)))
+                {
+                    Write(response, 200, "image/png", avatarPng);
                 }
                 else if (path.StartsWith("/avatars/", StringComparison.Ordinal) && FindAccountJson(path.Substring("/avatars/".Length)) != null)
                 {

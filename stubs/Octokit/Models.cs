@@ -20,6 +20,7 @@ namespace Octokit
 
     public class User : Account
     {
+        public bool SiteAdmin { get; set; }
     }
 
     public class Organization : Account

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using GitHub.Api;
+using GitHub.Cache;
+using GitHub.Extensions;
+using GitHub.Helpers;
+using GitHub.Models;
+using GitHub.ViewModels;
+using HostingService;
+using Octokit;
+using ReactiveUI;
+using ReactiveUI.Xaml;
+using Xunit;
+
+namespace GitHub.Tests
+{
+    // Signing in to and out of the public service and an enterprise server (jobs C: sign in, two-factor
+    // prompt, sign out; E3: the accounts' repositories listed for cloning; publishing under a taken name)
+    // through RepositoryHosts and the sign-in view models, against stand-in servers on 127.0.0.1. The
+    // public service is the stand-in at GITHUB_HOST_URL (./test.sh sets it).
+    public class SignInTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "signin-" + Guid.NewGuid().ToString("N"));
+        readonly HostingServer dotCom;
+        readonly HostingServer enterprise;
+        readonly SharedCache sharedCache;
+        readonly LoginCache loginCache;
+        readonly RepositoryHostFactory hostFactory;
+        readonly List<Uri> opened = new List<Uri>();
+
+        public SignInTests()
+        {
+            var publicAddress = HostAddress.GitHubDotComHostAddress.WebUri;
+            Assert.True(publicAddress.IsLoopback, "GITHUB_HOST_URL must name the stand-in on 127.0.0.1 (./test.sh sets it)");
+            dotCom = StartServer("dotcom", publicAddress.Port);
+            enterprise = StartServer("enterprise", 0);
+
+            var blobCacheFactory = new CacheTests.TempBlobCacheFactory(Path.Combine(root, "caches"));
+            sharedCache = new SharedCache(blobCacheFactory);
+            loginCache = new LoginCache(sharedCache);
+            // No avatar provider: its images are WPF types, which Mono lacks.
+            hostFactory = new RepositoryHostFactory(new ApiClientFactory(), new HostCacheFactory(blobCacheFactory), loginCache, null);
+        }
+
+        public void Dispose()
+        {
+            dotCom.Dispose();
+            enterprise.Dispose();
+            sharedCache.Dispose();
+            Directory.Delete(root, true);
+        }
+
+        HostingServer StartServer(string name, int port)
+        {
+            var folder = Path.Combine(root, name);
+            Directory.CreateDirectory(folder);
+            var data = new ServiceData();
+            data.Users.Add(new UserRecord { Login = "octo", Password = "secret", Email = "octo@example.com", PrivateRepos = 1 });
+            data.Users.Add(new UserRecord { Login = "guard", Password = "pw", TwoFactor = "sms", TwoFactorCode = "123456" });
+            data.Organizations.Add(new OrganizationRecord { Login = "acme", Members = { "octo" }, PrivateRepos = 5 });
+            data.Save(Path.Combine(folder, "data.json"));
+            var server = new HostingServer(folder, port);
+            server.Start();
+            return server;
+        }
+
+        // A new start of the program: the hosts as the shared caches left them.
+        RepositoryHosts StartHosts()
+        {
+            return new RepositoryHosts(hostFactory, sharedCache, loginCache);
+        }
+
+        LoginControlViewModel LoginControl(RepositoryHosts hosts)
+        {
+            var browser = new Browser(opened);
+            return new LoginControlViewModel(hosts,
+                new LoginToGitHubViewModel(hosts, browser),
+                new LoginToGitHubForEnterpriseViewModel(hosts, hostFactory, new EnterpriseProbe(), browser));
+        }
+
+        [Fact]
+        public async Task PublicServiceSignInChecksThePasswordIsKeptForTheNextStartAndSignOutForgetsIt()
+        {
+            var hosts = StartHosts();
+            var control = LoginControl(hosts);
+            var results = new List<AuthenticationResult>();
+            control.AuthenticationResults.Subscribe(results.Add);
+            var form = control.GitHubLogin;
+            Assert.Equal(LoginMode.DotComOrEnterprise, control.LoginMode);
+            Assert.False(((LoginTabViewModel)form).CanLogin);
+
+            form.UsernameOrEmail = "octo";
+            form.Password = "wrong";
+            Assert.Equal(AuthenticationResult.CredentialFailure, await form.Login.ExecuteAsync());
+            Assert.True(form.ShowLogInFailedError);
+            Assert.False(hosts.GitHubHost.IsLoggedIn);
+
+            form.Password = "secret";
+            Assert.Equal(AuthenticationResult.Success, await form.Login.ExecuteAsync());
+            Assert.False(form.ShowLogInFailedError);
+            Assert.Equal("CredentialFailure Success", string.Join(" ", results));
+            Assert.True(hosts.IsLoggedInToAnyHost);
+            Assert.Equal("octo", hosts.GitHubHost.User.Login);
+            Assert.Equal(new[] { "octo", "acme" }, hosts.GitHubHost.Accounts.Select(a => a.Login));
+            Assert.True(hosts.GitHubHost.Accounts.All(a => a.IsGitHub && !a.IsEnterprise));
+            Assert.Equal(LoginMode.EnterpriseOnly, control.LoginMode);
+
+            form.ForgotPassword.Execute(null);
+            Assert.Equal(new Uri(dotCom.BaseUri, "password_reset"), opened.Single());
+            await control.Reset();
+            Assert.Null(form.Password);
+
+            var nextStart = StartHosts().GitHubHost;
+            Assert.Equal(AuthenticationResult.Success, await nextStart.LogInFromCache());
+            Assert.Equal("octo", nextStart.User.Login);
+
+            await nextStart.LogOut();
+            Assert.False(nextStart.IsLoggedIn);
+            Assert.Empty(nextStart.Accounts);
+            Assert.Null(await loginCache.GetLoginAsync(HostAddress.GitHubDotComHostAddress));
+            Assert.Equal(AuthenticationResult.CredentialFailure, await StartHosts().GitHubHost.LogInFromCache());
+        }
+
+        [Fact]
+        public async Task TwoFactorChallengeIsAnsweredInTheDialogAndAWrongCodeFailsVerification()
+        {
+            var hosts = StartHosts();
+            var form = LoginControl(hosts).GitHubLogin;
+            var dialog = new TwoFactorDialogViewModel();
+            var codes = new Queue<string>(new[] { "000000", "123456" });
+            var asked = new List<TwoFactorType>();
+
+            // The shell's handler: the dialog shows, the user types the code and presses OK.
+            using (UserError.RegisterHandler<TwoFactorRequiredUserError>(error => Observable.Create<RecoveryOptionResult>(observer =>
+            {
+                var answer = dialog.Show(error).Subscribe(observer);
+                asked.Add(dialog.TwoFactorType);
+                Assert.True(dialog.IsShowing);
+                dialog.AuthenticationCode = codes.Dequeue();
+                dialog.OkCommand.Execute(null);
+                return answer;
+            })))
+            {
+                form.UsernameOrEmail = "guard";
+                form.Password = "pw";
+                Assert.Equal(AuthenticationResult.VerificationFailure, await form.Login.ExecuteAsync());
+                Assert.True(form.ShowTwoFactorAuthFailedError);
+                Assert.False(hosts.GitHubHost.IsLoggedIn);
+
+                Assert.Equal(AuthenticationResult.Success, await form.Login.ExecuteAsync());
+                Assert.False(form.ShowTwoFactorAuthFailedError);
+                Assert.Equal("guard", hosts.GitHubHost.User.Login);
+            }
+
+            Assert.Equal("Sms Sms", string.Join(" ", asked));
+            Assert.False(dialog.IsShowing);
+        }
+
+        [Fact]
+        public async Task EnterpriseServerIsProbedSignedInToRememberedAndSignedOutOf()
+        {
+            var hosts = StartHosts();
+            var control = LoginControl(hosts);
+            var form = (LoginToGitHubForEnterpriseViewModel)control.EnterpriseLogin;
+            form.UsernameOrEmail = "octo";
+            form.Password = "secret";
+            form.EnterpriseUrl = "not a server address";
+            Assert.False(form.CanLogin);
+
+            // Nothing listens on port 1: no result, the "can't connect" message instead.
+            form.EnterpriseUrl = "http://127.0.0.1:1/";
+            Assert.Empty(await form.Login.ExecuteAsync().ToList());
+            Assert.True(form.ShowConnectingToHostFailed);
+            Assert.Same(RepositoryHosts.DisconnectedRepositoryHost, hosts.EnterpriseHost);
+
+            form.EnterpriseUrl = enterprise.BaseUri.ToString();
+            Assert.Equal(AuthenticationResult.Success, await form.Login.ExecuteAsync());
+            Assert.False(form.ShowConnectingToHostFailed);
+            var host = hosts.EnterpriseHost;
+            Assert.True(host.IsEnterprise && host.IsLoggedIn);
+            Assert.Equal(enterprise.BaseUri, host.Address.WebUri);
+            Assert.Equal(new[] { "octo", "acme" }, host.Accounts.Select(a => a.Login));
+            Assert.True(host.User.IsEnterprise);
+            Assert.False(hosts.GitHubHost.IsLoggedIn);
+            Assert.Equal(LoginMode.DotComOnly, control.LoginMode);
+
+            var nextStart = StartHosts();
+            Assert.Equal(enterprise.BaseUri, nextStart.EnterpriseHost.Address.WebUri);
+            Assert.Equal(AuthenticationResult.Success, await nextStart.EnterpriseHost.LogInFromCache());
+
+            // Signing out as the account list does: the server is forgotten as well.
+            await nextStart.EnterpriseHost.LogOut();
+            nextStart.EnterpriseHost = null;
+            Assert.Same(RepositoryHosts.DisconnectedRepositoryHost, nextStart.EnterpriseHost);
+            Assert.Same(RepositoryHosts.DisconnectedRepositoryHost, StartHosts().EnterpriseHost);
+            Assert.Null(await loginCache.GetLoginAsync(host.Address));
+        }
+
+        [Fact]
+        public async Task AccountsListTheirRepositoriesForCloningAndATakenNameIsRefused()
+        {
+            var host = StartHosts().GitHubHost;
+            Assert.Equal(AuthenticationResult.Success, await host.LogIn("octo", "secret"));
+            await host.ApiClient.CreateRepository(new GitHubRepository("mine", null, false, true, true, true), "octo", true);
+            await host.ApiClient.CreateRepository(new GitHubRepository("tools", null, false, true, true, true), "acme", false);
+
+            // What the clone tab loads for each account: a user's own repositories (with those of its
+            // organizations), an organization's by its login.
+            var listed = new Dictionary<string, string[]>();
+            foreach (var account in host.Accounts)
+            {
+                var repositories = account.IsUser
+                    ? account.Host.ApiClient.GetCurrentUserRepositoriesStreamed()
+                    : account.Host.ApiClient.GetOrganizationRepositoriesStreamed(account.Login);
+                listed[account.Login] = (await repositories.ToList()).Select(r => r.FullName).OrderBy(n => n).ToArray();
+            }
+            Assert.Equal(new[] { "acme/tools", "octo/mine" }, listed["octo"]);
+            Assert.Equal(new[] { "acme/tools" }, listed["acme"]);
+
+            var taken = await Assert.ThrowsAsync<RepositoryExistsException>(async () =>
+                await host.ApiClient.CreateRepository(new GitHubRepository("Mine", null, false, true, true, true), "octo", true));
+            UserError shown = null;
+            using (UserError.RegisterHandler(error =>
+            {
+                shown = error;
+                return Observable.Return(RecoveryOptionResult.CancelOperation);
+            }))
+            {
+                PublishRepositoryUserError.Throw(taken);
+            }
+            Assert.IsType<PublishRepositoryUserError>(shown);
+            Assert.Contains("already a repository with this name", shown.ErrorCauseOrResolution);
+        }
+
+        sealed class Browser : IBrowser
+        {
+            readonly List<Uri> opened;
+
+            public Browser(List<Uri> opened)
+            {
+                this.opened = opened;
+            }
+
+            public void OpenUrl(Uri url)
+            {
+                opened.Add(url);
+            }
+        }
+    }
+}
