@@ -1,7 +1,10 @@
 using System;
 
-namespace GitHub.Helpers
+namespace GitHub
 {
+    /// <summary>
+    /// The user's web browser.
+    /// </summary>
     public interface IBrowser
     {
         void OpenUrl(Uri url);
