@@ -17,6 +17,7 @@ using GitHub.Primitives;
 using LibGit2Sharp;
 using NLog;
 using GitHub.RepositoryConnections;
+using ReactiveUI;
 
 namespace GitHub
 {
@@ -136,6 +137,8 @@ namespace GitHub
                         // the index would drop the merge state.
                         Repository.Index.Replace(Repository.Head.Tip);
                     }
+                    // git add runs as its own process and reads the index from disk.
+                    Repository.Index.Write();
 
                     log.Info("Creating new commit with {0} file(s). {1}", pathsToCommit.Count(), commitMessage);
                     // Staging runs one path at a time through Concat, and the commit is created
@@ -180,7 +183,7 @@ namespace GitHub
                 }
 
                 int parts;
-                using (var remote = remoteBranch.Remote)
+                using (var remote = Repository.Network.Remotes[remoteBranch.RemoteName])
                 {
                     // The remote name and its separating slash are counted so they can be
                     // stripped. For example, with remote "origin" and "origin/feature/x", parts is
@@ -619,6 +622,12 @@ namespace GitHub
                 {
                     args.AddArg("--rebase");
                 }
+                else
+                {
+                    // Newer git stops a pull of diverged branches that names no way to join them;
+                    // --no-rebase merges, as git did before.
+                    args.AddArg("--no-rebase");
+                }
                 args.AddArg("--prune");
                 args.AddArg("origin");
                 // The pull names origin and the current branch's name explicitly, so it does not
@@ -776,6 +785,7 @@ namespace GitHub
                 // unstages its files. The working files stay on disk.
                 Repository.Refs.Remove(Repository.Head.CanonicalName);
                 Repository.Index.Clear();
+                Repository.Index.Write();
 
                 return Observable.Return(Unit.Default);
             })

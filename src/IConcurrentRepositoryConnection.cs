@@ -79,7 +79,7 @@ namespace GitHub
 
         IObservable<RepositorySettings> ReadRepositorySettings();
 
-        IObservable<IBranchModel> GetBranch(string remoteName, string branchName, string defaultBranch);
+        IObservable<IBranchModel> GetBranch(string remoteName, string branchName, string defaultBranch = null);
 
         IObservable<Branch> CreateBranch(string name, string basedOnBranch);
 
@@ -110,7 +110,7 @@ namespace GitHub
 
         IObservable<ICommitModel> FindMergeBase(Sha a, Sha b);
 
-        IObservable<IReadOnlyList<ICommitModel>> FilterCommits(CommitFilter filter, int maxCommits);
+        IObservable<IReadOnlyList<ICommitModel>> FilterCommits(GitHub.Helpers.CommitFilter filter, int maxCommits);
 
 
         IObservable<Status> GitStatus();

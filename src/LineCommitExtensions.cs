@@ -17,7 +17,7 @@ namespace GitHub
             var max = diffLines.Count - 1;
             var index = (max) - row;
 
-           Func<DiffLine,bool> f = l => l.Style == DiffLineStyle.Unchanged || l.Style == DiffLineStyle.Deleted;
+           Func<DiffLine,bool> f = l => l.Style == DiffLineStyle.Context || l.Style == DiffLineStyle.Deleted;
 
             var newer = diffLines.AsEnumerable().Reverse().Skip(index).TakeWhile(f).LastOrDefault();
             var newidx = newer == null ? 0 : diffLines.IndexOf(newer);

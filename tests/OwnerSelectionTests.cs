@@ -10,10 +10,10 @@ namespace GitHub.Tests
     // unless the selection is to be kept).
     public class OwnerSelectionTests
     {
-        class Owner : ISelectable
+        class Owner : ReactiveObject, ISelectable
         {
             public bool IsLocal { get; set; }
-            public void Select() { }
+            public bool IsSelected { get; set; }
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using GitHub.Helpers;
 using LibGit2Sharp;
-using LibGit2Sharp.Core;
 using NLog;
 using System.Linq;
 
@@ -24,9 +23,9 @@ namespace GitHub.Extensions
 
 			// Untracked is checked first, so a status carrying both flags reports "new"; any other
 			// status gives an empty string.
-			if (status.HasFlag(FileStatus.Untracked)) {
+			if (status.HasFlag(FileStatus.NewInWorkdir)) {
 				ret = "new";
-			} else if(status.HasFlag(FileStatus.Missing)) {
+			} else if(status.HasFlag(FileStatus.DeletedFromWorkdir)) {
 				ret = "deleted";
 			}
 
@@ -47,7 +46,7 @@ namespace GitHub.Extensions
 			var branch = repository.Branches[branchName];
 			// The lookup can return null while the repository is still empty; only a name equal to
 			// HEAD, ignoring case, falls back to HEAD.
-			if (branch == null && branchName.Equals(repository.Head.Name, StringComparison.OrdinalIgnoreCase)) {
+			if (branch == null && branchName.Equals(repository.Head.FriendlyName, StringComparison.OrdinalIgnoreCase)) {
 				branch = repository.GetHeadSafe();
 			}
 			return branch;
@@ -60,7 +59,7 @@ namespace GitHub.Extensions
 		/// <returns></returns>
 		public static Branch GetHeadSafe(this IRepository repository)
 		{
-			if (!repository.Info.IsHeadOrphaned)
+			if (!repository.Info.IsHeadUnborn)
 				return repository.Head;
 
 			// An orphaned HEAD is wrapped in OrphanedBranch instead of being returned as it is.

@@ -7,20 +7,20 @@ namespace GitHub.Extensions
     public static class WorkingDirectoryFileDiffViewModelExtensions
     {
         /// <summary>
-        /// Keeps Unknown and Deleted lines in order. Null input gives an empty list.
+        /// Keeps Added and Deleted lines in order. Null input gives an empty list.
         /// </summary>
         public static IList<DiffLine> GetEditableLines(this IEnumerable<DiffLine> lines)
         {
             if (lines == null)
                 return new List<DiffLine>();
 
-            return lines.Where(x => x.Style == DiffLineStyle.Unknown 
+            return lines.Where(x => x.Style == DiffLineStyle.Added 
                                  || x.Style == DiffLineStyle.Deleted).ToList();
         }
 
         /// <summary>
-        /// Splits Lines into runs of consecutive Unknown or Deleted lines, and any other style ends
-        /// a run. For example, styles U, D, Added, U give [[U, D], [U]]. viewModel must not be
+        /// Splits Lines into runs of consecutive Added or Deleted lines, and any other style ends
+        /// a run. For example, styles A, D, Context, A give [[A, D], [A]]. viewModel must not be
         /// null.
         /// </summary>
         public static IList<IEnumerable<DiffLine>> GetEditableGroups(this ITextDiffViewModel viewModel)
@@ -32,7 +32,7 @@ namespace GitHub.Extensions
 
             var lines = viewModel.Lines
                 .Select(x => {
-                    if (x.Style == DiffLineStyle.Unknown
+                    if (x.Style == DiffLineStyle.Added
                         || x.Style == DiffLineStyle.Deleted)
                         return x;
 

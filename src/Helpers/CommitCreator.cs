@@ -9,6 +9,7 @@ using GitHub.Extensions;
 using GitHub.Models;
 using GitHub.RepositoryConnections;
 using GitHub.ViewModels;
+using ReactiveUI;
 using ReactiveUI.Xaml;
 
 namespace GitHub.Helpers
@@ -67,9 +68,6 @@ namespace GitHub.Helpers
             // IOException), are not counted.
             var modules = commitToCreate.Files
                 .Where(x => IsDirectory(commitToCreate.Repository, x))
-                .Catch((IOException _) => null)
-                .Catch((NotSupportedException _) => null)
-                .WhereNotNull()
                 .ToList();
 
             // One such path refuses the whole commit before any connection is opened. Each
@@ -102,8 +100,15 @@ namespace GitHub.Helpers
 
         static bool IsDirectory(IRepositoryModel repository, IStageable file)
         {
-            var attr = File.GetAttributes(Path.Combine(repository.LocalWorkingDirectory, (file as IStageable).RelativePath));
-            return attr.HasFlag(FileAttributes.Directory);
+            try
+            {
+                var attr = File.GetAttributes(Path.Combine(repository.LocalWorkingDirectory, (file as IStageable).RelativePath));
+                return attr.HasFlag(FileAttributes.Directory);
+            }
+            catch (Exception ex) when (ex is IOException || ex is NotSupportedException)
+            {
+                return false;
+            }
         }
     }
 

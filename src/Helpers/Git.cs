@@ -26,7 +26,6 @@ using File = System.IO.File;
 
 namespace GitHub.Helpers
 {
-    [Export(typeof(IGitClient))]
     public class Git : IGitClient
     {
         static readonly Logger log = LogManager.GetCurrentClassLogger();
@@ -265,13 +264,14 @@ namespace GitHub.Helpers
                 {
                     // Only files marked for inclusion are staged before the commit. Changes that
                     // were already staged in the index are committed too.
-                    repository.Index.Stage(commit.Files.Items
+                    Commands.Stage(repository, commit.Files.Items
                                                 .Where(p => p.IncludeInCommit)
                                                 .Select(f => f.RelativePath));
 
                     log.Info("Creating new commit with {0} file(s). {1}", commit.SelectedFileCount, commit.Message);
 
-                    var newCommit = repository.Commit(commit.Message);
+                    var signature = repository.Config.BuildSignature(DateTimeOffset.Now);
+                    var newCommit = repository.Commit(commit.Message, signature, signature);
                     return newCommit.ToCommitModel(commit.RepositoryViewModel);
                 }
             });
@@ -397,7 +397,7 @@ namespace GitHub.Helpers
                 {
                     // An empty repository has no HEAD to walk from, so an empty list is returned
                     // instead of querying.
-                    if (repository.Info.IsEmpty)
+                    if (repository.Info.IsHeadUnborn)
                     {
                         return Enumerable.Empty<ICommitModel>().ToArray();
                     }
@@ -801,7 +801,7 @@ namespace GitHub.Helpers
                 using (var r = repositoryFactory.CreateRepository(repo.LocalDotGitPath))
                 {
                     var branch = r.Head;
-                    return new Tuple<string, string>(branch.Name, branch.CanonicalName);
+                    return new Tuple<string, string>(branch.FriendlyName, branch.CanonicalName);
                 }
             });
             return x.SelectMany(tuple =>

@@ -43,9 +43,9 @@ namespace GitHub.Helpers
                 x =>
                     x.Split(new char[] { '\0' },
                         StringSplitOptions.RemoveEmptyEntries)
+                        .ToObservable()
                         .Buffer(2)
-                        .Select(l => new Status(l[0].Trim(), l[1], null))
-                        .ToObservable());
+                        .Select(l => new Status(l[0].Trim(), l[1], null)));
         }
 
         public static IObservable<IEnumerable<UncommittedFile>> GetFileFromStatus(this IObservable<Status> statuses,

@@ -94,7 +94,7 @@ namespace GitHub.Helpers
                                 // Only a branch with commits ahead of its upstream is pushed. The
                                 // count is read before pulling, because a rebase or merge would
                                 // change it.
-                                hasLocalCommits = local.GetBranchSafe(branchName).AheadBy > 0;
+                                hasLocalCommits = local.GetBranchSafe(branchName).TrackingDetails.AheadBy > 0;
                             }
 
                             var pullStep = mergeInsteadOfRebase
@@ -175,7 +175,7 @@ namespace GitHub.Helpers
                                 // or BehindBy also counts as 0.
                                 if (branch.Tip != null && branch.HasRemote())
                                 {
-                                    return new Tuple<int, int>(branch.AheadBy ?? 0, branch.BehindBy ?? 0);
+                                    return new Tuple<int, int>(branch.TrackingDetails.AheadBy ?? 0, branch.TrackingDetails.BehindBy ?? 0);
                                 }
                                 else
                                 {

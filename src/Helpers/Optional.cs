@@ -24,6 +24,14 @@ namespace GitHub.Helpers
             return new Optional<T>(value);
         }
 
+        /// <summary>
+        /// The value, or null when there is none.
+        /// </summary>
+        public T Value
+        {
+            get { return value; }
+        }
+
         public bool HasValue
         {
             get { return If(_ => true, () => false); }

@@ -25,19 +25,27 @@ namespace GitHub.Helpers
             get { return source.CanonicalName; }
         }
 
-        public override string Name
+        public override string FriendlyName
         {
-            get { return source.Name; }
+            get { return source.FriendlyName; }
         }
 
-        public override int? AheadBy
+        public override BranchTrackingDetails TrackingDetails
         {
-            get { return 0; }
+            get { return new NoTrackingDetails(); }
         }
 
-        public override int? BehindBy
+        class NoTrackingDetails : BranchTrackingDetails
         {
-            get { return 0; }
+            public override int? AheadBy
+            {
+                get { return 0; }
+            }
+
+            public override int? BehindBy
+            {
+                get { return 0; }
+            }
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ namespace GitHub.Models
                     {
                         Action func = () =>
                         {
-                            git.RemoveIgnore(file.Repository, ignoreSpec);
+                            git.RemoveIgnore(file.Repository, ignoreSpec).Wait();
                             host.RefreshFiles();
                         };
 

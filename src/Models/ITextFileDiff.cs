@@ -9,6 +9,6 @@ namespace GitHub.Models
         /// <summary>
         /// Each line carries a DiffLineStyle that says how to render it.
         /// </summary>
-        List<DiffLine> Lines { get; }
+        List<GitHub.ViewModels.DiffLine> Lines { get; }
     }
 }

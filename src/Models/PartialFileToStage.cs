@@ -24,7 +24,7 @@ namespace GitHub.Models
 		readonly string relativePath;
 		public string RelativePath { get { return relativePath; } }
 
-		readonly List<DiffLine> diffLines;
+		readonly List<ViewModels.DiffLine> diffLines;
 
 		readonly string oldRelativePath;
 
@@ -166,9 +166,9 @@ namespace GitHub.Models
 		/// Recounts the new-side length and replaces the counts after the first "N,M @@" in the
 		/// original header.
 		/// </summary>
-		static void WriteMultiLinePatch(List<DiffLine> linesForFinalDiff,
+		static void WriteMultiLinePatch(List<ViewModels.DiffLine> linesForFinalDiff,
 			int newLineStartInt,
-			DiffLine currentLine,
+			ViewModels.DiffLine currentLine,
 			DiffBuilder diffBuilder)
 		{
 			//How many lines have we added or removed (exluding offline EOFNL warnings)?
@@ -197,8 +197,8 @@ namespace GitHub.Models
 		/// </summary>
 		static void WriteSingleLinePatch(DiffBuilder diffBuilder,
 			int newLineStartInt,
-			DiffLine removedRow,
-			DiffLine addedRow)
+			ViewModels.DiffLine removedRow,
+			ViewModels.DiffLine addedRow)
 		{
 			diffBuilder.WriteFormat("@@ -{0} +{0} @@", newLineStartInt);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using GitHub.Extensions;
 using GitHub.RepositoryConnections;
 using GitHub.ViewModels;
+using ReactiveUI;
 
 namespace GitHub.Models
 {

@@ -191,7 +191,7 @@ namespace GitHub.ViewModels
                                     ? BranchGroup.DefaultBranch
                                     : recentBranchNames.Contains(branch.Name)
                                         ? BranchGroup.Recent
-                                        : BranchGroup.All;
+                                        : BranchGroup.Normal;
 
                                 // Wait() blocks for each branch in turn, so a refresh costs one
                                 // timestamp lookup per local branch; the work is already moved to
@@ -253,9 +253,9 @@ namespace GitHub.ViewModels
 
         void ResetSelection()
         {
-            if (DefaultSelection == BranchSelection.CurrentBranch)
+            if (DefaultSelection == BranchSelection.Head)
             {
-                // In CurrentBranch mode the current branch is chosen, which is null when no entry
+                // In Head mode the current branch is chosen, which is null when no entry
                 // is marked current.
                 SelectedBranchViewModelImmediate = branches.FirstOrDefault(b => b.IsCurrent);
             }

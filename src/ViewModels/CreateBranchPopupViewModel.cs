@@ -154,7 +154,7 @@ namespace GitHub.ViewModels
             return Observable.Defer(() => {
                 return repository.CreateConcurrentConnection(conn =>
                         conn.CreateBranch(NewBranchName, FromBranch.Name)
-                            .Select(b => new BranchModel(b)))
+                            .Select(b => new BranchModel(b, repository.UpstreamRemoteName, false)))
                     .Catch<BranchModel, MissingRepositoryException>(ex => {
                         // Each failure shows one error and ends without a value, so the steps
                         // after it do not run and the popup stays open.

@@ -1,6 +1,6 @@
 namespace GitHub.ViewModels
 {
-    public class DiffLine
+    public partial class DiffLine
     {
         public DiffLineStyle Style {get; set; }
         public string Text { get; set; }

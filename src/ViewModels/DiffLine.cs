@@ -4,12 +4,10 @@ using System.Diagnostics;
 namespace GitHub.ViewModels
 {
     [DebuggerDisplay("{DebuggerDisplay,nq}")]
-    public class DiffLine : IEquatable<DiffLine>
+    public partial class DiffLine : IEquatable<DiffLine>
     {
         public string OldLineNumber { get; set; }
         public string NewLineNumber { get; set; }
-        public string Text { get; set; }
-        public DiffLineStyle Style { get; set; }
         public Tuple<int, int> Highlight { get; set; }
 
         /// <summary>

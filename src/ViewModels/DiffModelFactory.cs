@@ -9,6 +9,7 @@ using GitHub.IO;
 using GitHub.Models;
 using LibGit2Sharp;
 using NLog;
+using ReactiveUI;
 
 namespace GitHub.ViewModels
 {

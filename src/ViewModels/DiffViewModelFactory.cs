@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Models;
+using ReactiveUI;
 
 namespace GitHub.ViewModels
 {

@@ -28,10 +28,9 @@ namespace GitHub.ViewModels.ComparisonGraph
         public Optional<IBranch> CurrentBranch => branch.ToOptional();
 
         /// <summary>
-        /// A null IBranch converts to an empty Optional, so this graph always reports no base
-        /// branch.
+        /// This graph always reports no base branch.
         /// </summary>
-        public Optional<IBranch> BaseBranch => default(IBranch);
+        public Optional<IBranch> BaseBranch => Optional.None<IBranch>();
 
         public IEnumerable<Button> Buttons => new[] { Button.PublishOrSyncButton(branch), Button.Compare() };
 

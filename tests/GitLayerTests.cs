@@ -1,0 +1,372 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using Caliburn.Micro;
+using GitHub.Helpers;
+using GitHub.IO;
+using GitHub.Models;
+using GitHub.Models.Repositories;
+using GitHub.PortableGit.Helpers;
+using GitHub.RepositoryConnections;
+using GitHub.ViewModels;
+using Xunit;
+
+namespace GitHub.Tests
+{
+    // The repository workspace's git jobs (F1-F11) on temporary repositories, through GitClient,
+    // the repository model and its connections as the view models call them.
+    public class GitLayerTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "git-layer-" + Guid.NewGuid().ToString("N"));
+        readonly GitShell shell;
+        readonly GitClient gitClient;
+        readonly TestAppContext appContext;
+        readonly string work;
+        readonly IRepositoryModel repository;
+
+        public GitLayerTests()
+        {
+            var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
+            var portableGit = new PortableGitManager(os, new ProgramInfo(), new ZipFileArchive());
+            shell = new GitShell(portableGit);
+            var usageTracker = (IUsageTracker)new NullObject(typeof(IUsageTracker)).GetTransparentProxy();
+            var diffViewModels = (IDiffViewModelFactory)new NullObject(typeof(IDiffViewModelFactory)).GetTransparentProxy();
+            gitClient = new GitClient(shell, os, usageTracker, new Lazy<IDiffViewModelFactory>(() => diffViewModels), new GitLfsFilter(portableGit));
+            appContext = new TestAppContext(gitClient, os)
+            {
+                { typeof(IGitProcessExecutor), shell },
+                { typeof(IGitLfsSmudgeTail), new SmudgeTail() },
+                { typeof(IKeyedOperationQueue), new KeyedOperationQueue() },
+                { typeof(IRepositoryFactory), new RepositoryFactory() },
+                { typeof(IUsageTracker), usageTracker }
+            };
+
+            work = NewRepository("work");
+            Write("a.txt", "one\ntwo\nthree\n");
+            Write("b.txt", "b\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m first");
+            repository = Open(work);
+        }
+
+        public void Dispose()
+        {
+            repository.Shutdown().Wait();
+            foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+                File.SetAttributes(file, FileAttributes.Normal);
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void UncommittedChangesAreLoadedWithTheirKind()
+        {
+            Write("a.txt", "one\nTWO\nthree\n");
+            File.Delete(Path.Combine(work, "b.txt"));
+            Write("dir/c.txt", "c\n");
+
+            var files = gitClient.LoadFilesInWorkingDirectory(repository).Wait();
+
+            Assert.Equal(new[] { "a.txt ", "b.txt deleted", "dir/c.txt new" },
+                files.Select(f => f.RelativePath + " " + f.ChangeType));
+        }
+
+        [Fact]
+        public void CommitTakesOnlyTheSelectedFilesAndLines()
+        {
+            Write("a.txt", "one\nTWO\nthree\nfour\n");
+            Write("b.txt", "b changed\n");
+
+            var files = new IStageable[] { new FileToStage("b.txt", null) };
+            repository.CreateExclusiveConnection(conn => conn.Commit(files, "only b")).Wait();
+            Assert.Equal("b changed\n", Show("HEAD:b.txt"));
+            Assert.Equal("one\ntwo\nthree\n", Show("HEAD:a.txt"));
+
+            // Of a's change only the added last line is selected; "two" stays as it was.
+            // (The text diff as DiffModelFactory makes it; the factory itself needs WPF, which Mono lacks.)
+            var file = new UncommittedFile(repository, "a.txt", "");
+            var parsed = DiffParser.ParseUnifiedDiffSection(gitClient.LoadDiffLinesForFile(file).Wait().ToList(), "a.txt");
+            var diff = (ITextFileDiff)Activator.CreateInstance(typeof(FileDiff).Assembly.GetType("GitHub.Models.TextFileDiff"), file, parsed.IsTextualDiff.Lines);
+            diff.Lines.Single(l => l.Style == DiffLineStyle.Added && l.Text == "four").Include = true;
+            var partial = new IStageable[] { new PartialFileToStage(diff) };
+            repository.CreateExclusiveConnection(conn => conn.Commit(partial, "a's last line")).Wait();
+
+            Assert.Equal("one\ntwo\nthree\nfour\n", Show("HEAD:a.txt"));
+            Assert.Equal("one\nTWO\nthree\nfour\n", Read("a.txt"));
+            Assert.Equal("a's last line", Git(work, "log -1 --format=%s").Single());
+        }
+
+        [Fact]
+        public void DiscardedChangesComeBackWhenUndone()
+        {
+            Write("a.txt", "changed\n");
+            Write("new.txt", "new\n");
+            var files = gitClient.LoadFilesInWorkingDirectory(repository).Wait().Cast<UncommittedFileViewModel>().ToList();
+
+            // As the files' context menu does: back the file up, discard, and on undo restore it.
+            var backups = files.Select(f => f.CreateBackup().Wait()).ToList();
+            foreach (var file in files)
+                gitClient.DiscardChanges(repository, file.Model).Wait();
+            Assert.Equal("one\ntwo\nthree\n", Read("a.txt"));
+            Assert.False(File.Exists(Path.Combine(work, "new.txt")));
+            Assert.Empty(gitClient.LoadFilesInWorkingDirectory(repository).Wait());
+
+            for (var i = 0; i < files.Count; i++)
+                files[i].ApplyBackup(backups[i]).Wait();
+            Assert.Equal("changed\n", Read("a.txt"));
+            Assert.Equal("new\n", Read("new.txt"));
+        }
+
+        [Fact]
+        public void IgnoredFileAndExtensionLeaveTheChanges()
+        {
+            Write("secret.txt", "s\n");
+            Write("logs/x.log", "x\n");
+            Write("y.log", "y\n");
+
+            gitClient.AddIgnore(repository, "secret.txt").Wait();
+            gitClient.AddIgnore(repository, "*.log").Wait();
+            Assert.Equal(new[] { ".gitignore" }, gitClient.LoadFilesInWorkingDirectory(repository).Wait().Select(f => f.RelativePath));
+            Assert.Equal("secret.txt" + Environment.NewLine + "*.log", Read(".gitignore"));
+
+            gitClient.RemoveIgnore(repository, "*.log").Wait();
+            Assert.Equal(new[] { ".gitignore", "logs/x.log", "y.log" }, gitClient.LoadFilesInWorkingDirectory(repository).Wait().Select(f => f.RelativePath));
+        }
+
+        [Fact]
+        public void LatestCommitIsUndoneKeepingItsChangesAndARevertUndoesAnOlderOne()
+        {
+            var first = Tip();
+            Write("a.txt", "one\ntwo\nthree\nfour\n");
+            Git(work, "commit -q -am second");
+            var second = Tip();
+
+            gitClient.ResetToCommit(repository, second, true).Wait();
+            Assert.Equal(first.Sha, Tip().Sha);
+            Assert.Equal("one\ntwo\nthree\nfour\n", Read("a.txt"));
+            Assert.Equal(new[] { "a.txt" }, gitClient.LoadFilesInWorkingDirectory(repository).Wait().Select(f => f.RelativePath));
+
+            Git(work, "commit -q -am second");
+            Write("b.txt", "b2\n");
+            Git(work, "commit -q -am third");
+            gitClient.RevertCommit(repository, repository.CreateConcurrentConnection(c => c.GetCommit(new Sha(Git(work, "rev-parse HEAD~1").Single()))).Wait()).Wait();
+            Assert.Equal("one\ntwo\nthree\n", Read("a.txt"));
+            Assert.Equal("b2\n", Read("b.txt"));
+            Assert.StartsWith("Revert \"second\"", Git(work, "log -1 --format=%s").Single());
+        }
+
+        [Fact]
+        public void HistoryShowsACommitsFilesAndDiff()
+        {
+            Write("a.txt", "one\n2\nthree\n");
+            Write("c.txt", "c\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m second");
+
+            var commits = repository.CreateConcurrentConnection(c => c.FilterCommits(new CommitFilter(), 10)).Wait();
+            Assert.Equal(new[] { "second", "first" }, commits.Select(c => c.Message.Summary));
+
+            var files = gitClient.LoadFiles(commits[0], repository).Wait();
+            Assert.Equal(new[] { "a.txt ", "c.txt added" }, files.Select(f => f.RelativeFilePath + " " + f.ChangeType));
+            var diff = gitClient.LoadDiffLinesForFile(files[0]).Wait();
+            Assert.Contains("-two", diff);
+            Assert.Contains("+2", diff);
+            Assert.Contains("+one", gitClient.LoadDiffLinesForFile(gitClient.LoadFiles(commits[1], repository).Wait()[0]).Wait());
+        }
+
+        [Fact]
+        public void BranchIsCreatedSwitchedToPublishedAndDeleted()
+        {
+            var origin = AddOrigin();
+            // As the new-branch popup does: create it from master, then check it out.
+            var feature = repository.CreateConcurrentConnection(c => c.CreateBranch("feature", "master").Select(b => new BranchModel(b, null, false))).Wait();
+            var head = repository.Checkout(feature).Wait();
+            Assert.Equal("feature", head.Branch.Name);
+
+            gitClient.PushBranchToRemote(repository, "feature").Wait();
+            Assert.Equal(Git(work, "rev-parse HEAD"), Git(origin, "rev-parse feature"));
+            var tracked = gitClient.GetTrackingBranch(repository, gitClient.GetBranch(repository, null, "feature").Wait()).Wait();
+            Assert.Equal("refs/remotes/origin/feature", tracked.CanonicalName);
+
+            gitClient.CheckoutBranch(repository, "master").Wait();
+            gitClient.DeleteBranchFromRemote(repository, tracked).Wait();
+            gitClient.DeleteBranch(repository, "feature").Wait();
+            Assert.Empty(Git(origin, "branch --list feature"));
+            Assert.Equal(new[] { "master" }, gitClient.LoadBranchesForRepo(repository).Wait().Select(b => b.Name));
+        }
+
+        [Fact]
+        public void UnmergedBranchIsRefusedUntilMerged()
+        {
+            Git(work, "checkout -q -b wip");
+            Write("w.txt", "w\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m wip");
+            Git(work, "checkout -q master");
+
+            // Deleting the current branch asks IsMerged first and refuses an unmerged one.
+            Assert.False(repository.CreateConcurrentConnection(c => c.IsMerged("wip", "master")).Wait());
+            repository.CreateExclusiveConnection(c => c.MergeBranch("wip")).Wait();
+            Assert.True(repository.CreateConcurrentConnection(c => c.IsMerged("wip", "master")).Wait());
+        }
+
+        [Fact]
+        public void SyncRebasesOntoTheRemoteThenPushes()
+        {
+            var origin = AddOrigin();
+            gitClient.PushBranchToRemote(repository, "master").Wait();
+            var other = Clone(origin, "other");
+            File.WriteAllText(Path.Combine(other, "theirs.txt"), "theirs\n");
+            Git(other, "add -A");
+            Git(other, "commit -q -m theirs");
+            Git(other, "push -q origin master");
+            Write("mine.txt", "mine\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m mine");
+
+            Sync();
+
+            Assert.Equal(new[] { "mine", "theirs", "first" }, Git(origin, "log --format=%s master"));
+            Assert.Equal(Git(work, "rev-parse HEAD"), Git(origin, "rev-parse master"));
+        }
+
+        [Fact]
+        public void SyncConflictEndsInAMergeThatCanBeAborted()
+        {
+            var origin = AddOrigin();
+            gitClient.PushBranchToRemote(repository, "master").Wait();
+            var other = Clone(origin, "other");
+            File.WriteAllText(Path.Combine(other, "a.txt"), "theirs\n");
+            Git(other, "commit -q -am theirs");
+            Git(other, "push -q origin master");
+            Write("a.txt", "mine\n");
+            Git(work, "commit -q -am mine");
+
+            Assert.Throws<MergeConflictsGitException>(() => Sync());
+            Assert.True(gitClient.IsMerging(repository).Wait());
+
+            repository.CreateExclusiveConnection(c => c.AbortMerge()).Wait();
+            Assert.False(gitClient.IsMerging(repository).Wait());
+            Assert.Equal("mine\n", Read("a.txt"));
+        }
+
+        // As the sync button does: pull with rebase (a conflict aborts it and merges), then push.
+        void Sync()
+        {
+            repository.CreateExclusiveConnection(conn => conn.SyncPull("master", PullStrategy.Rebase)
+                .Concat(conn.PushBranchToRemote("master"))).Wait();
+        }
+
+        string NewRepository(string name)
+        {
+            var path = Path.Combine(root, name);
+            Directory.CreateDirectory(path);
+            Git(path, "init -q -b master");
+            SetIdentity(path);
+            return path;
+        }
+
+        string AddOrigin()
+        {
+            var origin = Path.Combine(root, "origin.git");
+            Directory.CreateDirectory(origin);
+            Git(origin, "init -q --bare -b master");
+            Git(work, "remote add origin \"" + origin + "\"");
+            return origin;
+        }
+
+        string Clone(string origin, string name)
+        {
+            Git(root, "clone -q \"" + origin + "\" " + name);
+            var path = Path.Combine(root, name);
+            SetIdentity(path);
+            return path;
+        }
+
+        void SetIdentity(string path)
+        {
+            Git(path, "config user.name Test");
+            Git(path, "config user.email test@example.com");
+        }
+
+        IRepositoryModel Open(string path)
+        {
+            return new RepositoryModelFactory(appContext, new RepositoryFactory())
+                .GetLocalRepository(Path.Combine(path, ".git") + Path.DirectorySeparatorChar, path).Wait();
+        }
+
+        ICommitModel Tip()
+        {
+            return repository.CreateConcurrentConnection(c => c.GetCommit(new Sha(Git(work, "rev-parse HEAD").Single()))).Wait();
+        }
+
+        IList<string> Git(string directory, string arguments)
+        {
+            var process = shell.Execute(arguments, directory, false);
+            return process.TryReparseProcessException().TakeLast(1).SelectMany(_ => process.Output.ToList()).Wait();
+        }
+
+        string Show(string objectName)
+        {
+            return string.Join("\n", Git(work, "show " + objectName)) + "\n";
+        }
+
+        void Write(string relativePath, string text)
+        {
+            var path = Path.Combine(work, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        string Read(string relativePath)
+        {
+            return File.ReadAllText(Path.Combine(work, relativePath));
+        }
+
+        // The program's services that the repository model asks its context for.
+        class TestAppContext : Dictionary<Type, object>, IAppContext
+        {
+            public TestAppContext(IGitClient gitClient, IOperatingSystem operatingSystem)
+            {
+                GitClient = gitClient;
+                OperatingSystem = operatingSystem;
+            }
+
+            public IEventAggregator Events { get { return null; } }
+            public IGitClient GitClient { get; private set; }
+            public IOperatingSystem OperatingSystem { get; private set; }
+            public IFeaturePreview FeaturePreview { get { return null; } }
+            public bool IsDebuggerAttached { get { return false; } }
+            public Uri ActivationUri { get { return null; } }
+
+            public object GetService(Type serviceType)
+            {
+                object service;
+                return TryGetValue(serviceType, out service) ? service : null;
+            }
+
+            public bool CanCreate(Type type)
+            {
+                return ContainsKey(type);
+            }
+        }
+
+        // Implements any interface with members that do nothing (the usage counters and the diff
+        // view models, which these jobs don't look at).
+        class NullObject : RealProxy
+        {
+            public NullObject(Type type) : base(type)
+            {
+            }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            }
+        }
+    }
+}
