@@ -15,7 +15,7 @@ using System.Reactive;
 namespace GitHub.SampleData
 {
     [ExcludeFromCodeCoverage]
-    public class DashboardViewModelDesigner : ReactiveConductor<IScreen>, IDashboardViewModel
+    public class DashboardViewModelDesigner : ReactiveConductor<IScreen>, ViewModels.IDashboardViewModel
     {
         public DashboardViewModelDesigner()
         {
