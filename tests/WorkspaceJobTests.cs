@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using Caliburn.Micro;
+using GitHub.Api;
+using GitHub.Helpers;
+using GitHub.IO;
+using GitHub.Models;
+using GitHub.PortableGit.Helpers;
+using GitHub.RepositoryConnections;
+using GitHub.SampleData;
+using GitHub.ViewModels;
+using GitHub.ViewModels.ComparisonGraph;
+using ReactiveUI;
+using Xunit;
+
+namespace GitHub.Tests
+{
+    // The repository workspace's jobs (F2-F4, F7, F8, F11, F16) driven through the view models that
+    // RepositoryViewModel composes, on temporary repositories. RepositoryViewModel itself can't be
+    // built under Mono (the selected commit's avatar is a WPF image), so a stand-in for it hands
+    // each view model what the workspace hands it.
+    public class WorkspaceJobTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "workspace-" + Guid.NewGuid().ToString("N"));
+        readonly GitShell shell;
+        readonly GitClient gitClient;
+        readonly IUsageTracker usageTracker = Fake.Of<IUsageTracker>();
+        readonly string work;
+        readonly IRepositoryModel repository;
+        readonly List<UserError> userErrors = new List<UserError>();
+        readonly IDisposable errorHandler;
+
+        public WorkspaceJobTests()
+        {
+            var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
+            var portableGit = new PortableGitManager(os, new ProgramInfo(), new ZipFileArchive());
+            shell = new GitShell(portableGit);
+            var diffViewModels = Fake.Of<IDiffViewModelFactory>();
+            gitClient = new GitClient(shell, os, usageTracker, new Lazy<IDiffViewModelFactory>(() => diffViewModels), new GitLfsFilter(portableGit));
+            var appContext = Fake.Of<IAppContext>(
+                ("get_GitClient", _ => gitClient),
+                ("get_OperatingSystem", _ => os),
+                ("GetService", args => Service((Type)args[0])));
+
+            work = Path.Combine(root, "work");
+            Directory.CreateDirectory(work);
+            Git(work, "init -q -b master");
+            Git(work, "config user.name Test");
+            Git(work, "config user.email test@example.com");
+            Write("a.txt", "a\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m first");
+            repository = new RepositoryModelFactory(appContext, new RepositoryFactory())
+                .GetLocalRepository(Path.Combine(work, ".git") + Path.DirectorySeparatorChar, work).Wait();
+
+            // The undo banner and the error dialogs are user errors; the tests answer them with
+            // cancel and look at what was asked.
+            errorHandler = UserError.RegisterHandler(error =>
+            {
+                userErrors.Add(error);
+                return Observable.Return(RecoveryOptionResult.CancelOperation);
+            });
+        }
+
+        public void Dispose()
+        {
+            errorHandler.Dispose();
+            repository.Shutdown().Wait();
+            foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+                File.SetAttributes(file, FileAttributes.Normal);
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void CommitFormCommitsTheChangesAndOffersUndo()
+        {
+            Write("a.txt", "a2\n");
+            Write("b.txt", "b\n");
+            var newCommit = NewCommit(Workspace());
+            newCommit.RefreshWorkingDirectory().Wait();
+            newCommit.SelectedFileCount = newCommit.Files.Items.Count;
+            newCommit.MessageTitle = "second";
+
+            newCommit.CreateCommit.ExecuteAsync().Wait();
+
+            Assert.Equal("second", Git(work, "log -1 --format=%s").Single());
+            Assert.Empty(Git(work, "status --porcelain"));
+            Assert.Equal("", newCommit.MessageTitle);
+            Assert.Contains(userErrors, e => e is UndoUserError);
+        }
+
+        [Fact]
+        public void DiscardFromTheFilesMenuRestoresTheFile()
+        {
+            Write("a.txt", "changed\n");
+            var newCommit = NewCommit(Workspace());
+            newCommit.RefreshWorkingDirectory().Wait();
+            newCommit.Files.SelectedItem = newCommit.Files.Items.Single();
+
+            ((MenuItem<Unit>)newCommit.ContextMenu.Items.Single(i => i.Name == "Discard changes")).Command.ExecuteAsync().Wait();
+
+            Assert.Equal("a\n", Read("a.txt"));
+            Assert.Contains(userErrors, e => e is UndoUserError);
+        }
+
+        [Fact]
+        public void UndoMostRecentCommitFromTheToolsMenuKeepsItsChangesAndMessage()
+        {
+            Write("a.txt", "a2\n");
+            Git(work, "commit -q -am second");
+            var commits = repository.CreateConcurrentConnection(c => c.FilterCommits(new CommitFilter(), 10)).Wait();
+            var newCommit = new NewCommitViewModelDesigner { MessageTitle = null, MessageDescription = null };
+            // An unpublished branch: every commit of the graph is local, the latest first.
+            var graph = new ComparisonGraphViewModel(Observable.Return<IGraph>(new BranchGraph(new Branch("master", null, null, commits))),
+                Command(), Command(), (l, t, w, h) => Observable.Return(Unit.Default), (g, b) => Observable.Empty<IEnumerable<ICommitModel>>(),
+                Command(), Command(), Command());
+            var menu = new RepositoryOptionsMenu(Workspace(("get_ComparisonGraph", _ => graph), ("get_NewCommit", _ => newCommit)),
+                gitClient, Fake.Of<IGitShellLauncher>(), Fake.Of<IBrowser>());
+
+            var undo = (MenuItem<ICommitModel>)menu.MenuItems.Items.Single(i => i.Name == "Undo most recent commit");
+            undo.Command.ExecuteAsync().Wait();
+
+            Assert.Equal("first", Git(work, "log -1 --format=%s").Single());
+            Assert.Equal("a2\n", Read("a.txt"));
+            Assert.Equal("second", newCommit.MessageTitle);
+        }
+
+        [Fact]
+        public void NewBranchIsCreatedAndCheckedOutThenTheSwitcherGoesBack()
+        {
+            var createBranch = new CreateBranchPopupViewModel(repository, gitClient, Observable.Return(true));
+            createBranch.BranchSelection.RefreshBranches.ExecuteAsync().Wait();
+            createBranch.NewBranchNameImmediate = "my feature";
+
+            createBranch.Create.ExecuteAsync().Wait();
+
+            Assert.Equal("my-feature", repository.Head.Branch.Name);
+            Assert.Equal("my-feature", Git(work, "rev-parse --abbrev-ref HEAD").Single());
+
+            // As the workspace does with the branch chosen in the switcher: check it out.
+            var switcher = new BranchSelectionViewModel(repository, Observable.Return(true)) { DefaultSelection = BranchSelection.Head, AllowSelectingHead = true };
+            switcher.RefreshBranches.ExecuteAsync().Wait();
+            switcher.SelectBranch("master").Wait();
+            repository.Checkout(switcher.SelectedBranch).Wait();
+
+            Assert.Equal("master", Git(work, "rev-parse --abbrev-ref HEAD").Single());
+        }
+
+        [Fact]
+        public void SyncPushesTheBranchsCommitsAndPullsTheirs()
+        {
+            var origin = Path.Combine(root, "origin.git");
+            Directory.CreateDirectory(origin);
+            Git(origin, "init -q --bare -b master");
+            Git(work, "remote add origin \"" + origin + "\"");
+            Git(work, "push -q -u origin master");
+            Git(root, "clone -q \"" + origin + "\" other");
+            var other = Path.Combine(root, "other");
+            Git(other, "config user.name Test");
+            Git(other, "config user.email test@example.com");
+            File.WriteAllText(Path.Combine(other, "theirs.txt"), "theirs\n");
+            Git(other, "add -A");
+            Git(other, "commit -q -m theirs");
+            Git(other, "push -q origin master");
+            Write("mine.txt", "mine\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m mine");
+
+            var hosts = Fake.Of<IRepositoryHosts>(("LogInToRepository", _ => Observable.Return(true)));
+            var sync = new BranchSynchronizer(repository, hosts, Workspace(), usageTracker);
+            sync.Branch = new OldBranchModel(Workspace()) { Name = "master", CanonicalName = "refs/heads/master" };
+            sync.SetSynchronizeCommandCanExecute(Observable.Return(true));
+
+            sync.Synchronize.ExecuteAsync().Wait();
+
+            Assert.Equal(new[] { "mine", "theirs", "first" }, Git(origin, "log --format=%s master"));
+            Assert.True(File.Exists(Path.Combine(work, "theirs.txt")));
+        }
+
+        [Fact]
+        public void RepositorySettingsSaveTheRemoteAndIgnoredFiles()
+        {
+            var settings = new RepositoryOptionsViewModel(Workspace(), Fake.Of<IBrowser>(), Fake.Of<IDefaultGitConfigurationProvider>());
+            settings.RefreshSettings.ExecuteAsync().Wait();
+            settings.GeneralSettingsViewModel.OriginUri = "https://example.com/me/work.git";
+            settings.IgnoreSettingsViewModel.GitIgnore = "*.log";
+
+            settings.OkCommand.ExecuteAsync().Wait();
+
+            Assert.Equal("https://example.com/me/work.git", Git(work, "remote get-url origin").Single());
+            Assert.Equal("*.log", Read(".gitignore").Trim());
+        }
+
+        // The workspace as the view models see it: this repository and git client, not busy, and a
+        // head that is read again on request.
+        IRepositoryViewModel Workspace(params (string, Func<object[], object>)[] members)
+        {
+            return Fake.Of<IRepositoryViewModel>(members.Concat(new (string, Func<object[], object>)[]
+            {
+                ("get_Model", _ => repository),
+                ("get_GitClient", _ => gitClient),
+                ("RefreshHead", _ => repository.RefreshHead().Select(h => Unit.Default))
+            }).ToArray());
+        }
+
+        NewCommitViewModel NewCommit(IRepositoryViewModel workspace)
+        {
+            var forklift = new CommittedFileForklift(gitClient, Fake.Of<IDiffViewModelFactory>());
+            var commitCreator = new CommitCreator(usageTracker, forklift, Fake.Of<IHostAvatarProvider>(), Fake.Of<IInlineTextProvider>());
+            return new NewCommitViewModel(workspace, Fake.Of<GitHub.UI.IAutoCompleteAdvisor>(), commitCreator, gitClient, usageTracker);
+        }
+
+        object Service(Type type)
+        {
+            if (type == typeof(IGitProcessExecutor)) return shell;
+            if (type == typeof(IGitLfsSmudgeTail)) return new SmudgeTail();
+            if (type == typeof(IKeyedOperationQueue)) return queue;
+            if (type == typeof(IRepositoryFactory)) return new RepositoryFactory();
+            if (type == typeof(IUsageTracker)) return usageTracker;
+            return null;
+        }
+        readonly KeyedOperationQueue queue = new KeyedOperationQueue();
+
+        static ReactiveCommand<Unit> Command()
+        {
+            return ReactiveCommand.CreateAsyncObservable(_ => Observable.Return(Unit.Default));
+        }
+
+        IList<string> Git(string directory, string arguments)
+        {
+            var process = shell.Execute(arguments, directory, false);
+            return process.TryReparseProcessException().TakeLast(1).SelectMany(_ => process.Output.ToList()).Wait();
+        }
+
+        void Write(string relativePath, string text)
+        {
+            File.WriteAllText(Path.Combine(work, relativePath), text);
+        }
+
+        string Read(string relativePath)
+        {
+            return File.ReadAllText(Path.Combine(work, relativePath));
+        }
+
+        // Implements an interface with the given members (by method name, "get_X" for a property);
+        // every other member does nothing and returns the default of its type.
+        class Fake : RealProxy
+        {
+            readonly Dictionary<string, Func<object[], object>> members;
+
+            Fake(Type type, IEnumerable<(string, Func<object[], object>)> members) : base(type)
+            {
+                this.members = members.GroupBy(m => m.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
+            }
+
+            public static T Of<T>(params (string, Func<object[], object>)[] members)
+            {
+                return (T)new Fake(typeof(T), members).GetTransparentProxy();
+            }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                var method = (System.Reflection.MethodInfo)call.MethodBase;
+                Func<object[], object> member;
+                var result = members.TryGetValue(method.Name, out member)
+                    ? member(call.Args)
+                    : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+        }
+    }
+}
