@@ -10,6 +10,7 @@ namespace GitHub.Helpers
     using System.Reactive.Linq;
     using System.Reactive.Subjects;
     using GitHub.Api;
+    using GitHub.Cache;
     using GitHub.Extensions;
     using GitHub.Models;
     using Octokit;
@@ -19,8 +20,9 @@ namespace GitHub.Helpers
     /// Caches user objects for a repository. The implementation uses Akavache to store the cached results.
     /// </summary>
     [Export(typeof(IMentionsCache))]
+    [Export(typeof(IAutoCompleteSourceCache))]
     [PartCreationPolicy(CreationPolicy.Shared)]
-    public class MentionsCache : ReactiveObject, IMentionsCache
+    public class MentionsCache : ReactiveObject, IMentionsCache, IAutoCompleteSourceCache
     {
         readonly SerializedObservableProvider<IRepositoryModel, IReadOnlyList<AccountMention>> serializedMentionables;
 
@@ -40,6 +42,12 @@ namespace GitHub.Helpers
             // followed by a refreshed one yields two lists.
             return GetOrFetchCachedMentionables(repository)
                 .SelectMany(GetUsersWithImage);
+        }
+
+        // Prefetched when a repository is selected in the source list.
+        public IObservable<IReadOnlyList<SuggestionItem>> RetrieveSuggestions(IRepositoryModel repositoryModel)
+        {
+            return RetrieveUsers(repositoryModel);
         }
 
         static IObservable<IReadOnlyList<SuggestionItem>> GetUsersWithImage(IEnumerable<AccountMention> users)
