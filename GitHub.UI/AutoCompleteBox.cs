@@ -65,6 +65,14 @@ namespace GitHub.UI
             get { return popup.IsOpen; }
         }
 
+        /// <summary>
+        /// The inner text box.
+        /// </summary>
+        public IAutoCompleteTextInput InputElement
+        {
+            get { return new TextInput(this); }
+        }
+
         protected override void OnContentChanged(object oldContent, object newContent)
         {
             base.OnContentChanged(oldContent, newContent);
@@ -205,6 +213,38 @@ namespace GitHub.UI
                 var richTextBox = Content as PromptRichTextBox;
                 if (richTextBox != null)
                     richTextBox.Text = value;
+            }
+        }
+
+        sealed class TextInput : IAutoCompleteTextInput
+        {
+            readonly AutoCompleteBox owner;
+
+            public TextInput(AutoCompleteBox owner)
+            {
+                this.owner = owner;
+            }
+
+            public UIElement Control
+            {
+                get { return owner.Content as UIElement; }
+            }
+
+            public string Text
+            {
+                get { return owner.EditorText; }
+            }
+
+            /// <summary>
+            /// A rich text box only moves its caret to the position.
+            /// </summary>
+            public void Select(int position, int length)
+            {
+                var textBox = owner.Content as TextBox;
+                if (textBox != null)
+                    textBox.Select(position, length);
+                else
+                    owner.CaretIndex = position;
             }
         }
 

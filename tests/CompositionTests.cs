@@ -38,8 +38,14 @@ namespace GitHub.Tests
         {
             var failures = new List<string>();
             var skipped = new List<string>();
+            var getInstance = Caliburn.Micro.IoC.GetInstance;
             using (var container = Bootstrapper.CreateContainer())
+            try
             {
+                // Parts that ask the app context for a service at construction reach the container
+                // through Caliburn's IoC, as the bootstrapper wires it.
+                Caliburn.Micro.IoC.GetInstance = (service, key) => container.GetExportedValues<object>(
+                    string.IsNullOrEmpty(key) ? AttributedModelServices.GetContractName(service) : key).FirstOrDefault();
                 // A contract exported more than once may only be imported as many.
                 var parts = container.Catalog.Parts.ToList();
                 var imports = parts.SelectMany(x => x.ImportDefinitions).ToList();
@@ -66,6 +72,10 @@ namespace GitHub.Tests
                             failures.Add(contract + ": " + reason);
                     }
                 }
+            }
+            finally
+            {
+                Caliburn.Micro.IoC.GetInstance = getInstance;
             }
 
             Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures) + Environment.NewLine + "skipped: " + string.Join(", ", skipped));

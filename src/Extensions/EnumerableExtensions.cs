@@ -43,6 +43,15 @@ namespace GitHub.Extensions
             }
         }
 
+        /// <summary>
+        /// The first item of each key, in order.
+        /// </summary>
+        public static IEnumerable<T> Distinct<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector)
+        {
+            var seen = new HashSet<TKey>();
+            return source.Where(item => seen.Add(keySelector(item)));
+        }
+
         public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> source)
         {
             return source.Where(x => x != null);

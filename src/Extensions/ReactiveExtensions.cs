@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using NLog;
@@ -39,6 +40,14 @@ namespace GitHub.Extensions
         public static IObservable<TRet> ContinueAfter<T, TRet>(this IObservable<T> observable, Func<IObservable<TRet>> next)
         {
             return observable.AsCompletion().SelectMany(_ => next());
+        }
+
+        /// <summary>
+        /// As ContinueAfter, with <paramref name="next"/> called on the scheduler.
+        /// </summary>
+        public static IObservable<TRet> ContinueAfter<T, TRet>(this IObservable<T> observable, Func<IObservable<TRet>> next, IScheduler scheduler)
+        {
+            return observable.AsCompletion().ObserveOn(scheduler).SelectMany(_ => next());
         }
 
         /// <summary>

@@ -57,6 +57,15 @@ namespace GitHub.Extensions
         }
 
         /// <summary>
+        /// The text without <paramref name="suffix"/> at its end (compared ignoring case); the
+        /// text itself when it does not end with it.
+        /// </summary>
+        public static string TrimEnd(this string s, string suffix)
+        {
+            return s.EndsWith(suffix, StringComparison.OrdinalIgnoreCase) ? s.Substring(0, s.Length - suffix.Length) : s;
+        }
+
+        /// <summary>
         /// The text after the first <paramref name="value"/>, or null when it does not occur.
         /// </summary>
         public static string RightAfter(this string s, string value)

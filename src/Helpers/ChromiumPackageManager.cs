@@ -7,11 +7,11 @@ namespace GitHub.Helpers
 {
 	public class ChromiumPackageManager : PortablePackageManager
 	{
-		public ChromiumPackageManager(IOperatingSystem operatingSystem) : base(operatingSystem)
+		public ChromiumPackageManager(IOperatingSystem operatingSystem, IProgram program, IZipArchive zipArchive) : base(operatingSystem, program, zipArchive)
 		{
 		}
 
-		public IObservable<int> ExtractChrome()
+		public IObservable<ProgressResult> ExtractChrome()
 		{
 			return ExtractPackageIfNeeded("chromium-pack.7z")
 				.Finally(() => {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GitHub.Models;
+using GitHub.Services;
 using GitHub.ViewModels.ComparisonGraph;
 
 namespace GitHub.Helpers

@@ -10,6 +10,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using GitHub.Extensions;
 using NLog;
+using ReactiveUI;
 
 namespace GitHub.Helpers
 {

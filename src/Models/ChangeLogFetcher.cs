@@ -9,6 +9,7 @@ using GitHub.Models;
 using GitHub.ViewModels;
 using NLog;
 using Octokit;
+using ReactiveUI;
 
 namespace GitHub.Models
 {

@@ -13,6 +13,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Windows;
 using GitHub.Extensions;
+using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Plugins;
 using GitHub.Primitives;

@@ -3,9 +3,11 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Reactive;
 using System.Reactive.Linq;
+using GitHub.Helpers;
 using GitHub.Models;
 using GitHub.Extensions;
 using GitHub.ViewModels;
+using ReactiveUI;
 
 namespace GitHub.Services
 {

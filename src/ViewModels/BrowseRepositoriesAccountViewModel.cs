@@ -3,6 +3,7 @@ using System.Linq;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using System.Reactive.Linq;
+using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.Models;
 using ReactiveUI;

@@ -126,7 +126,7 @@ namespace GitHub.ViewModels
                 .Where(x => x)
                 .SelectUnit();
 
-            var hostsChanged = shown.Merge(
+            var hostsChanged = Observable.Merge(shown,
                 this.WhenAny(x => x.hosts.GitHubHost.IsLoggedIn, x => x.hosts.GitHubHost.User, (x, y) => Unit.Default),
                 this.WhenAnyObservable(x => x.hosts.GitHubHost.Organizations.Changed).Select(_ => Unit.Default),
                 this.WhenAny(x => x.hosts.EnterpriseHost.IsLoggedIn, x => x.hosts.EnterpriseHost.User, (x, y) => Unit.Default),

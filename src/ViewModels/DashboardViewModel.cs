@@ -319,7 +319,7 @@ namespace GitHub.ViewModels
            showRepositoryNotFoundView = this.WhenAny(x => x.IsLoadingRepositories, x => x.Value)
                 .Select(isLoading => !isLoading 
                     ? this.WhenAny(x => x.CurrentRepositoryViewModel, x => x.Value)
-                        .Select(currentRepository => currentRepository?.WhenAny(x => x.Model.IsLostOnDisk, x => x.Value) ?? Observable.Return(false))
+                        .Select(current => current?.WhenAny(x => x.Model.IsLostOnDisk, x => x.Value) ?? Observable.Return(false))
                         .Switch() 
                     : Observable.Return(false))
                 .Switch()

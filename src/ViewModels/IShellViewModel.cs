@@ -19,6 +19,7 @@ namespace GitHub.ViewModels
         void ShowDashboard();
         void ShowOptions();
         void ShowAbout();
+        void ShowScanForRepos(IOptionsViewModel options);
         IObservable<Unit> EnsureGitIsExtracted();
         IObservable<Unit> AddTutorialRepository();
     }

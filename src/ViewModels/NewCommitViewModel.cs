@@ -24,7 +24,7 @@ using System.Windows.Threading;
 namespace GitHub.ViewModels
 {
     [DebuggerDisplay("{DebuggerDisplay,nq}")]
-    public class NewCommitViewModel : ReactiveObject, INewCommitViewModel, IFilesContextMenuHost, IEnableLogger, ICommitIdentity, ISupportsActivation
+    public class NewCommitViewModel : ReactiveObject, INewCommitViewModel, IFilesContextMenuHost, ReactiveUI.IEnableLogger, ICommitIdentity, ISupportsActivation
     {
         static readonly Logger log = LogManager.GetCurrentClassLogger();
         /// <summary>

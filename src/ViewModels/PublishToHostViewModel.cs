@@ -16,8 +16,7 @@ using ReactiveUI;
 
 namespace GitHub.ViewModels
 {
-    [Export(typeof(IPublishToHostViewModel))]
-    [PartCreationPolicy(CreationPolicy.Shared)]
+    // Made per repository and host by PublishToHostFactory, so it is no (shared) part of the container.
     public class PublishToHostViewModel : ReactiveObject, IPublishToHostViewModel
     {
         static readonly Logger log = LogManager.GetCurrentClassLogger();

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.Composition;
 using System.Reactive.Linq;
 using GitHub.Extensions;
 using Octokit;
@@ -10,6 +11,8 @@ namespace GitHub.ViewModels
     /// <summary>
     /// The shell's dialog for the code of a two-factor sign-in (TwoFactorRequiredUserError).
     /// </summary>
+    [Export(typeof(ITwoFactorDialogViewModel))]
+    [PartCreationPolicy(CreationPolicy.Shared)]
     public class TwoFactorDialogViewModel : ReactiveObject, ITwoFactorDialogViewModel
     {
         bool isShowing;

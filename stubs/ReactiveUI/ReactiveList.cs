@@ -155,6 +155,11 @@ namespace ReactiveUI
             return GetEnumerator();
         }
 
+        public int BinarySearch(T item, IComparer<T> comparer)
+        {
+            return items.BinarySearch(item, comparer);
+        }
+
         public int IndexOf(T item)
         {
             return items.IndexOf(item);

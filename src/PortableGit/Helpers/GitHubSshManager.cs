@@ -67,10 +67,10 @@ namespace GitHub.PortableGit.Helpers
         IObservable<Unit> UploadIfMissing(IApiClient apiClient, string publicKey)
         {
             var key = new SshKey { Key = publicKey };
-            return apiClient.GetSshKeys()
+            return apiClient.GetSshKeys().ToList()
                 .SelectMany(keys => keys.Any(known => key.HasSameDataAs(known))
                     ? Observable.Return(Unit.Default)
-                    : apiClient.CreateSshKey(key).SelectUnit());
+                    : apiClient.AddSshKey(key).SelectUnit());
         }
     }
 }

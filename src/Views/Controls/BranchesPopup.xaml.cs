@@ -19,7 +19,7 @@ namespace GitHub.Views.Controls
                 // find the branch button
                 var repo = this.Parent.FindVisualParent<RepositoryView>();
                 if (repo == null) return;
-                Arrow.Margin = new Thickness(0, 0, repo.SwitchBranchesButton.ActualWidth + repo.ToolsButton.ActualWidth - 5, -7);
+                Arrow.Margin = new Thickness(0, 0, repo.branchSelection.ActualWidth + repo.ToolsButton.ActualWidth - 5, -7);
             };
         }
 

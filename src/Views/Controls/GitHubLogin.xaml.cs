@@ -2,6 +2,7 @@ using System;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using GitHub.Extensions;
 using GitHub.ViewModels;
 using ReactiveUI;

@@ -1,0 +1,247 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Text;
+using GitHub.Cache;
+using GitHub.Helpers;
+using GitHub.IO;
+using GitHub.Models;
+using GitHub.Threading;
+using ReactiveUI;
+using Xunit;
+
+namespace GitHub.Tests
+{
+    // Command-line jobs (job A): the arguments go through CommandLineHandler and the options to the
+    // CommandHandler, which opens a repository by path, takes a clone link, prints the help, shows and
+    // sets the config, and answers git as its credential helper over stdin and stdout.
+    public class CommandLineTests : IDisposable
+    {
+        readonly string root = Path.Combine(Path.GetTempPath(), "commandline-" + Guid.NewGuid().ToString("N"));
+
+        public CommandLineTests()
+        {
+            Directory.CreateDirectory(root);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void APathOpensTheRepositoryThereResolvedAgainstTheGivenDirectory()
+        {
+            var repository = Path.Combine(root, "work", "repo");
+            LibGit2Sharp.Repository.Init(repository);
+
+            var run = Run(null, "--cd=" + Path.Combine(root, "work"), "repo");
+
+            Assert.Equal(repository, run.Handler.RepositoryToOpen);
+            Assert.Equal("RepositoryToOpen:" + repository, run.Forwarded);
+            Assert.Null(Run(null, "--p=" + root).Handler.RepositoryToOpen);
+        }
+
+        [Fact]
+        public void ACloneLinkIsTakenWhenItIsAnHttpOrSshAddressGivenAlone()
+        {
+            var run = Run(null, "-u=github-windows://openRepo/https://codehost.example/owner/repo");
+
+            Assert.Equal("https://codehost.example/owner/repo", (string)run.Handler.RepoUrlToClone);
+            Assert.Equal("RepositoryToClone:https://codehost.example/owner/repo", run.Forwarded);
+            Assert.Equal("git@codehost.example:owner/repo.git", (string)Run(null, "-u=github-windows://openRepo/git@codehost.example:owner/repo.git").Handler.RepoUrlToClone);
+            Assert.Null(Run(null, "-u=github-windows://openRepo/file:///srv/repo").Handler.RepoUrlToClone);
+            Assert.Null(Run(null, "-u=github-windows://openRepo/https://codehost.example/owner/repo", "--p=" + root).Handler.RepoUrlToClone);
+        }
+
+        [Fact]
+        public void HelpListsTheOptions()
+        {
+            var run = Run(null, "--help");
+
+            Assert.Contains("--credentials=VALUE", run.Output);
+            Assert.Contains("--open-shell[=VALUE]", run.Output);
+            Assert.Equal(0, run.ExitCode);
+        }
+
+        [Fact]
+        public void ConfigShowsTheSettingsAndSetsOne()
+        {
+            Assert.Contains("DefaultGitShell=" + Environment.NewLine, Run(null, "--config").Output);
+
+            Assert.Equal(0, Run(null, "--config=DefaultGitShell=Git Bash").ExitCode);
+
+            var shown = Run(null, "--config");
+            Assert.Contains("DefaultGitShell=Git Bash" + Environment.NewLine, shown.Output);
+            Assert.Contains("SendUsageData=True" + Environment.NewLine, shown.Output);
+        }
+
+        [Fact]
+        public void AsCredentialHelperItStoresGetsAndErasesALogin()
+        {
+            const string host = "protocol=https\nhost=codehost.example\n";
+
+            var stored = Run(host + "username=mona\npassword=s3cret\n", "--credentials", "store");
+            Assert.Equal(0, stored.ExitCode);
+            Assert.Equal("", stored.Answer);
+
+            var got = Run(host, "--credentials", "get");
+            Assert.Equal(0, got.ExitCode);
+            Assert.Equal("username=mona\npassword=s3cret\n", got.Answer);
+
+            Assert.Equal(0, Run(host, "--credentials", "erase").ExitCode);
+            Assert.Equal(-1, Run(host, "--credentials", "get").ExitCode);
+        }
+
+        // One run of the program's start with these arguments (after the executable) and this standard
+        // input; the caches live under the test's folder.
+        Result Run(string input, params string[] args)
+        {
+            var environment = new FakeEnvironment(new[] { "GitHub.exe" }.Concat(args).ToArray(), root);
+            var console = new FakeConsole(input);
+            var communicator = new FakeCommunicator();
+            var sharedCache = new SharedCache(new CacheTests.TempBlobCacheFactory(root));
+            var context = CreateContext(new OperatingSystemFacade(environment), new LoginCache(sharedCache), new UserSettingsModel(sharedCache));
+            var handler = new CommandHandler(context, sharedCache, new AppSemaphoreFactory("commandline-" + Guid.NewGuid().ToString("N")), console);
+
+            new CommandLineHandler(new Lazy<ICommandHandler>(() => handler), new Lazy<IEnvironment>(() => environment),
+                new Lazy<IMessageBus>(() => new MessageBus()), new Lazy<IAppInstanceCommunicator>(() => communicator)).Handle();
+            sharedCache.Dispose();
+
+            return new Result
+            {
+                Handler = handler,
+                ExitCode = environment.ExitCode,
+                Output = console.Out.ToString(),
+                Answer = console.Answer,
+                Forwarded = communicator.Message,
+            };
+        }
+
+        // Every service the context hands out lazily: the given ones, null for the rest.
+        static CommandHandlerContext CreateContext(params object[] services)
+        {
+            var constructor = typeof(CommandHandlerContext).GetConstructors().Single();
+            return (CommandHandlerContext)constructor.Invoke(constructor.GetParameters().Select(parameter =>
+            {
+                var type = parameter.ParameterType.GetGenericArguments()[0];
+                var service = services.FirstOrDefault(type.IsInstanceOfType);
+                return Activator.CreateInstance(parameter.ParameterType, Expression.Lambda(Expression.Constant(service, type)).Compile());
+            }).ToArray());
+        }
+
+        class Result
+        {
+            public CommandHandler Handler;
+            public int? ExitCode;
+            public string Output;
+            public string Answer;
+            public string Forwarded;
+        }
+
+        // The program's environment, except that exiting is only recorded (the first code counts).
+        class FakeEnvironment : IEnvironment
+        {
+            readonly string[] args;
+            readonly string root;
+
+            public FakeEnvironment(string[] args, string root)
+            {
+                this.args = args;
+                this.root = root;
+            }
+
+            public int? ExitCode { get; private set; }
+            public string CurrentDirectory { get { return root; } }
+            public System.OperatingSystem OSVersion { get { return Environment.OSVersion; } }
+            public PathString LocalGitHubApplicationDataPath { get { return root; } }
+            public PathString DesktopPath { get { return root; } }
+            public PathString ProgramsPath { get { return root; } }
+            public PathString UserProfilePath { get { return root; } }
+
+            public string[] GetCommandLineArgs()
+            {
+                return args;
+            }
+
+            public void Exit(int exitCode)
+            {
+                if (ExitCode == null)
+                    ExitCode = exitCode;
+            }
+
+            public PathString GetFolderPath(Environment.SpecialFolder folder)
+            {
+                return root;
+            }
+
+            public string GetEnvironmentVariable(string variable)
+            {
+                return Environment.GetEnvironmentVariable(variable);
+            }
+        }
+
+        class FakeConsole : IConsole
+        {
+            readonly string input;
+            readonly MemoryStream output = new MemoryStream();
+            bool answered;
+
+            public FakeConsole(string input)
+            {
+                this.input = input ?? "";
+            }
+
+            public TextWriter Out { get; } = new StringWriter();
+
+            public string Answer
+            {
+                get { return answered ? Encoding.UTF8.GetString(output.ToArray()) : null; }
+            }
+
+            public Stream OpenStandardInput()
+            {
+                return new MemoryStream(Encoding.UTF8.GetBytes(input));
+            }
+
+            public Stream OpenStandardOutput()
+            {
+                answered = true;
+                return output;
+            }
+
+            public void WriteLine()
+            {
+                Out.WriteLine();
+            }
+
+            public void WriteLine(string value)
+            {
+                Out.WriteLine(value);
+            }
+
+            public void WriteError(string value)
+            {
+                Out.WriteLine(value);
+            }
+        }
+
+        // This process is the master: the request it would hand on is only recorded.
+        class FakeCommunicator : IAppInstanceCommunicator
+        {
+            public string Message { get; private set; }
+
+            public bool IsMasterInstance
+            {
+                get { return true; }
+            }
+
+            public bool SendMessageOrListenForMessagesIfMasterInstance(string message, System.Collections.Generic.Dictionary<string, Action<string>> messageCallbackTable)
+            {
+                Message = message;
+                return false;
+            }
+        }
+    }
+}
