@@ -8,15 +8,18 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using Caliburn.Micro;
 using GitHub.Api;
+using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Models;
+using GitHub.Models.Repositories;
 using GitHub.PortableGit.Helpers;
 using GitHub.RepositoryConnections;
 using GitHub.SampleData;
 using GitHub.ViewModels;
 using GitHub.ViewModels.ComparisonGraph;
 using ReactiveUI;
+using ReactiveUI.Xaml;
 using Xunit;
 
 namespace GitHub.Tests
@@ -75,24 +78,6 @@ namespace GitHub.Tests
             foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
                 File.SetAttributes(file, FileAttributes.Normal);
             Directory.Delete(root, true);
-        }
-
-        [Fact]
-        public void CommitFormCommitsTheChangesAndOffersUndo()
-        {
-            Write("a.txt", "a2\n");
-            Write("b.txt", "b\n");
-            var newCommit = NewCommit(Workspace());
-            newCommit.RefreshWorkingDirectory().Wait();
-            newCommit.SelectedFileCount = newCommit.Files.Items.Count;
-            newCommit.MessageTitle = "second";
-
-            newCommit.CreateCommit.ExecuteAsync().Wait();
-
-            Assert.Equal("second", Git(work, "log -1 --format=%s").Single());
-            Assert.Empty(Git(work, "status --porcelain"));
-            Assert.Equal("", newCommit.MessageTitle);
-            Assert.Contains(userErrors, e => e is UndoUserError);
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace GitHub.Helpers
                 .CatchMissingRepositoryAndThrowUserError()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Select(commit => new { commit, avatarProvider = hostAvatar.Get(repository) })
-                .Select(x => new CommitViewModel(repository, x.commit, committedFileForklift, x.avatarProvider, inlineTextProvider));
+                .Select(x => (ICommitViewModel)new CommitViewModel(repository, x.commit, committedFileForklift, x.avatarProvider, inlineTextProvider));
         }
 
         IObservable<ICommitModel> CreateCommit(ICommitToCreate commitToCreate, Func<IObservable<Unit>> callback)

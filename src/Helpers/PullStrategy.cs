@@ -1,13 +1,14 @@
 namespace GitHub.Helpers
 {
     /// <summary>
-    /// How a pull brings in the remote's commits: only Rebase passes --rebase; the others let
-    /// git merge (which fast-forwards when the branch has no commits of its own).
+    /// How a pull brings in the remote's commits. A branch without merge commits of its own is
+    /// brought up to date by rebasing its commits onto the remote's (FastForward is that rebase,
+    /// so the history stays a line); Merge merges.
     /// </summary>
     public enum PullStrategy
     {
         Merge,
         Rebase,
-        FastForward
+        FastForward = Rebase
     }
 }
