@@ -6,19 +6,25 @@ using System.Reactive.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using Caliburn.Micro;
+using GitHub.Api;
+using GitHub.Cache;
 using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Models;
 using GitHub.Models.Repositories;
 using GitHub.PortableGit.Helpers;
+using GitHub.Primitives;
 using GitHub.RepositoryConnections;
 using GitHub.ViewModels;
+using HostingService;
+using Octokit;
 using Xunit;
 
 namespace GitHub.Tests
 {
     // The repository workspace's git jobs (F1-F11) on temporary repositories, through GitClient,
-    // the repository model and its connections as the view models call them.
+    // the repository model and its connections as the view models call them; a hosted repository
+    // cloned (E3) and a local one published (F12) with the stand-in host.
     public class GitLayerTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "git-layer-" + Guid.NewGuid().ToString("N"));
@@ -27,6 +33,9 @@ namespace GitHub.Tests
         readonly TestAppContext appContext;
         readonly string work;
         readonly IRepositoryModel repository;
+        HostingServer server;
+        SharedCache sharedCache;
+        RepositoryHosts hosts;
 
         public GitLayerTests()
         {
@@ -56,6 +65,8 @@ namespace GitHub.Tests
         public void Dispose()
         {
             repository.Shutdown().Wait();
+            server?.Dispose();
+            sharedCache?.Dispose();
             foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
                 File.SetAttributes(file, FileAttributes.Normal);
             Directory.Delete(root, true);
@@ -251,6 +262,65 @@ namespace GitHub.Tests
             repository.CreateExclusiveConnection(c => c.AbortMerge()).Wait();
             Assert.False(gitClient.IsMerging(repository).Wait());
             Assert.Equal("mine\n", Read("a.txt"));
+        }
+
+        [Fact]
+        public void HostedRepositoryIsClonedFromTheHost()
+        {
+            var host = SignedInHost();
+            var hosted = host.ApiClient.CreateRepository(new GitHubRepository("code", null, false, true, true, true), "octo", true).Wait();
+            var seed = Clone(hosted.CloneUrl, "seed");
+            File.WriteAllText(Path.Combine(seed, "readme.txt"), "hello\n");
+            Git(seed, "add -A");
+            Git(seed, "commit -q -m hello");
+            Git(seed, "push -q \"" + hosted.CloneUrl.Replace("http://", "http://octo:secret@") + "\" HEAD:master");
+
+            // As the dashboard does for a clone link: the host for the URL, the repository from its API, then Clone.
+            var cloneUrl = new UriString(hosted.CloneUrl);
+            Assert.Same(host, hosts.GetHostForUrl(cloneUrl));
+            var model = new RepositoryModelFactory(appContext, new RepositoryFactory())
+                .CreateInstance(host.ApiClient.GetRepository(cloneUrl).Wait(), host);
+            model.Clone(Path.Combine(root, "clones"), null, null).Wait();
+
+            var clone = Path.Combine(root, "clones", "code");
+            Assert.Equal("hello\n", File.ReadAllText(Path.Combine(clone, "readme.txt")));
+            Assert.Equal(new[] { hosted.CloneUrl }, Git(clone, "remote get-url origin"));
+            Assert.Equal(Git(seed, "rev-parse HEAD"), Git(clone, "rev-parse HEAD"));
+        }
+
+        [Fact]
+        public void LocalRepositoryIsPublishedToTheHost()
+        {
+            var host = SignedInHost();
+            // git asks the program's credential helper for the signed-in account; here a helper gives it.
+            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
+
+            // As the publish popup does: the current branch, a new repository for the signed-in user.
+            var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
+            repository.PublishToHost(host, branch, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
+
+            var bare = Path.Combine(root, "server", "repositories", "octo", "work.git");
+            Assert.Equal(Git(work, "rev-parse HEAD"), Git(bare, "rev-parse master"));
+            Assert.Equal(new[] { new Uri(server.BaseUri, "octo/work.git").ToString() }, Git(work, "remote get-url origin"));
+            Assert.Same(host, repository.RepositoryHost);
+        }
+
+        // The public service (the stand-in at GITHUB_HOST_URL, ./test.sh sets it) signed in to as octo.
+        IRepositoryHost SignedInHost()
+        {
+            var folder = Path.Combine(root, "server");
+            Directory.CreateDirectory(folder);
+            var data = new ServiceData();
+            data.Users.Add(new UserRecord { Login = "octo", Password = "secret", Email = "octo@example.com" });
+            data.Save(Path.Combine(folder, "data.json"));
+            server = new HostingServer(folder, HostAddress.GitHubDotComHostAddress.WebUri.Port);
+            server.Start();
+            var blobCaches = new CacheTests.TempBlobCacheFactory(Path.Combine(root, "caches"));
+            sharedCache = new SharedCache(blobCaches);
+            var loginCache = new LoginCache(sharedCache);
+            hosts = new RepositoryHosts(new RepositoryHostFactory(new ApiClientFactory(), new HostCacheFactory(blobCaches), loginCache, null), sharedCache, loginCache);
+            Assert.Equal(AuthenticationResult.Success, hosts.GitHubHost.LogIn("octo", "secret").Wait());
+            return hosts.GitHubHost;
         }
 
         // As the sync button does: pull with rebase (a conflict aborts it and merges), then push.
