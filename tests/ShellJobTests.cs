@@ -157,6 +157,51 @@ namespace GitHub.Tests
             Assert.Equal(repository, sourceList.Calls.Single(c => c.Item1 == "AddRepository").Item2[0]);
         }
 
+        // Saving (Update) can't run under Mono: the method restarts the app through WPF's Application.
+        [Fact]
+        public void OptionsShowTheSavedSettingsWithTheGitNameAndTheAccountsPrimaryEmail()
+        {
+            var powerShell = new Fake<GitHub.Shells.IShellMetadata>();
+            powerShell.Answers["get_Name"] = _ => "PowerShell";
+            var login = new Fake<ILoginControlViewModel>();
+            login.Answers["get_CancelCommand"] = _ => ReactiveCommand.Create();
+            login.Answers["get_AuthenticationResults"] = _ => Observable.Never<AuthenticationResult>();
+            var emails = new[] { new Octokit.EmailAddress { Email = "other@example.com" }, new Octokit.EmailAddress { Email = "mona@example.com", Primary = true } };
+            var api = Answering<GitHub.Api.IApiClient>(("GetEmails", Observable.Return<IReadOnlyList<Octokit.EmailAddress>>(emails)));
+            var host = Answering<IRepositoryHost>(("get_IsLoggedIn", true), ("get_ApiClient", api));
+            var gitConfig = Answering<IGitConfig>(("GetNameAndEmail", Observable.Return(Tuple.Create("Mona", ""))));
+            var settings = Answering<IUserSettingsModel>(("GetBaseRepositoryPath", root), ("get_DefaultGitShell", "PowerShell"), ("get_SendUsageData", true));
+            var services = new Dictionary<Type, object>
+            {
+                { typeof(ILoginControlViewModel), login.Object },
+                { typeof(IGitConfig), gitConfig },
+                { typeof(IRepositoryHosts), Answering<IRepositoryHosts>(("get_GitHubHost", host), ("get_EnterpriseHost", host), ("get_IsLoggedInToAnyHost", true)) },
+                { typeof(IGitShellLauncher), Answering<IGitShellLauncher>(("GetShellsMetadata", new[] { powerShell.Object })) },
+                { typeof(IWindows), new Fake<IWindows>().Object },
+                { typeof(IUserSettingsModel), settings },
+            };
+            var app = new Fake<IAppContext>();
+            app.Answers["get_OperatingSystem"] = _ => os;
+            app.Answers["GetService"] = args => services[(Type)args[0]];
+            var options = new OptionsViewModel(app.Object, new Fake<ILoginShell>().Object);
+
+            options.RefreshingSettings();
+
+            Assert.Equal("Mona", options.GitName);
+            Assert.Equal("mona@example.com", options.GitEmail);
+            Assert.Equal(root, options.StorageDirectory);
+            Assert.Equal("PowerShell", options.Shells.SelectedItem.Name);
+            Assert.True(options.SendUsageData);
+        }
+
+        static T Answering<T>(params (string, object)[] answers) where T : class
+        {
+            var fake = new Fake<T>();
+            foreach (var answer in answers)
+                fake.Answers[answer.Item1] = _ => answer.Item2;
+            return fake.Object;
+        }
+
         // Implements an interface: each call is recorded with its arguments and answered from
         // Answers by member name (a default value otherwise).
         class Fake<T> : RealProxy where T : class

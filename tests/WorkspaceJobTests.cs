@@ -6,6 +6,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using Caliburn.Micro;
 using GitHub.Api;
 using GitHub.Extensions;
@@ -36,6 +37,7 @@ namespace GitHub.Tests
         readonly IUsageTracker usageTracker = Fake.Of<IUsageTracker>();
         readonly string work;
         readonly IRepositoryModel repository;
+        readonly RepositoryModelFactory repositories;
         readonly List<UserError> userErrors = new List<UserError>();
         readonly IDisposable errorHandler;
 
@@ -59,8 +61,8 @@ namespace GitHub.Tests
             Write("a.txt", "a\n");
             Git(work, "add -A");
             Git(work, "commit -q -m first");
-            repository = new RepositoryModelFactory(appContext, new RepositoryFactory())
-                .GetLocalRepository(Path.Combine(work, ".git") + Path.DirectorySeparatorChar, work).Wait();
+            repositories = new RepositoryModelFactory(appContext, new RepositoryFactory());
+            repository = repositories.GetLocalRepository(Path.Combine(work, ".git") + Path.DirectorySeparatorChar, work).Wait();
 
             // The undo banner and the error dialogs are user errors; the tests answer them with
             // cancel and look at what was asked.
@@ -180,6 +182,131 @@ namespace GitHub.Tests
 
             Assert.Equal("https://example.com/me/work.git", Git(work, "remote get-url origin").Single());
             Assert.Equal("*.log", Read(".gitignore").Trim());
+        }
+
+        [Fact]
+        public void RepositorySettingsSaveTheAttributesAndTheLfsPatterns()
+        {
+            var settings = new RepositoryOptionsViewModel(Workspace(), Fake.Of<IBrowser>(), Fake.Of<IDefaultGitConfigurationProvider>());
+            settings.RefreshSettings.ExecuteAsync().Wait();
+            settings.AttributesFileViewModel.GitAttributes = "*.txt text";
+            settings.OkCommand.ExecuteAsync().Wait();
+            settings.RefreshSettings.ExecuteAsync().Wait();
+            var lfs = settings.GitLfsSettingsViewModel;
+            lfs.NewAttributeFilePattern = "*.psd";
+            lfs.AddAttribute.ExecuteAsync().Wait();
+            Assert.False(lfs.AddAttribute.CanExecute(null));
+
+            settings.OkCommand.ExecuteAsync().Wait();
+
+            var attributes = Read(".gitattributes");
+            Assert.Contains("*.txt text", attributes);
+            Assert.Contains("*.psd filter=lfs diff=lfs merge=lfs -text", attributes);
+        }
+
+        [Fact]
+        public void DeleteCurrentBranchGoesBackToMasterAndAsksBeforeLosingCommits()
+        {
+            Git(work, "checkout -q -b merged");
+            Git(work, "checkout -q -b unmerged");
+            Write("b.txt", "b\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m unmerged");
+
+            // The unmerged branch is kept when the question is answered with cancel.
+            DeleteCurrentBranch();
+            Assert.Contains(userErrors, e => e is UnmergedCommitsOnBranchUserError);
+            Assert.Equal("unmerged", Git(work, "rev-parse --abbrev-ref HEAD").Single());
+
+            Git(work, "checkout -q merged");
+            DeleteCurrentBranch();
+            Assert.Equal("master", Git(work, "rev-parse --abbrev-ref HEAD").Single());
+            Assert.Equal(new[] { "master", "unmerged" }, Git(work, "branch --format=%(refname:short)"));
+        }
+
+        void DeleteCurrentBranch()
+        {
+            var head = new HeadViewModel(repository.RefreshHead().Wait());
+            var item = DeleteCurrentBranchMenuItem.Create(Workspace(("get_Head", _ => head)), gitClient);
+            Assert.True(item.Command.CanExecute(null));
+            item.Command.ExecuteAsync().Wait();
+        }
+
+        [Fact]
+        public void PasswordPromptKeepsTheLoginForTheRemotesHostAndRetries()
+        {
+            var host = HostAddress.Create(new Uri("https://ghe.example.com/"));
+            using (var shared = new SharedCache(new CacheTests.TempBlobCacheFactory(Path.Combine(root, "cache"))))
+            {
+                var logins = new GitHub.Cache.LoginCache(shared);
+                var dialog = new PasswordDialogViewModel(Fake.Of<IServiceProvider>(("GetService", _ => logins)));
+                var answer = dialog.Show(new PasswordRequiredUserError(Fake.Of<IRepositoryModel>(("get_HostAddress", _ => host)))).Replay();
+                answer.Connect();
+                Assert.True(dialog.IsShowing);
+                Assert.Equal("ghe.example.com", dialog.Remote);
+                dialog.Username = "monalisa";
+                Assert.False(dialog.OkCommand.CanExecute(null));
+                dialog.Password = "hunter2";
+
+                dialog.OkCommand.Execute(null);
+
+                Assert.Equal(RecoveryOptionResult.RetryOperation, answer.Wait());
+                Assert.False(dialog.IsShowing);
+                Assert.Equal("hunter2", logins.GetLoginAsync(host).Wait().Password);
+            }
+        }
+
+        [Fact]
+        public void SourceListFiltersByNameSelectsAndItsMenuRemovesTheRepository()
+        {
+            var tools = Path.Combine(root, "tools");
+            Git(root, "init -q tools");
+            var toolsModel = repositories.GetLocalRepository(Path.Combine(tools, ".git") + Path.DirectorySeparatorChar, tools).Wait();
+            var tracked = new TrackedRepositories(Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(Unit.Default))));
+            tracked.Merge(repository).Wait();
+            tracked.Merge(toolsModel).Wait();
+            var menu = new SourceListContextMenu(Fake.Of<IGitShellLauncher>(), Fake.Of<IBrowser>(), tracked);
+            var sourceList = new SourceListViewModel(tracked, menu, Fake.Of<ISharedCache>(), new GitHub.Cache.IAutoCompleteSourceCache[0]);
+
+            sourceList.FilterText = "TOO";
+            Assert.True(SpinWait.SpinUntil(() => sourceList.FilteredRepositories.Count == 1, TimeSpan.FromSeconds(5)));
+            Assert.Equal("tools", sourceList.FilteredRepositories.Single().Name);
+            sourceList.ClearFilterCommand.Execute(null);
+            Assert.True(SpinWait.SpinUntil(() => sourceList.FilteredRepositories.Count == 2, TimeSpan.FromSeconds(5)));
+            Assert.True(sourceList.SelectRepository(toolsModel));
+            Assert.Same(toolsModel, sourceList.SelectedRepository);
+
+            menu.SelectedRepositoryViewModel = sourceList.SelectedRepositoryItem;
+            menu.Items.Single(i => i.Name == "Remove").Execute();
+
+            Assert.Equal(new[] { repository }, tracked.Repositories);
+            Assert.Equal(new[] { "work" }, sourceList.Repositories.Select(r => r.Name));
+        }
+
+        [Fact]
+        public void MovedRepositoryIsFoundMissingThenLocatedOrRemoved()
+        {
+            Assert.Null(repository.CheckForCorruption().Wait());
+            var moved = Path.Combine(root, "moved");
+            Directory.Move(work, moved);
+            Assert.IsType<MissingRepositoryException>(repository.CheckForCorruption().Wait());
+
+            // As the dashboard does with a missing repository: flag it and show the not-found view.
+            repository.IsLostOnDisk = true;
+            var tracked = new TrackedRepositories(Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(Unit.Default))));
+            tracked.Merge(repository).Wait();
+            var added = new List<string>();
+            var sourceList = Fake.Of<ISourceList>(("AddRepositories", args => { added.AddRange((IEnumerable<string>)args[0]); return Observable.Return(Unit.Default); }));
+            var windows = Fake.Of<IWindows>(("BrowseForDirectory", _ => new BrowseForDirectoryResult(true, moved)));
+            var notFound = new RepositoryNotFoundViewModel(null, new Lazy<IOperatingSystem>(() => new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()))),
+                new Lazy<IWindows>(() => windows), sourceList, tracked, Fake.Of<IShellViewModel>(("get_ShowSoftwareUpdate", _ => ReactiveCommand.Create()))) { Repository = repository };
+            Assert.True(notFound.IsLostOnDisk);
+
+            notFound.Browse.ExecuteAsync().Wait();
+            Assert.Equal(new[] { moved }, added);
+
+            notFound.Remove.Execute(null);
+            Assert.Empty(tracked.Repositories);
         }
 
         // The workspace as the view models see it: this repository and git client, not busy, and a

@@ -114,12 +114,6 @@ namespace GitHub.ViewModels
             this.LoginControlViewModel.AuthenticationResults.Where(x => x.IsSuccess())
                 .Subscribe(_ => OnLogInSucceeded());
 
-            // Scan saves settings but never restarts the app. It is therefore disabled while a
-            // pending theme change still needs a restart to take effect.
-            var canScan = this.WhenAny(x => x.ShowThemeHasChanged, x => !x.Value);
-
-            Scan = ReactiveCommand.CreateAsyncObservable(canScan, _ => ScanImpl());
-
             Themes = new SelectionCollectionHelper<MenuItem>(new[]
             {
                 MenuItem.Create("Light"),
@@ -134,6 +128,12 @@ namespace GitHub.ViewModels
                 x => x.Settings.Theme,
                 (_, y) => GetThemeNameForSettings() != y.Value)
                 .ToProperty(this, x => x.ShowThemeHasChanged);
+
+            // Made after showThemeHasChanged, which it reads. Scan saves settings but never
+            // restarts the app. It is therefore disabled while a pending theme change still needs a restart to take effect.
+            var canScan = this.WhenAny(x => x.ShowThemeHasChanged, x => !x.Value);
+
+            Scan = ReactiveCommand.CreateAsyncObservable(canScan, _ => ScanImpl());
 
             saveButtonText = this.WhenAny(x => x.ShowThemeHasChanged,
                     x => x.Value ?
