@@ -25,8 +25,8 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // The repository workspace's jobs (F2-F4, F7, F8, F11, F16) driven through the view models that
-    // RepositoryViewModel composes, on temporary repositories. RepositoryViewModel itself can't be
+    // The repository workspace's jobs (F2-F4, F7-F9, F11, F16; also E4, E5, E7 and the password
+    // prompt) driven through the view models that RepositoryViewModel composes, on temporary repositories. RepositoryViewModel itself can't be
     // built under Mono (the selected commit's avatar is a WPF image), so a stand-in for it hands
     // each view model what the workspace hands it.
     public class WorkspaceJobTests : IDisposable
@@ -362,7 +362,7 @@ namespace GitHub.Tests
 
         // Implements an interface with the given members (by method name, "get_X" for a property);
         // every other member does nothing and returns the default of its type.
-        class Fake : RealProxy
+        internal class Fake : RealProxy
         {
             readonly Dictionary<string, Func<object[], object>> members;
 
