@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Reactive.Linq;
 using System.Text;
+using Akavache;
 using GitHub.Cache;
 using GitHub.Helpers;
 using GitHub.IO;
@@ -19,6 +21,8 @@ namespace GitHub.Tests
     public class CommandLineTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "commandline-" + Guid.NewGuid().ToString("N"));
+        readonly string semaphoreName = "commandline-" + Guid.NewGuid().ToString("N");
+        object[] services = new object[0];
 
         public CommandLineTests()
         {
@@ -94,6 +98,75 @@ namespace GitHub.Tests
             Assert.Equal(-1, Run(host, "--credentials", "get").ExitCode);
         }
 
+        [Fact]
+        public void DeleteCacheIsRefusedWhileAnotherInstanceRunsAndOtherwiseEmptiesTheCaches()
+        {
+            var blobs = new CacheTests.TempBlobCacheFactory(root);
+            var hostCache = new HostCache(blobs, "codehost.example");
+            hostCache.UserAccount.InsertObject("repos", 1).Wait();
+            services = new object[] { new AppLogManager(), WorkspaceJobTests.Fake.Of<IRepositoryHosts>(
+                ("get_GitHubHost", _ => WorkspaceJobTests.Fake.Of<IRepositoryHost>(("get_Cache", __ => hostCache))),
+                ("get_EnterpriseHost", _ => WorkspaceJobTests.Fake.Of<IRepositoryHost>())) };
+            Store(cache => cache.LocalMachine, cache => cache.UserAccount, cache => cache.Secure);
+
+            using (new AppSemaphoreFactory(semaphoreName).Create())
+            {
+                var refused = Run(null, "--delete-cache");
+                Assert.Equal(1, refused.ExitCode);
+                Assert.Contains("close all instances", refused.Output);
+            }
+            Assert.Equal(new[] { 1, 1, 1 }, KeyCounts(cache => cache.LocalMachine, cache => cache.UserAccount, cache => cache.Secure));
+
+            Assert.Equal(0, Run(null, "--delete-cache").ExitCode);
+            Assert.Equal(new[] { 0, 0, 0 }, KeyCounts(cache => cache.LocalMachine, cache => cache.UserAccount, cache => cache.Secure));
+            using (var reopened = new HostCache(blobs, "codehost.example"))
+                Assert.Empty(reopened.UserAccount.GetAllKeys().Wait());
+        }
+
+        [Fact]
+        public void DeleteCredentialsEmptiesOnlyTheSecureCache()
+        {
+            services = new object[] { new AppLogManager() };
+            Store(cache => cache.UserAccount, cache => cache.Secure);
+
+            Assert.Equal(0, Run(null, "--delete-credentials").ExitCode);
+
+            Assert.Equal(new[] { 1, 0 }, KeyCounts(cache => cache.UserAccount, cache => cache.Secure));
+        }
+
+        [Fact]
+        public void ToggleDeveloperToolsFlipsTheStoredSetting()
+        {
+            Assert.Equal(0, Run(null, "--toggle-developer-tools").ExitCode);
+            Assert.False(StoredSettings().DeveloperPathsEnabled);
+
+            Assert.Contains("will be added", Run(null, "--toggle-developer-tools").Output);
+            Assert.True(StoredSettings().DeveloperPathsEnabled);
+        }
+
+        UserSettingsModel StoredSettings()
+        {
+            using (var sharedCache = new SharedCache(new CacheTests.TempBlobCacheFactory(root)))
+            {
+                var settings = new UserSettingsModel(sharedCache);
+                settings.Refresh().Wait();
+                return settings;
+            }
+        }
+
+        void Store(params Func<SharedCache, IBlobCache>[] caches)
+        {
+            using (var sharedCache = new SharedCache(new CacheTests.TempBlobCacheFactory(root)))
+                foreach (var cache in caches)
+                    cache(sharedCache).InsertObject("key", 1).Wait();
+        }
+
+        int[] KeyCounts(params Func<SharedCache, IBlobCache>[] caches)
+        {
+            using (var sharedCache = new SharedCache(new CacheTests.TempBlobCacheFactory(root)))
+                return caches.Select(cache => cache(sharedCache).GetAllKeys().Wait().Count()).ToArray();
+        }
+
         // One run of the program's start with these arguments (after the executable) and this standard
         // input; the caches live under the test's folder.
         Result Run(string input, params string[] args)
@@ -102,8 +175,8 @@ namespace GitHub.Tests
             var console = new FakeConsole(input);
             var communicator = new FakeCommunicator();
             var sharedCache = new SharedCache(new CacheTests.TempBlobCacheFactory(root));
-            var context = CreateContext(new OperatingSystemFacade(environment), new LoginCache(sharedCache), new UserSettingsModel(sharedCache));
-            var handler = new CommandHandler(context, sharedCache, new AppSemaphoreFactory("commandline-" + Guid.NewGuid().ToString("N")), console);
+            var context = CreateContext(services.Concat(new object[] { new OperatingSystemFacade(environment), new LoginCache(sharedCache), new UserSettingsModel(sharedCache) }).ToArray());
+            var handler = new CommandHandler(context, sharedCache, new AppSemaphoreFactory(semaphoreName), console);
 
             new CommandLineHandler(new Lazy<ICommandHandler>(() => handler), new Lazy<IEnvironment>(() => environment),
                 new Lazy<IMessageBus>(() => new MessageBus()), new Lazy<IAppInstanceCommunicator>(() => communicator)).Handle();
