@@ -4,6 +4,8 @@ using System.Linq;
 using System.Reactive.Linq;
 using GitHub.Helpers;
 using GitHub.IO;
+using GitHub.Models;
+using GitHub.Services;
 using Xunit;
 
 namespace GitHub.Tests
@@ -33,6 +35,45 @@ namespace GitHub.Tests
                 File.WriteAllText(Path.Combine(destination, "VisualStudio.gitignore"), "kept");
                 Assert.Equal(new[] { 100 }, manager.EnsureIgnoreTemplatesExtracted().ToList().Wait().Select(p => p.ProgressValue));
                 Assert.Equal("kept", File.ReadAllText(Path.Combine(destination, "VisualStudio.gitignore")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+                if (Directory.Exists(appData)) Directory.Delete(appData, true);
+            }
+        }
+
+        [Fact]
+        public void TheTutorialStartsFromItsPackageAndJoinsTheSourceList()
+        {
+            var appData = Path.Combine(Path.GetTempPath(), "packages-" + Guid.NewGuid().ToString("N"));
+            var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData);
+            try
+            {
+                var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
+                var manager = new TutorialRepositoryPackageManager(os, new ProgramInfo(), new ZipFileArchive());
+                var settings = new UserSettingsModel(WorkspaceJobTests.Fake.Of<ISharedCache>());
+                IRepositoryModel added = null;
+                var sourceList = WorkspaceJobTests.Fake.Of<ISourceList>(("AddRepository", args =>
+                {
+                    added = args[0] as IRepositoryModel;
+                    return Observable.Return(System.Reactive.Unit.Default);
+                }));
+                var tutorial = new TutorialSequence(manager, settings, sourceList, WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IAppContext>());
+
+                var edited = Path.Combine(manager.GetRepositoryPath(), "README.md");
+                for (var run = 0; run < 2; run++)
+                {
+                    tutorial.Start().Wait();
+                    Assert.True(settings.HasSeenTutorial);
+                    Assert.True(added.IsTutorial);
+                    Assert.Equal(manager.GetRepositoryPath(), added.LocalWorkingDirectory);
+                    Assert.True(LibGit2Sharp.Repository.IsValid(added.LocalWorkingDirectory));
+                    Assert.NotEqual("edited", File.ReadAllText(edited));
+                    // A second start begins again from the packaged state.
+                    File.WriteAllText(edited, "edited");
+                }
             }
             finally
             {
