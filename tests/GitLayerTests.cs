@@ -265,6 +265,24 @@ namespace GitHub.Tests
         }
 
         [Fact]
+        public void ConflictedMergeIsInProgressWithGitsMergeMessage()
+        {
+            Git(work, "checkout -q -b other");
+            Write("a.txt", "theirs\n");
+            Git(work, "commit -q -am theirs");
+            Git(work, "checkout -q master");
+            Write("a.txt", "mine\n");
+            Git(work, "commit -q -am mine");
+            Assert.False(gitClient.IsMerging(repository).Wait());
+
+            shell.Execute("merge other", work, false).Output.ToList().Catch(Observable.Return<IList<string>>(null)).Wait();
+
+            Assert.True(gitClient.IsMerging(repository).Wait());
+            Assert.Equal(File.ReadAllText(Path.Combine(work, ".git", "MERGE_MSG")), gitClient.GetMergeMessage(repository).Wait());
+            Assert.StartsWith("Merge branch 'other'", gitClient.GetMergeMessage(repository).Wait());
+        }
+
+        [Fact]
         public void HostedRepositoryIsClonedFromTheHost()
         {
             var host = SignedInHost();
