@@ -284,6 +284,26 @@ namespace GitHub.Tests
         }
 
         [Fact]
+        public void OpenInEditorListsTheCommittedSolutionFiles()
+        {
+            Directory.CreateDirectory(Path.Combine(work, "src"));
+            Write("App.sln", "");
+            Write("src/Lib.SLN", "");
+            Write("src/Lib.csproj", "");
+            Git(work, "add -A");
+            Git(work, "commit -q -m solutions");
+            Write("Uncommitted.sln", "");
+            repository.RefreshHead().Wait();
+            var launcher = Fake.Of<IExternalProgramLauncher>(("IsVisualStudioInstalled", _ => true));
+            var openIn = new OpenInExistingProgramViewModel(launcher, new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()))) { Repository = repository };
+
+            openIn.RefreshSolutions.ExecuteAsync().Wait();
+
+            Assert.Equal(new[] { "App.sln", "src/Lib.SLN" }, openIn.AvailableSolutions.Select(s => s.RelativePath).OrderBy(p => p));
+            Assert.True(openIn.ShowListSelector);
+        }
+
+        [Fact]
         public void MovedRepositoryIsFoundMissingThenLocatedOrRemoved()
         {
             Assert.Null(repository.CheckForCorruption().Wait());
