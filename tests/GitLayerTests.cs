@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
@@ -18,6 +19,7 @@ using GitHub.RepositoryConnections;
 using GitHub.ViewModels;
 using HostingService;
 using Octokit;
+using ReactiveUI;
 using Xunit;
 
 namespace GitHub.Tests
@@ -283,6 +285,34 @@ namespace GitHub.Tests
         }
 
         [Fact]
+        public void BackgroundFetchBringsTheRemotesNewCommit()
+        {
+            var origin = AddOrigin();
+            Git(work, "push -q -u origin master");
+            var other = Clone(origin, "other");
+            File.WriteAllText(Path.Combine(other, "theirs.txt"), "theirs\n");
+            Git(other, "add -A");
+            Git(other, "commit -q -m theirs");
+            Git(other, "push -q origin master");
+            ((RepositoryModel)repository).CloneUrl = new UriString(origin);
+
+            // Its five-minute wait passes in a tenth of a second.
+            var taskpool = RxApp.TaskpoolScheduler;
+            RxApp.TaskpoolScheduler = new HurriedScheduler();
+            try
+            {
+                new BackgroundFetcher().StartAutomaticFetching(repository).Take(1).Timeout(TimeSpan.FromSeconds(30)).Wait();
+            }
+            finally
+            {
+                RxApp.TaskpoolScheduler = taskpool;
+            }
+
+            Assert.Equal(Git(other, "rev-parse HEAD"), Git(work, "rev-parse origin/master"));
+            Assert.Equal(Git(other, "rev-parse HEAD"), Git(work, "rev-parse HEAD"));
+        }
+
+        [Fact]
         public void HostedRepositoryIsClonedFromTheHost()
         {
             var host = SignedInHost();
@@ -439,6 +469,27 @@ namespace GitHub.Tests
             public bool CanCreate(Type type)
             {
                 return ContainsKey(type);
+            }
+        }
+
+        // The task pool with every delay made 3000 times shorter.
+        class HurriedScheduler : IScheduler
+        {
+            public DateTimeOffset Now { get { return TaskPoolScheduler.Default.Now; } }
+
+            public IDisposable Schedule<TState>(TState state, Func<IScheduler, TState, IDisposable> action)
+            {
+                return TaskPoolScheduler.Default.Schedule(state, (_, s) => action(this, s));
+            }
+
+            public IDisposable Schedule<TState>(TState state, TimeSpan dueTime, Func<IScheduler, TState, IDisposable> action)
+            {
+                return TaskPoolScheduler.Default.Schedule(state, TimeSpan.FromTicks(dueTime.Ticks / 3000), (_, s) => action(this, s));
+            }
+
+            public IDisposable Schedule<TState>(TState state, DateTimeOffset dueTime, Func<IScheduler, TState, IDisposable> action)
+            {
+                return Schedule(state, dueTime - Now, action);
             }
         }
 
