@@ -1,15 +1,22 @@
 using System;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reactive.Linq;
 using System.Text;
 using Akavache;
+using GitHub.Api;
 using GitHub.Cache;
 using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Models;
+using GitHub.PortableGit.Helpers;
+using GitHub.Shells;
 using GitHub.Threading;
+using HostingService;
 using ReactiveUI;
 using Xunit;
 
@@ -144,6 +151,121 @@ namespace GitHub.Tests
             Assert.True(StoredSettings().DeveloperPathsEnabled);
         }
 
+        // Set up SSH keys, then open the Git Shell there (job A): the key is made once, added to an agent
+        // that this process starts and uploaded to the signed-in account once; the chosen shell starts in
+        // the folder. The public service is the stand-in at GITHUB_HOST_URL.
+        [Fact]
+        public void SshKeyIsSetUpAndUploadedOnceThenTheGitShellOpensInTheFolder()
+        {
+            var agentVariables = new[] { "SSH_AUTH_SOCK", "SSH_AGENT_PID" }.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+            Environment.SetEnvironmentVariable("SSH_AUTH_SOCK", null);
+            var data = new ServiceData();
+            data.Users.Add(new UserRecord { Login = "octo", Password = "secret" });
+            Directory.CreateDirectory(Path.Combine(root, "service"));
+            data.Save(Path.Combine(root, "service", "data.json"));
+            var shellScript = Path.Combine(root, "shell.sh");
+            File.WriteAllText(shellScript, "#!/bin/sh\npwd > \"$0.out\"\n");
+            Process.Start("chmod", "+x " + shellScript).WaitForExit();
+            var repository = Path.Combine(root, "repo");
+            Directory.CreateDirectory(repository);
+
+            using (var server = new HostingServer(Path.Combine(root, "service"), HostAddress.GitHubDotComHostAddress.WebUri.Port))
+            using (var cache = new SharedCache(new CacheTests.TempBlobCacheFactory(Path.Combine(root, "hosts"))))
+            try
+            {
+                server.Start();
+                var os = new OperatingSystemFacade(new FakeEnvironment(new string[0], root));
+                var portableGit = new PortableGitManager(os, new ProgramInfo(), new ZipFileArchive());
+                var loginCache = new LoginCache(cache);
+                var hosts = new RepositoryHosts(new RepositoryHostFactory(new ApiClientFactory(), new HostCacheFactory(new CacheTests.TempBlobCacheFactory(Path.Combine(root, "hosts"))), loginCache, null), cache, loginCache);
+                hosts.GitHubHost.LogIn("octo", "secret").Wait();
+                var sshManager = new GitHubSshManager(new SshKeyHelper(os, portableGit), portableGit);
+                var shells = new CompositionContainer(new TypeCatalog(typeof(GitShellLauncher), typeof(PowerShell), typeof(CustomShell), typeof(ProcessLocator)));
+                shells.ComposeExportedValue<IOperatingSystem>(os);
+                shells.ComposeExportedValue<IUserSettingsModel>(new UserSettingsModel(cache) { DefaultGitShell = "Custom", CustomShell = shellScript });
+                shells.ComposeExportedValue(WorkspaceJobTests.Fake.Of<IUsageTracker>());
+                services = new object[] { hosts, sshManager, shells.GetExportedValue<IGitShellLauncher>() };
+
+                Assert.Equal(0, Run(null, "--set-up-ssh").ExitCode);
+                var publicKey = Eventually(() => File.ReadAllText(Path.Combine(root, ".ssh", "github_rsa.pub")).Trim());
+                Assert.Equal(publicKey, Eventually(() => hosts.GitHubHost.ApiClient.GetSshKeys().Wait()).Key);
+                var agentKeys = Process.Start(new ProcessStartInfo("ssh-add", "-L") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd();
+                Assert.Contains(publicKey.Split(' ')[1], agentKeys);
+
+                Assert.Equal(0, Run(null, "--open-shell=" + repository).ExitCode);
+                Assert.Equal(repository, Eventually(() => File.ReadAllText(shellScript + ".out").Trim()));
+                sshManager.InitializeAndStartSshAgent(hosts.GitHubHost.ApiClient).Wait();
+                Assert.Single(hosts.GitHubHost.ApiClient.GetSshKeys().ToList().Wait());
+            }
+            finally
+            {
+                if (Environment.GetEnvironmentVariable("SSH_AGENT_PID") != null)
+                    Process.GetProcessById(int.Parse(Environment.GetEnvironmentVariable("SSH_AGENT_PID"))).Kill();
+                foreach (var variable in agentVariables)
+                    Environment.SetEnvironmentVariable(variable.Key, variable.Value);
+            }
+        }
+
+        // Install and uninstall the URL protocol (job A), in the current user's registry (Mono keeps it
+        // under the home folder): links of the scheme open this executable with the link as -u.
+        [Fact]
+        public void InstallRegistersTheUrlProtocolToOpenThisProgramAndUninstallRemovesIt()
+        {
+            services = new object[] { new UrlProtocolInstaller(new WindowsRegistry()) };
+            const string key = @"Software\Classes\github-windows";
+            try
+            {
+                Assert.Equal(0, Run(null, "--install").ExitCode);
+                using (var command = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(key + @"\shell\open\command"))
+                    Assert.Equal("\"" + typeof(UrlProtocolInstaller).Assembly.Location + "\" -u=\"%1\"", command.GetValue(""));
+                using (var scheme = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(key))
+                    Assert.Equal("", scheme.GetValue("URL Protocol"));
+
+                Assert.Equal(0, Run(null, "--uninstall").ExitCode);
+                Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(key));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(key, false);
+            }
+        }
+
+        // Reinstall shortcuts (job A): the program's ClickOnce shortcut to the activation address is
+        // written to the program's folder and copied to the Start menu and the desktop.
+        [Fact]
+        public void ReinstallShortcutsWritesTheProgramsShortcutAndCopiesItToTheStartMenuAndDesktop()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "Programs"));
+            Directory.CreateDirectory(Path.Combine(root, "Desktop"));
+            var os = new OperatingSystemFacade(new FakeEnvironment(new string[0], root));
+            services = new object[] { new ShortcutManager(WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IAppContext>(
+                ("get_OperatingSystem", _ => os), ("get_ActivationUri", _ => new Uri("https://desktop.example/app/")))) };
+
+            var run = Run(null, "--reinstall-shortcuts");
+
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("Successfully reinstalled", run.Output);
+            foreach (var folder in new[] { "", "Programs", "Desktop" })
+                Assert.StartsWith("https://desktop.example/app/#GitHub.application, Culture=neutral, PublicKeyToken=317444273a93ac29",
+                    File.ReadAllText(Path.Combine(root, folder, "GitHub.appref-ms"), Encoding.Unicode));
+        }
+
+        // What the started job has brought about, once it has (tries for up to 30 seconds).
+        static T Eventually<T>(Func<T> outcome)
+        {
+            for (var tries = 0; ; tries++)
+            {
+                try
+                {
+                    return outcome();
+                }
+                catch (Exception) when (tries < 150)
+                {
+                    System.Threading.Thread.Sleep(200);
+                }
+            }
+        }
+
         UserSettingsModel StoredSettings()
         {
             using (var sharedCache = new SharedCache(new CacheTests.TempBlobCacheFactory(root)))
@@ -229,8 +351,8 @@ namespace GitHub.Tests
             public string CurrentDirectory { get { return root; } }
             public System.OperatingSystem OSVersion { get { return Environment.OSVersion; } }
             public PathString LocalGitHubApplicationDataPath { get { return root; } }
-            public PathString DesktopPath { get { return root; } }
-            public PathString ProgramsPath { get { return root; } }
+            public PathString DesktopPath { get { return Path.Combine(root, "Desktop"); } }
+            public PathString ProgramsPath { get { return Path.Combine(root, "Programs"); } }
             public PathString UserProfilePath { get { return root; } }
 
             public string[] GetCommandLineArgs()
