@@ -18,7 +18,8 @@ using Xunit;
 namespace GitHub.Tests
 {
     // The shell's and the dashboard's jobs (jobs.md D and E) through their view models: the About
-    // screen, the gear menu, the scan of a folder, and creating and adding repositories.
+    // screen, the gear menu, the options, the welcome wizard, the scan of a folder, and creating and
+    // adding repositories.
     public class ShellJobTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "shell-jobs-" + Guid.NewGuid().ToString("N"));
@@ -157,33 +158,14 @@ namespace GitHub.Tests
             Assert.Equal(repository, sourceList.Calls.Single(c => c.Item1 == "AddRepository").Item2[0]);
         }
 
-        // Saving (Update) can't run under Mono: the method restarts the app through WPF's Application.
+        // Saving (Update, and Scan which saves first) can't run under Mono: Update(bool) names WPF's
+        // Application, so Mono fails to compile it (FileNotFoundException for PresentationFramework).
         [Fact]
         public void OptionsShowTheSavedSettingsWithTheGitNameAndTheAccountsPrimaryEmail()
         {
-            var powerShell = new Fake<GitHub.Shells.IShellMetadata>();
-            powerShell.Answers["get_Name"] = _ => "PowerShell";
-            var login = new Fake<ILoginControlViewModel>();
-            login.Answers["get_CancelCommand"] = _ => ReactiveCommand.Create();
-            login.Answers["get_AuthenticationResults"] = _ => Observable.Never<AuthenticationResult>();
-            var emails = new[] { new Octokit.EmailAddress { Email = "other@example.com" }, new Octokit.EmailAddress { Email = "mona@example.com", Primary = true } };
-            var api = Answering<GitHub.Api.IApiClient>(("GetEmails", Observable.Return<IReadOnlyList<Octokit.EmailAddress>>(emails)));
-            var host = Answering<IRepositoryHost>(("get_IsLoggedIn", true), ("get_ApiClient", api));
             var gitConfig = Answering<IGitConfig>(("GetNameAndEmail", Observable.Return(Tuple.Create("Mona", ""))));
             var settings = Answering<IUserSettingsModel>(("GetBaseRepositoryPath", root), ("get_DefaultGitShell", "PowerShell"), ("get_SendUsageData", true));
-            var services = new Dictionary<Type, object>
-            {
-                { typeof(ILoginControlViewModel), login.Object },
-                { typeof(IGitConfig), gitConfig },
-                { typeof(IRepositoryHosts), Answering<IRepositoryHosts>(("get_GitHubHost", host), ("get_EnterpriseHost", host), ("get_IsLoggedInToAnyHost", true)) },
-                { typeof(IGitShellLauncher), Answering<IGitShellLauncher>(("GetShellsMetadata", new[] { powerShell.Object })) },
-                { typeof(IWindows), new Fake<IWindows>().Object },
-                { typeof(IUserSettingsModel), settings },
-            };
-            var app = new Fake<IAppContext>();
-            app.Answers["get_OperatingSystem"] = _ => os;
-            app.Answers["GetService"] = args => services[(Type)args[0]];
-            var options = new OptionsViewModel(app.Object, new Fake<ILoginShell>().Object);
+            var options = new OptionsViewModel(Context(OptionsServices(settings, gitConfig)), new Fake<ILoginShell>().Object);
 
             options.RefreshingSettings();
 
@@ -192,6 +174,79 @@ namespace GitHub.Tests
             Assert.Equal(root, options.StorageDirectory);
             Assert.Equal("PowerShell", options.Shells.SelectedItem.Name);
             Assert.True(options.SendUsageData);
+        }
+
+        [Fact]
+        public void WelcomeWizardOffersTheRepositoriesInTheUserFolderAndAnnouncesOnlyTheChosenOnes()
+        {
+            var profile = Path.Combine(root, "home");
+            foreach (var name in new[] { "chosen", "unchosen" })
+                LibGit2Sharp.Repository.Init(Path.Combine(profile, name));
+            Directory.CreateDirectory(Path.Combine(profile, "broken", ".git"));
+            Directory.CreateDirectory(Path.Combine(profile, "plain"));
+            var saved = new List<string>();
+            var gitConfig = new Fake<IGitConfig>();
+            gitConfig.Answers["SaveNameAndEmail"] = args => { saved.AddRange(args.Cast<string>()); return Observable.Return(Unit.Default); };
+            ICollection<string> announced = null;
+            using (MessageBus.Current.Listen<ICollection<string>>("RepositoriesToAdd").Subscribe(x => announced = x))
+            using (var cache = new SharedCache(new CacheTests.TempBlobCacheFactory(Path.Combine(root, "cache"))))
+            {
+                var settings = new UserSettingsModel(cache);
+                var services = OptionsServices(settings, gitConfig.Object);
+                services[typeof(IPotentialGitRepoPath)] = new PotentialGitRepoPath();
+                var system = new OperatingSystemFacade(Answering<IEnvironment>(("get_UserProfilePath", (PathString)profile)));
+                var wizard = new WelcomeWizardViewModel(Context(services, system), new Fake<ILoginShell>().Object);
+
+                // Shown as the shell shows a modal screen.
+                wizard.Parent = new Fake<IShellViewModel>().Object;
+                ((Caliburn.Micro.IActivate)wizard).Activate();
+                Assert.True(SpinWait.SpinUntil(() => !wizard.IsLoading, TimeSpan.FromSeconds(10)));
+                Assert.Equal(new[] { "broken", "chosen", "unchosen" }, wizard.LocalRepos.AllChildren.Select(x => x.Name).OrderBy(x => x));
+                Assert.True(wizard.HasFoundRepos);
+                wizard.LocalRepos.AllChildren.Single(x => x.Name == "unchosen").IsSelected = false;
+
+                wizard.GitName = "Mona";
+                wizard.UpdateGitConfig();
+                Assert.Empty(saved);
+                wizard.GitEmail = "mona@example.com";
+                wizard.UpdateGitConfig();
+                Assert.Equal(new[] { "Mona", "mona@example.com" }, saved);
+
+                wizard.Done();
+                Assert.Equal(new[] { Path.Combine(profile, "chosen") }, announced);
+                Assert.False(wizard.IsActive);
+                Assert.True(settings.HasRunWelcomeWizard);
+            }
+        }
+
+        // What an options screen (and the welcome wizard, which is one) takes from the app context:
+        // a signed-in account with two e-mail addresses, and one shell.
+        Dictionary<Type, object> OptionsServices(IUserSettingsModel settings, IGitConfig gitConfig)
+        {
+            var login = new Fake<ILoginControlViewModel>();
+            login.Answers["get_CancelCommand"] = _ => ReactiveCommand.Create();
+            login.Answers["get_AuthenticationResults"] = _ => Observable.Never<AuthenticationResult>();
+            var emails = new[] { new Octokit.EmailAddress { Email = "other@example.com" }, new Octokit.EmailAddress { Email = "mona@example.com", Primary = true } };
+            var api = Answering<GitHub.Api.IApiClient>(("GetEmails", Observable.Return<IReadOnlyList<Octokit.EmailAddress>>(emails)));
+            var host = Answering<IRepositoryHost>(("get_IsLoggedIn", true), ("get_ApiClient", api));
+            var shells = new[] { Answering<GitHub.Shells.IShellMetadata>(("get_Name", "PowerShell")) };
+            return new Dictionary<Type, object>
+            {
+                { typeof(ILoginControlViewModel), login.Object },
+                { typeof(IGitConfig), gitConfig },
+                { typeof(IRepositoryHosts), Answering<IRepositoryHosts>(("get_GitHubHost", host), ("get_EnterpriseHost", host), ("get_IsLoggedInToAnyHost", true)) },
+                { typeof(IGitShellLauncher), Answering<IGitShellLauncher>(("GetShellsMetadata", shells)) },
+                { typeof(IWindows), new Fake<IWindows>().Object },
+                { typeof(IUserSettingsModel), settings },
+            };
+        }
+
+        IAppContext Context(Dictionary<Type, object> services, IOperatingSystem system = null)
+        {
+            var app = new Fake<IAppContext>();
+            app.Answers["get_OperatingSystem"] = _ => system ?? os;
+            app.Answers["GetService"] = args => services[(Type)args[0]];
+            return app.Object;
         }
 
         static T Answering<T>(params (string, object)[] answers) where T : class
