@@ -6,6 +6,7 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using Caliburn.Micro;
 using GitHub.Api;
 using GitHub.Cache;
@@ -26,7 +27,8 @@ namespace GitHub.Tests
 {
     // The repository workspace's git jobs (F1-F11) on temporary repositories, through GitClient,
     // the repository model and its connections as the view models call them; a hosted repository
-    // cloned (E3) and a local one published (F12) with the stand-in host.
+    // cloned (E3), a local one published (F12) and a pull request opened from it (F13) with the
+    // stand-in host.
     public class GitLayerTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "git-layer-" + Guid.NewGuid().ToString("N"));
@@ -351,6 +353,38 @@ namespace GitHub.Tests
             Assert.Equal(Git(work, "rev-parse HEAD"), Git(bare, "rev-parse master"));
             Assert.Equal(new[] { new Uri(server.BaseUri, "octo/work.git").ToString() }, Git(work, "remote get-url origin"));
             Assert.Same(host, repository.RepositoryHost);
+        }
+
+        [Fact]
+        public void PullRequestIsCreatedForTheBranchAfterPushingIt()
+        {
+            var host = SignedInHost();
+            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
+            var nothing = (IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy();
+            repository.PublishToHost(host, new OldBranchModel(nothing) { Name = "master" }, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
+            Git(work, "checkout -q -b feature");
+            Write("f.txt", "f\n");
+            Git(work, "add -A");
+            Git(work, "commit -q -m feature");
+            repository.RefreshHead().Wait();
+
+            // As the workspace builds it: its sync command for the current branch and its base-branch chooser.
+            var usageTracker = (IUsageTracker)new NullObject(typeof(IUsageTracker)).GetTransparentProxy();
+            var sync = new BranchSynchronizer(repository, hosts, nothing, usageTracker) { Branch = new OldBranchModel(nothing) { Name = "feature" } };
+            sync.SetSynchronizeCommandCanExecute(repository.WhenAny(x => x.HasRemote, x => x.Value));
+            var baseSelector = new BranchSelectionViewModel(repository, Observable.Return(true));
+            var newPullRequest = new NewPullRequestViewModel(repository, gitClient, (IInlineTextProvider)new NullObject(typeof(IInlineTextProvider)).GetTransparentProxy(),
+                Observable.Return(false), sync.Synchronize, baseSelector, (IBrowser)new NullObject(typeof(IBrowser)).GetTransparentProxy(), usageTracker);
+            baseSelector.RefreshBranches.ExecuteAsync().Wait();
+            newPullRequest.Title = "Add f";
+            Assert.True(SpinWait.SpinUntil(() => newPullRequest.Create.CanExecute(null), TimeSpan.FromSeconds(10)));
+
+            newPullRequest.Create.ExecuteAsync().Wait();
+
+            var pullRequest = ServiceData.Load(Path.Combine(root, "server", "data.json")).PullRequests.Single();
+            Assert.Equal(new[] { "octo/work", "octo/work", "feature", "master", "Add f" },
+                new[] { pullRequest.Repository, pullRequest.HeadRepository, pullRequest.Head, pullRequest.Base, pullRequest.Title });
+            Assert.Equal(Git(work, "rev-parse HEAD"), Git(Path.Combine(root, "server", "repositories", "octo", "work.git"), "rev-parse feature"));
         }
 
         // The public service (the stand-in at GITHUB_HOST_URL, ./test.sh sets it) signed in to as octo.

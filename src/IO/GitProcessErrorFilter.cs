@@ -1,5 +1,6 @@
 using System;
 using System.Reactive.Linq;
+using GitHub.Extensions;
 
 namespace GitHub.IO
 {
@@ -15,7 +16,7 @@ namespace GitHub.IO
             return source.Catch<T, ProcessException>(ex => Observable.Throw<T>(Reparse(ex)));
         }
 
-        static ProcessException Reparse(ProcessException ex)
+        static Exception Reparse(ProcessException ex)
         {
             if (ex.GetType() != typeof(ProcessException)) return ex;
 
@@ -39,6 +40,9 @@ namespace GitHub.IO
             if (Contains(output, "Permission denied (publickey") || (Contains(output, "remote: Permission to") && Contains(output, "denied"))
                 || Contains(output, "The requested URL returned error: 403"))
                 return new PermissionDeniedException(ex);
+
+            if (Contains(output, "couldn't find remote ref"))
+                return new RemoteBranchDoesNotExistException(ex.Message);
 
             return ex;
         }

@@ -185,10 +185,9 @@ namespace GitHub.ViewModels
             var uniqueCommits = branchCommits.CombineLatest(hasLocalCommits, (branches, _) => branches)
                 .Select(branches =>
                 {
-                    // Index 1 is used as the base and index 0 as the compare branch when asking
-                    // for unique commits.
-                    var baseBranch = branches[1].CanonicalName;
-                    var compareBranch = branches[0].CanonicalName;
+                    // The pair is (base, compare), as branchCommits builds it.
+                    var baseBranch = branches[0].CanonicalName;
+                    var compareBranch = branches[1].CanonicalName;
                     // At most two messages are fetched. That is enough to tell apart no commits
                     // (blocks Create), exactly one (its message becomes the title) and several
                     // (the branch name becomes the title).
