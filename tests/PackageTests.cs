@@ -1,11 +1,15 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reactive.Linq;
 using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Models;
+using GitHub.PortableGit.Helpers;
 using GitHub.Services;
+using GitHub.ViewModels;
+using ReactiveUI;
 using Xunit;
 
 namespace GitHub.Tests
@@ -35,6 +39,51 @@ namespace GitHub.Tests
                 File.WriteAllText(Path.Combine(destination, "VisualStudio.gitignore"), "kept");
                 Assert.Equal(new[] { 100 }, manager.EnsureIgnoreTemplatesExtracted().ToList().Wait().Select(p => p.ProgressValue));
                 Assert.Equal("kept", File.ReadAllText(Path.Combine(destination, "VisualStudio.gitignore")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+                if (Directory.Exists(appData)) Directory.Delete(appData, true);
+            }
+        }
+
+        // Extract PortableGit and write the Git Shell script (job B): the shipped package is extracted once
+        // while the progress dialog shows it, then shell.ps1 is written with the package's folder in it.
+        [Fact]
+        public void PortableGitIsExtractedWithProgressThenTheGitShellScriptIsWritten()
+        {
+            var appData = Path.Combine(Path.GetTempPath(), "packages-" + Guid.NewGuid().ToString("N"));
+            var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData);
+            try
+            {
+                var programFolder = Path.Combine(appData, "program");
+                Directory.CreateDirectory(programFolder);
+                using (var package = ZipFile.Open(Path.Combine(programFolder, "PortableGit.7z"), ZipArchiveMode.Create))
+                    foreach (var entry in new[] { "cmd/git.exe", "etc/gitconfig" })
+                        using (var writer = new StreamWriter(package.CreateEntry(entry).Open()))
+                            writer.Write(entry);
+                var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
+                var program = WorkspaceJobTests.Fake.Of<IProgram>(("get_ExecutingAssemblyDirectory", _ => programFolder));
+                var portableGit = new PortableGitManager(os, program, new ZipFileArchive());
+                var progress = new ProgressViewModel(new MessageBus(), new WelcomeWizardState());
+                var progressValues = progress.WhenAny(x => x.ProgressValue, x => x.Value).Replay();
+                progressValues.Connect();
+                var shell = WorkspaceJobTests.Fake.Of<IShellViewModel>(("get_ProgressDialog", _ => progress));
+                var shellSetup = new GitHubShellSetupHelper(portableGit, new PoshGitPackageManager(os, program, new ZipFileArchive()),
+                    new GitLfsManager(portableGit, os), os, new AppEmbeddedResources(), program, new DeveloperEnvironment(os));
+                var extraction = new GitExtractionVisualHelper(new Lazy<IShellViewModel>(() => shell), os, portableGit, shellSetup);
+
+                Assert.False(portableGit.IsExtracted());
+                extraction.EnsureExtracted().Wait();
+
+                Assert.True(portableGit.IsExtracted());
+                Assert.Equal(portableGit.GitExecutablePath, Path.Combine(portableGit.GetPortableGitDestinationDirectory(false), "cmd", "git.exe"));
+                Assert.Equal(100, progressValues.Where(x => x == 100).FirstAsync().Timeout(TimeSpan.FromSeconds(10)).Wait());
+                var script = File.ReadAllText(Path.Combine(os.Environment.LocalGitHubApplicationDataPath, "shell.ps1"));
+                Assert.Contains("Join-Path $root \"PortableGit_1.9.5\"", script);
+                // The program lies under the local application data folder, so the script finds it from there.
+                Assert.Contains("Resolve-Path \"$env:LocalAppData" + Path.DirectorySeparatorChar + "program\"", script);
             }
             finally
             {
