@@ -387,6 +387,28 @@ namespace GitHub.Tests
             Assert.Equal(Git(work, "rev-parse HEAD"), Git(Path.Combine(root, "server", "repositories", "octo", "work.git"), "rev-parse feature"));
         }
 
+        // Prefetch the @mention suggestions (job B): selecting a hosted repository in the source list fetches
+        // who can be mentioned there into the host's cache, which answers later even without the server.
+        [Fact]
+        public void SelectingAHostedRepositoryPrefetchesWhoCanBeMentioned()
+        {
+            var host = SignedInHost();
+            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
+            var nothing = (IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy();
+            repository.PublishToHost(host, new OldBranchModel(nothing) { Name = "master" }, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
+            var tracked = new TrackedRepositories(WorkspaceJobTests.Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(System.Reactive.Unit.Default))));
+            tracked.Merge(repository).Wait();
+            var menu = new SourceListContextMenu(WorkspaceJobTests.Fake.Of<IGitShellLauncher>(), WorkspaceJobTests.Fake.Of<IBrowser>(), tracked);
+            var sourceList = new SourceListViewModel(tracked, menu, WorkspaceJobTests.Fake.Of<ISharedCache>(), new IAutoCompleteSourceCache[] { new MentionsCache() });
+
+            Assert.True(sourceList.SelectRepository(repository));
+
+            Assert.True(SpinWait.SpinUntil(() => host.Cache.LocalMachine.GetAllKeys().Wait().Contains("octo/work:members"), TimeSpan.FromSeconds(10)));
+            server.Dispose();
+            server = null;
+            Assert.Equal(new[] { "octo" }, new MentionsCache().RetrieveUsers(repository).Wait().Select(user => user.Name));
+        }
+
         // The public service (the stand-in at GITHUB_HOST_URL, ./test.sh sets it) signed in to as octo.
         IRepositoryHost SignedInHost()
         {
