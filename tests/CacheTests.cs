@@ -136,6 +136,33 @@ namespace GitHub.Tests
         }
 
         // Opens the cache files under the test's temp folder instead of the application-data folder.
+        // Staff mode (job B): toggled on, it is kept for the next start, and it counts only while a staff
+        // account is signed in.
+        [Fact]
+        public void StaffModeIsKeptForTheNextStartAndCountsOnlyForASignedInStaffAccount()
+        {
+            var factory = new TempBlobCacheFactory(root);
+            Func<bool, GitHub.ViewModels.IDashboardAccountsListViewModel> accounts = isStaff => WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IDashboardAccountsListViewModel>(
+                ("get_GitHubHost", _ => WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IDashboardHostTileViewModel>(("get_Model", __ => WorkspaceJobTests.Fake.Of<IRepositoryHost>(
+                    ("get_IsLoggedIn", ___ => true), ("get_User", ___ => WorkspaceJobTests.Fake.Of<IAccount>(("get_IsGitHubStaff", ____ => isStaff))))))));
+            Func<SharedCache, bool, GitHub.ViewModels.FeaturePreview> start = (cache, isStaff) => new GitHub.ViewModels.FeaturePreview(
+                WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IAppContext>(("GetService", args => (Type)args[0] == typeof(ISharedCache) ? cache : (object)accounts(isStaff))));
+
+            using (var cache = new SharedCache(factory))
+            {
+                var preview = start(cache, true);
+                Assert.False(preview.IsStaffModeEnabled);
+                Assert.True(preview.ToggleStaffMode());
+                Assert.True(preview.IsStaffModeEnabled);
+            }
+
+            using (var cache = new SharedCache(factory))
+            {
+                Assert.True(start(cache, true).IsStaffModeEnabled);
+                Assert.False(start(cache, false).IsStaffModeEnabled);
+            }
+        }
+
         internal sealed class TempBlobCacheFactory : IBlobCacheFactory
         {
             readonly string root;
