@@ -9,13 +9,15 @@ using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.Models;
+using GitHub.ViewModels;
 using ReactiveUI;
 using Xunit;
 
 namespace GitHub.Tests
 {
     // Caches and settings (jobs: credential helper, log in from cached credentials, config, source list
-    // layout kept between runs, mentions cache): what is stored comes back in the next session.
+    // layout kept between runs, mentions cache, local repositories kept on sign-out): what is stored
+    // comes back in the next session.
     public class CacheTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "caches-" + Guid.NewGuid().ToString("N"));
@@ -121,6 +123,37 @@ namespace GitHub.Tests
                 // Stale: the cached value, then the fresh one, stored this time with no lifetime left.
                 Assert.Equal(new[] { "v1", "v2" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.Zero, TimeSpan.Zero).ToList().Wait());
                 Assert.Equal(new[] { "v3" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.FromHours(1), TimeSpan.FromDays(1)).ToList().Wait());
+            }
+        }
+
+        [Fact]
+        public void SigningOutKeepsOnlyTheLocalRepositoriesForTheNextStart()
+        {
+            var api = HostAddress.GitHubDotComHostAddress.ApiUri;
+            var host = WorkspaceJobTests.Fake.Of<IRepositoryHost>(("get_Address", _ => HostAddress.GitHubDotComHostAddress));
+            var hosts = WorkspaceJobTests.Fake.Of<IRepositoryHosts>(("get_GitHubHost", _ => host), ("get_EnterpriseHost", _ => host));
+            var app = WorkspaceJobTests.Fake.Of<IAppContext>();
+            var team = new CachedRepository { Name = "team", Owner = "acme", Id = 1, HostUri = api, IsPrivate = true, IsCollaborator = true, CloneUrl = "https://github.com/acme/team.git", LocalDotGitPath = "/src/team/.git" };
+            var remoteOnly = new CachedRepository { Name = "site", Owner = "acme", Id = 2, HostUri = api, CloneUrl = "https://github.com/acme/site.git" };
+            var local = new CachedRepository { Name = "notes", LocalDotGitPath = "/src/notes/.git" };
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var tracked = new TrackedRepositories(new RepositoryCache(shared, app, hosts));
+                foreach (var repository in new[] { team, remoteOnly, local })
+                    tracked.Merge(new RepositoryModel(repository, app)).Wait();
+
+                // As the dashboard does when the host signs out.
+                tracked.SaveAndReloadLocalsOnly(host).Wait();
+                tracked.Dispose();
+            }
+
+            using (var shared = new SharedCache(new TempBlobCacheFactory(root)))
+            {
+                var nextStart = new TrackedRepositories(new RepositoryCache(shared, app, hosts));
+                nextStart.ReloadFromCache().Wait();
+                Assert.Equal(new[] { "notes", "team" }, nextStart.Repositories.Select(x => x.Name).OrderBy(x => x));
+                Assert.All(nextStart.Repositories, x => Assert.False(x.IsHosted || x.IsPrivate || x.IsCollaborator || x.HostUri != null));
+                nextStart.Dispose();
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Threading;
 using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Models;
@@ -11,7 +12,8 @@ using Xunit;
 namespace GitHub.Tests
 {
     // Packages shipped with the program (.gitignore templates, tutorial): extracted once into the
-    // local application data folder, then found there by their canary file.
+    // local application data folder, then found there by their canary file; what earlier runs left
+    // there is cleaned up at start-up.
     public class PackageTests
     {
         [Fact]
@@ -73,6 +75,38 @@ namespace GitHub.Tests
                     Assert.NotEqual("edited", File.ReadAllText(edited));
                     // A second start begins again from the packaged state.
                     File.WriteAllText(edited, "edited");
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+                if (Directory.Exists(appData)) Directory.Delete(appData, true);
+            }
+        }
+
+        [Fact]
+        public void StartUpDeletesLeftoverFoldersAndOtherVersionsOfThePackages()
+        {
+            var appData = Path.Combine(Path.GetTempPath(), "packages-" + Guid.NewGuid().ToString("N"));
+            var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData);
+            try
+            {
+                var root = Path.Combine(appData, "GitHub");
+                var leftovers = new[] { "old.deleteme", Guid.NewGuid().ToString(), "abcdefgh.xyz", "PoshGit_0ld", "IgnoreTemplates_0ld", "TutorialRepository_0ld" };
+                var kept = new[] { "IgnoreTemplates_d0aa732a2b4666b3029e2320f1a06cd39e99c9fc", "Projects" };
+                foreach (var name in leftovers.Concat(kept))
+                    Directory.CreateDirectory(Path.Combine(root, name, "inner"));
+
+                // The start-up step over the clean-up services of the program's container; the
+                // container can't give the start-up manager itself, as two of its imports need WPF.
+                using (var container = GitHub.AppStartup.Bootstrapper.CreateContainer())
+                {
+                    new StartupManager(null, null, null, null, null, null, null, null, null, null, null, null, null,
+                        new Lazy<CleanupManager>(container.GetExportedValue<CleanupManager>), null).CleanupDeletedDirectories();
+                    Func<string[]> left = () => Directory.GetDirectories(root).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToArray();
+                    SpinWait.SpinUntil(() => left().SequenceEqual(kept), TimeSpan.FromSeconds(10));
+                    Assert.Equal(kept, left());
                 }
             }
             finally

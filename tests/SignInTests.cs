@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using GitHub.Api;
 using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Helpers;
+using GitHub.IO;
 using GitHub.Models;
+using GitHub.PortableGit.Helpers;
 using GitHub.ViewModels;
 using HostingService;
 using Octokit;
@@ -19,7 +23,8 @@ using Xunit;
 namespace GitHub.Tests
 {
     // Signing in to and out of the public service and an enterprise server (jobs C: sign in, two-factor
-    // prompt, sign out; E3: the accounts' repositories listed for cloning; publishing under a taken name)
+    // prompt, sign out; E3: the accounts' repositories listed for cloning; publishing under a taken name;
+    // B: the post-login tasks)
     // through RepositoryHosts and the sign-in view models, against stand-in servers on 127.0.0.1. The
     // public service is the stand-in at GITHUB_HOST_URL (./test.sh sets it).
     public class SignInTests : IDisposable
@@ -59,7 +64,7 @@ namespace GitHub.Tests
             var folder = Path.Combine(root, name);
             Directory.CreateDirectory(folder);
             var data = new ServiceData();
-            data.Users.Add(new UserRecord { Login = "octo", Password = "secret", Email = "octo@example.com", PrivateRepos = 1 });
+            data.Users.Add(new UserRecord { Login = "octo", Password = "secret", Name = "Octo Cat", Email = "octo@example.com", PrivateRepos = 1 });
             data.Users.Add(new UserRecord { Login = "guard", Password = "pw", TwoFactor = "sms", TwoFactorCode = "123456" });
             data.Organizations.Add(new OrganizationRecord { Login = "acme", Members = { "octo" }, PrivateRepos = 5 });
             data.Save(Path.Combine(folder, "data.json"));
@@ -234,6 +239,53 @@ namespace GitHub.Tests
             }
             Assert.IsType<PublishRepositoryUserError>(shown);
             Assert.Contains("already a repository with this name", shown.ErrorCauseOrResolution);
+        }
+
+        [Fact]
+        public async Task SignInFillsTheBlankGitNameAndEmailFromTheAccountMendsTheGitConfigAndSetsUpSsh()
+        {
+            // git's global (and XDG and system) configuration in the test's folder, not the user's.
+            var home = Path.Combine(root, "home");
+            var gitConfigFile = Path.Combine(home, ".gitconfig");
+            Directory.CreateDirectory(home);
+            File.WriteAllText(gitConfigFile, "[http]\n\tproxy = \n");
+            var levels = new[] { LibGit2Sharp.ConfigurationLevel.Global, LibGit2Sharp.ConfigurationLevel.Xdg, LibGit2Sharp.ConfigurationLevel.System };
+            foreach (var level in levels)
+                LibGit2Sharp.GlobalSettings.SetConfigSearchPaths(level, home);
+            try
+            {
+                var hosts = StartHosts();
+                var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
+                var configs = new ConfigurationFactory(new PortableGitManager(os, new ProgramInfo(), new ZipFileArchive()), os);
+                var sshSetUps = new List<IApiClient>();
+                var ssh = WorkspaceJobTests.Fake.Of<IGitHubSshManager>(("InitializeAndStartSshAgent", args =>
+                {
+                    sshSetUps.Add((IApiClient)args[0]);
+                    return Observable.Return(Unit.Default);
+                }));
+                var app = WorkspaceJobTests.Fake.Of<IAppContext>();
+                var initializer = new ApplicationShellInitializer(new DashboardAccountsListViewModel(hosts, app), ssh,
+                    new GitConfigSanitizer(configs), new GitConfig(new KeyedOperationQueue(), configs), app);
+                var gitEnsured = 0;
+                initializer.SetupPostLoginHandler(() => { gitEnsured++; return Observable.Return(Unit.Default); });
+                Assert.Equal(0, gitEnsured);
+
+                Assert.Equal(AuthenticationResult.Success, await hosts.GitHubHost.LogIn("octo", "secret"));
+
+                Assert.True(SpinWait.SpinUntil(() => !File.ReadAllText(gitConfigFile).Contains("proxy"), TimeSpan.FromSeconds(10)));
+                Assert.Equal(1, gitEnsured);
+                Assert.Same(hosts.GitHubHost.ApiClient, sshSetUps.Single());
+                using (var config = configs.CreateGlobalConfiguration())
+                {
+                    Assert.Equal("Octo Cat", config.GetValueOrDefault<string>("user.name"));
+                    Assert.Equal("octo@example.com", config.GetValueOrDefault<string>("user.email"));
+                }
+            }
+            finally
+            {
+                foreach (var level in levels)
+                    LibGit2Sharp.GlobalSettings.SetConfigSearchPaths(level, null);
+            }
         }
 
         sealed class Browser : IBrowser
