@@ -5,9 +5,11 @@ using System.Reactive.Linq;
 using System.Runtime.Serialization;
 using Akavache;
 using Akavache.Sqlite3;
+using GitHub.Api;
 using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Helpers;
+using GitHub.IO;
 using GitHub.Models;
 using ReactiveUI;
 using Xunit;
@@ -15,7 +17,8 @@ using Xunit;
 namespace GitHub.Tests
 {
     // Caches and settings (jobs: credential helper, log in from cached credentials, config, source list
-    // layout kept between runs, mentions cache): what is stored comes back in the next session.
+    // layout kept between runs, mentions cache, migrate old caches): what is stored comes back in the
+    // next session.
     public class CacheTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "caches-" + Guid.NewGuid().ToString("N"));
@@ -121,6 +124,40 @@ namespace GitHub.Tests
                 // Stale: the cached value, then the fresh one, stored this time with no lifetime left.
                 Assert.Equal(new[] { "v1", "v2" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.Zero, TimeSpan.Zero).ToList().Wait());
                 Assert.Equal(new[] { "v3" }, cache.GetAndRefreshObject("members", fetch, TimeSpan.FromHours(1), TimeSpan.FromDays(1)).ToList().Wait());
+            }
+        }
+
+        // Migrate old caches (job B, the start-up's PrepareUserSettings step): the shared caches of an
+        // older version become the public host's, and its cached repositories get the host's address.
+        [Fact]
+        public void OldSharedCachesMoveToThePublicHostWhoseRepositoriesGetItsAddress()
+        {
+            var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            // Mono takes the local application data folder from XDG_DATA_HOME.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+            var blobs = new TempBlobCacheFactory(PersistentBlobCache.ApplicationDataPath);
+            try
+            {
+                using (var old = new SharedCache(blobs))
+                {
+                    old.UserAccount.InsertObject(typeof(GitHubRepositoryModel[]).FullName, new[] { new GitHubRepositoryModel { Id = 7, Name = "mine" } }).Wait();
+                    old.LocalMachine.InsertObject("layout", 300).Wait();
+                }
+
+                using (var shared = new SharedCache(blobs))
+                using (var hostCaches = new HostCacheFactory(blobs))
+                    new SharedCacheMigrator(hostCaches, new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo())), shared).Migrate();
+
+                using (var host = new HostCacheFactory(blobs).Create(HostAddress.GitHubDotComHostAddress))
+                {
+                    var repository = host.UserAccount.GetObjectAsync<GitHubRepositoryModel[]>(typeof(GitHubRepositoryModel[]).FullName).Wait().Single();
+                    Assert.Equal(new object[] { 7, "mine", GitHubClient.GitHubDotComApiBaseUri }, new object[] { repository.Id, repository.Name, repository.HostUri });
+                    Assert.Equal(300, host.LocalMachine.GetObjectAsync<int>("layout").Wait());
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
             }
         }
 

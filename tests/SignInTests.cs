@@ -1,16 +1,27 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using GitHub.Api;
 using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Helpers;
+using GitHub.IO;
 using GitHub.Models;
+using GitHub.Models.Repositories;
+using GitHub.Plugins;
+using GitHub.Services;
 using GitHub.ViewModels;
 using HostingService;
+using Microsoft.Win32;
 using Octokit;
 using ReactiveUI;
 using ReactiveUI.Xaml;
@@ -19,9 +30,10 @@ using Xunit;
 namespace GitHub.Tests
 {
     // Signing in to and out of the public service and an enterprise server (jobs C: sign in, two-factor
-    // prompt, sign out; E3: the accounts' repositories listed for cloning; publishing under a taken name)
-    // through RepositoryHosts and the sign-in view models, against stand-in servers on 127.0.0.1. The
-    // public service is the stand-in at GITHUB_HOST_URL (./test.sh sets it).
+    // prompt, sign out; E3: the accounts' repositories listed for cloning; publishing under a taken name;
+    // B: an added repository takes its details from the signed-in host and is registered with Visual
+    // Studio's Team Explorer) through RepositoryHosts and the sign-in view models, against stand-in
+    // servers on 127.0.0.1. The public service is the stand-in at GITHUB_HOST_URL (./test.sh sets it).
     public class SignInTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "signin-" + Guid.NewGuid().ToString("N"));
@@ -234,6 +246,62 @@ namespace GitHub.Tests
             }
             Assert.IsType<PublishRepositoryUserError>(shown);
             Assert.Contains("already a repository with this name", shown.ErrorCauseOrResolution);
+        }
+
+        // Register added repos with Team Explorer (job B): the source list hands the added repository
+        // to the plugin manager's handlers; one writes it under each installed IDE version's key in
+        // the current user's registry (Mono keeps it under the home folder), the other fills in what
+        // the signed-in host knows of it.
+        [Fact]
+        public async Task AddedRepositoryIsRegisteredWithTeamExplorerAndTakesItsDetailsFromTheHost()
+        {
+            var hosts = StartHosts();
+            await hosts.GitHubHost.LogIn("octo", "secret");
+            await hosts.GitHubHost.ApiClient.CreateRepository(new GitHubRepository("mine", null, false, true, true, true), "octo", true);
+            var work = Path.Combine(root, "mine");
+            using (var repository = new LibGit2Sharp.Repository(LibGit2Sharp.Repository.Init(work)))
+                repository.Network.Remotes.Add("origin", dotCom.BaseUri + "octo/mine.git");
+            LibGit2Sharp.Repository.Init(Path.Combine(root, "local"));
+            const string ide = @"Software\Microsoft\VisualStudio";
+            const string installed = ide + @"\12.0\TeamFoundation\GitSourceControl\Repositories";
+            // As an installed 12.0 would have it; the outermost key made here goes again afterwards.
+            var created = new[] { @"Software\Microsoft", ide, ide + @"\12.0" }.First(k => Registry.CurrentUser.OpenSubKey(k) == null);
+            Registry.CurrentUser.CreateSubKey(installed).Dispose();
+            try
+            {
+                var appContext = WorkspaceJobTests.Fake.Of<IAppContext>();
+                var parts = new CompositionContainer(new TypeCatalog(typeof(PluginManager), typeof(TeamExplorerRepositoryHandler), typeof(GitHubRepositoryHandler), typeof(WindowsRegistry)));
+                parts.ComposeExportedValue<IRepositoryHosts>(hosts);
+                parts.ComposeExportedValue(appContext);
+                var tracked = new TrackedRepositories(WorkspaceJobTests.Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(Unit.Default))));
+                var sourceList = new SourceList(new RepositoryModelFactory(appContext, new RepositoryFactory()), tracked, new RepositoryDiscoverer(),
+                    new Lazy<ISourceListViewModel>(() => WorkspaceJobTests.Fake.Of<ISourceListViewModel>()), new Lazy<IAddOrCreatePopupViewModel>(() => null),
+                    new Lazy<IDashboardViewModel>(() => null),
+                    new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo())), parts.GetExportedValue<IPluginManager>(), new MessageBus());
+
+                // As for several folders at once (welcome wizard, scan, drop); the dashboard (a WPF
+                // type) is not needed on that path.
+                await sourceList.AddRepositories(new[] { work, Path.Combine(root, "local") });
+
+                // The key is the SHA-1 of the lower-case path in UTF-16, as the IDE names it.
+                var key = BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.Unicode.GetBytes(work.ToLowerInvariant()))).Replace("-", "");
+                using (var entry = Registry.CurrentUser.OpenSubKey(installed + @"\" + key))
+                    Assert.Equal(new object[] { "mine", work + Path.DirectorySeparatorChar }, new[] { entry.GetValue("Name"), entry.GetValue("Path") });
+                using (var list = Registry.CurrentUser.OpenSubKey(installed))
+                {
+                    Assert.Equal(2, list.GetSubKeyNames().Length);
+                    Assert.Equal("1", list.GetValue("RefreshList").ToString());
+                }
+                Assert.Null(Registry.CurrentUser.OpenSubKey(ide + @"\11.0"));
+                var added = tracked.Repositories.Single(r => r.Name == "mine");
+                Assert.True(SpinWait.SpinUntil(() => added.IsHosted, TimeSpan.FromSeconds(30)));
+                Assert.Equal("octo", added.Owner);
+                Assert.Same(hosts.GitHubHost, added.RepositoryHost);
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(created, false);
+            }
         }
 
         sealed class Browser : IBrowser
