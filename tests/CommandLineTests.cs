@@ -164,7 +164,7 @@ namespace GitHub.Tests
             Directory.CreateDirectory(Path.Combine(root, "service"));
             data.Save(Path.Combine(root, "service", "data.json"));
             var shellScript = Path.Combine(root, "shell.sh");
-            File.WriteAllText(shellScript, "#!/bin/sh\npwd > \"$0.out\"\n");
+            File.WriteAllText(shellScript, "#!/bin/sh\npwd > \"$0.tmp\" && mv \"$0.tmp\" \"$0.out\"\n");
             Process.Start("chmod", "+x " + shellScript).WaitForExit();
             var repository = Path.Combine(root, "repo");
             Directory.CreateDirectory(repository);
