@@ -342,7 +342,9 @@ namespace GitHub.Tests
                 }
                 Assert.Null(Registry.CurrentUser.OpenSubKey(ide + @"\11.0"));
                 var added = tracked.Repositories.Single(r => r.Name == "mine");
-                Assert.True(SpinWait.SpinUntil(() => added.IsHosted, TimeSpan.FromSeconds(30)));
+                // The host is the last detail filled in.
+                Assert.True(SpinWait.SpinUntil(() => added.RepositoryHost != null, TimeSpan.FromSeconds(30)));
+                Assert.True(added.IsHosted);
                 Assert.Equal("octo", added.Owner);
                 Assert.Same(hosts.GitHubHost, added.RepositoryHost);
             }
