@@ -173,6 +173,25 @@ namespace GitHub.Tests
             Assert.False(dialog.IsShowing);
         }
 
+        // The signed-in account in the options (jobs C: manage plan, sign out): its plan use is shown, Manage
+        // opens the account's billing page and Sign out signs the host out.
+        [Fact]
+        public async Task SignedInAccountShowsItsPlanOpensBillingAndSignsOut()
+        {
+            var hosts = StartHosts();
+            await hosts.GitHubHost.LogIn("octo", "secret");
+            var services = new Dictionary<Type, object> { { typeof(IRepositoryHosts), hosts }, { typeof(IBrowser), new Browser(opened) } };
+            var account = new LoggedInUserViewModel(WorkspaceJobTests.Fake.Of<IAppContext>(("GetService", args => services[(Type)args[0]])), hosts.GitHubHost);
+
+            Assert.Equal("octo", account.Username);
+            Assert.Contains("of 1", account.PlanDescription);
+            account.ManageCommand.Execute(null);
+            Assert.Equal(new Uri(dotCom.BaseUri, "account/billing"), opened.Single());
+
+            account.LogoutCommand.Execute(null);
+            Assert.True(SpinWait.SpinUntil(() => !hosts.GitHubHost.IsLoggedIn, TimeSpan.FromSeconds(10)));
+        }
+
         [Fact]
         public async Task EnterpriseServerIsProbedSignedInToRememberedAndSignedOutOf()
         {
