@@ -32,8 +32,9 @@ using GitHub.UI;
 namespace GitHub.ViewModels
 {
     [Export(typeof(IDashboardViewModel))]
+    [Export(typeof(IRepositoryViewModelSelection))]
     [PartCreationPolicy(CreationPolicy.Shared)]
-    public class DashboardViewModel : ReactiveConductor<IScreen>, IHandle<ApplicationActivatedEvent>, IDashboardViewModel
+    public class DashboardViewModel : ReactiveConductor<IScreen>, IHandle<ApplicationActivatedEvent>, IDashboardViewModel, IRepositoryViewModelSelection
     {
         readonly IPresentationLocator presentationLocator;
         readonly IAppContext appContext;
