@@ -341,13 +341,7 @@ namespace GitHub.Tests
         [Fact]
         public void LocalRepositoryIsPublishedToTheHost()
         {
-            var host = SignedInHost();
-            // git asks the program's credential helper for the signed-in account; here a helper gives it.
-            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
-
-            // As the publish popup does: the current branch, a new repository for the signed-in user.
-            var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
-            repository.PublishToHost(host, branch, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
+            var host = Published();
 
             var bare = Path.Combine(root, "server", "repositories", "octo", "work.git");
             Assert.Equal(Git(work, "rev-parse HEAD"), Git(bare, "rev-parse master"));
@@ -358,10 +352,8 @@ namespace GitHub.Tests
         [Fact]
         public void PullRequestIsCreatedForTheBranchAfterPushingIt()
         {
-            var host = SignedInHost();
-            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
+            var host = Published();
             var nothing = (IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy();
-            repository.PublishToHost(host, new OldBranchModel(nothing) { Name = "master" }, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
             Git(work, "checkout -q -b feature");
             Write("f.txt", "f\n");
             Git(work, "add -A");
@@ -392,10 +384,7 @@ namespace GitHub.Tests
         [Fact]
         public void SelectingAHostedRepositoryPrefetchesWhoCanBeMentioned()
         {
-            var host = SignedInHost();
-            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
-            var nothing = (IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy();
-            repository.PublishToHost(host, new OldBranchModel(nothing) { Name = "master" }, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
+            var host = Published();
             var tracked = new TrackedRepositories(WorkspaceJobTests.Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(System.Reactive.Unit.Default))));
             tracked.Merge(repository).Wait();
             var menu = new SourceListContextMenu(WorkspaceJobTests.Fake.Of<IGitShellLauncher>(), WorkspaceJobTests.Fake.Of<IBrowser>(), tracked);
@@ -407,6 +396,19 @@ namespace GitHub.Tests
             server.Dispose();
             server = null;
             Assert.Equal(new[] { "octo" }, new MentionsCache().RetrieveUsers(repository).Wait().Select(user => user.Name));
+        }
+
+        // The work repository published to the signed-in public service as octo/work.
+        IRepositoryHost Published()
+        {
+            var host = SignedInHost();
+            // git asks the program's credential helper for the signed-in account; here a helper gives it.
+            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
+
+            // As the publish popup does: the current branch, a new repository for the signed-in user.
+            var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
+            repository.PublishToHost(host, branch, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
+            return host;
         }
 
         // The public service (the stand-in at GITHUB_HOST_URL, ./test.sh sets it) signed in to as octo.
