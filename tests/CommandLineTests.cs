@@ -52,6 +52,8 @@ namespace GitHub.Tests
             Assert.Equal(repository, run.Handler.RepositoryToOpen);
             Assert.Equal("RepositoryToOpen:" + repository, run.Forwarded);
             Assert.Null(Run(null, "--p=" + root).Handler.RepositoryToOpen);
+            // A restart after a crash or an update adds its own flags, which change nothing.
+            Assert.Equal(repository, Run(null, "--justdied", "/restarted", "--cd=" + Path.Combine(root, "work"), "repo").Handler.RepositoryToOpen);
         }
 
         [Fact]
@@ -64,6 +66,7 @@ namespace GitHub.Tests
             Assert.Equal("git@codehost.example:owner/repo.git", (string)Run(null, "-u=github-windows://openRepo/git@codehost.example:owner/repo.git").Handler.RepoUrlToClone);
             Assert.Null(Run(null, "-u=github-windows://openRepo/file:///srv/repo").Handler.RepoUrlToClone);
             Assert.Null(Run(null, "-u=github-windows://openRepo/https://codehost.example/owner/repo", "--p=" + root).Handler.RepoUrlToClone);
+            Assert.Equal("https://codehost.example/owner/repo", (string)Run(null, "/restarted", "-u=github-windows://openRepo/https://codehost.example/owner/repo").Handler.RepoUrlToClone);
         }
 
         [Fact]
