@@ -257,7 +257,7 @@ namespace GitHub.Tests
         }
 
         [Fact]
-        public void SourceListFiltersByNameSelectsAndItsMenuRemovesTheRepository()
+        public void SourceListFiltersByNameSelectsAndItsMenuOpensTheGitShellAndRemovesTheRepository()
         {
             var tools = Path.Combine(root, "tools");
             Git(root, "init -q tools");
@@ -265,7 +265,8 @@ namespace GitHub.Tests
             var tracked = new TrackedRepositories(Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(Unit.Default))));
             tracked.Merge(repository).Wait();
             tracked.Merge(toolsModel).Wait();
-            var menu = new SourceListContextMenu(Fake.Of<IGitShellLauncher>(), Fake.Of<IBrowser>(), tracked);
+            string shellFolder = null;
+            var menu = new SourceListContextMenu(Fake.Of<IGitShellLauncher>(("StartDefaultShell", args => shellFolder = (string)args[0])), Fake.Of<IBrowser>(), tracked);
             var sourceList = new SourceListViewModel(tracked, menu, Fake.Of<ISharedCache>(), new GitHub.Cache.IAutoCompleteSourceCache[0]);
 
             sourceList.FilterText = "TOO";
@@ -277,6 +278,8 @@ namespace GitHub.Tests
             Assert.Same(toolsModel, sourceList.SelectedRepository);
 
             menu.SelectedRepositoryViewModel = sourceList.SelectedRepositoryItem;
+            menu.Items.Single(i => i.Name == "Open in Git Shell").Execute();
+            Assert.Equal(tools, shellFolder?.TrimEnd(Path.DirectorySeparatorChar));
             menu.Items.Single(i => i.Name == "Remove").Execute();
 
             Assert.Equal(new[] { repository }, tracked.Repositories);
