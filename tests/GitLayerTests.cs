@@ -338,15 +338,29 @@ namespace GitHub.Tests
             Assert.Equal(Git(seed, "rev-parse HEAD"), Git(clone, "rev-parse HEAD"));
         }
 
+        // Publish (job F12) from the publish form: the name is made safe, the repository is created for the
+        // signed-in account, the current branch is pushed there, and the form is cleared.
         [Fact]
-        public void LocalRepositoryIsPublishedToTheHost()
+        public void LocalRepositoryIsPublishedToTheHostUnderItsSafeName()
         {
-            var host = Published();
+            var host = SignedInHost();
+            // git asks the program's credential helper for the signed-in account; here a helper gives it.
+            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
+            var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
+            var workspace = WorkspaceJobTests.Fake.Of<IRepositoryViewModel>(("get_Model", _ => repository), ("get_HidePopups", _ => ReactiveCommand.Create()),
+                ("get_Branches", _ => WorkspaceJobTests.Fake.Of<IBranchesViewModel>(("get_CurrentBranch", __ => branch))),
+                ("get_History", _ => WorkspaceJobTests.Fake.Of<IHistoryViewModel>(("get_Commits", __ => new CommitListViewModel()))));
+            var form = new PublishToHostViewModel(workspace, host, (IBrowser)new NullObject(typeof(IBrowser)).GetTransparentProxy());
 
-            var bare = Path.Combine(root, "server", "repositories", "octo", "work.git");
+            form.RepositoryName = "my work";
+            Assert.Equal("Will be published as my-work", form.RepositoryNameWarningText);
+            form.PublishRepository.ExecuteAsync().Wait();
+
+            var bare = Path.Combine(root, "server", "repositories", "octo", "my-work.git");
             Assert.Equal(Git(work, "rev-parse HEAD"), Git(bare, "rev-parse master"));
-            Assert.Equal(new[] { new Uri(server.BaseUri, "octo/work.git").ToString() }, Git(work, "remote get-url origin"));
+            Assert.Equal(new[] { new Uri(server.BaseUri, "octo/my-work.git").ToString() }, Git(work, "remote get-url origin"));
             Assert.Same(host, repository.RepositoryHost);
+            Assert.Null(form.RepositoryName);
         }
 
         [Fact]
