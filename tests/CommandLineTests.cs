@@ -202,8 +202,9 @@ namespace GitHub.Tests
             }
             finally
             {
+                // The agent that the set-up started ends with its socket.
                 if (Environment.GetEnvironmentVariable("SSH_AGENT_PID") != null)
-                    Process.GetProcessById(int.Parse(Environment.GetEnvironmentVariable("SSH_AGENT_PID"))).Kill();
+                    Process.Start(new ProcessStartInfo("ssh-agent", "-k") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
                 foreach (var variable in agentVariables)
                     Environment.SetEnvironmentVariable(variable.Key, variable.Value);
             }
