@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using System.Reactive.Linq;
 using System.Text;
 using Akavache;
-using GitHub.Api;
 using GitHub.Cache;
 using GitHub.Helpers;
 using GitHub.IO;
@@ -16,7 +15,6 @@ using GitHub.Models;
 using GitHub.PortableGit.Helpers;
 using GitHub.Shells;
 using GitHub.Threading;
-using HostingService;
 using ReactiveUI;
 using Xunit;
 
@@ -162,30 +160,24 @@ namespace GitHub.Tests
         {
             var agentVariables = new[] { "SSH_AUTH_SOCK", "SSH_AGENT_PID" }.ToDictionary(name => name, Environment.GetEnvironmentVariable);
             Environment.SetEnvironmentVariable("SSH_AUTH_SOCK", null);
-            var data = new ServiceData();
-            data.Users.Add(new UserRecord { Login = "octo", Password = "secret" });
-            Directory.CreateDirectory(Path.Combine(root, "service"));
-            data.Save(Path.Combine(root, "service", "data.json"));
             var shellScript = Path.Combine(root, "shell.sh");
             File.WriteAllText(shellScript, "#!/bin/sh\npwd > \"$0.tmp\" && mv \"$0.tmp\" \"$0.out\"\n");
             Process.Start("chmod", "+x " + shellScript).WaitForExit();
             var repository = Path.Combine(root, "repo");
             Directory.CreateDirectory(repository);
 
-            using (var server = new HostingServer(Path.Combine(root, "service"), HostAddress.GitHubDotComHostAddress.WebUri.Port))
-            using (var cache = new SharedCache(new CacheTests.TempBlobCacheFactory(Path.Combine(root, "hosts"))))
+            var started = GitLayerTests.SignInToPublicService(root);
+            var hosts = started.Hosts;
+            using (started.Server)
+            using (started.Cache)
             try
             {
-                server.Start();
                 var os = new OperatingSystemFacade(new FakeEnvironment(new string[0], root));
                 var portableGit = new PortableGitManager(os, new ProgramInfo(), new ZipFileArchive());
-                var loginCache = new LoginCache(cache);
-                var hosts = new RepositoryHosts(new RepositoryHostFactory(new ApiClientFactory(), new HostCacheFactory(new CacheTests.TempBlobCacheFactory(Path.Combine(root, "hosts"))), loginCache, null), cache, loginCache);
-                hosts.GitHubHost.LogIn("octo", "secret").Wait();
                 var sshManager = new GitHubSshManager(new SshKeyHelper(os, portableGit), portableGit);
                 var shells = new CompositionContainer(new TypeCatalog(typeof(GitShellLauncher), typeof(PowerShell), typeof(CustomShell), typeof(ProcessLocator)));
                 shells.ComposeExportedValue<IOperatingSystem>(os);
-                shells.ComposeExportedValue<IUserSettingsModel>(new UserSettingsModel(cache) { DefaultGitShell = "Custom", CustomShell = shellScript });
+                shells.ComposeExportedValue<IUserSettingsModel>(new UserSettingsModel(started.Cache) { DefaultGitShell = "Custom", CustomShell = shellScript });
                 shells.ComposeExportedValue(WorkspaceJobTests.Fake.Of<IUsageTracker>());
                 services = new object[] { hosts, sshManager, shells.GetExportedValue<IGitShellLauncher>() };
 

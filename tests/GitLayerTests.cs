@@ -425,22 +425,32 @@ namespace GitHub.Tests
             return host;
         }
 
-        // The public service (the stand-in at GITHUB_HOST_URL, ./test.sh sets it) signed in to as octo.
         IRepositoryHost SignedInHost()
+        {
+            var started = SignInToPublicService(root);
+            server = started.Server;
+            sharedCache = started.Cache;
+            hosts = started.Hosts;
+            return hosts.GitHubHost;
+        }
+
+        // The public service (the stand-in at GITHUB_HOST_URL, ./test.sh sets it) with its data in the
+        // folder's "server", and the program's hosts with their caches in its "caches", signed in to as octo.
+        internal static (HostingServer Server, SharedCache Cache, RepositoryHosts Hosts) SignInToPublicService(string root)
         {
             var folder = Path.Combine(root, "server");
             Directory.CreateDirectory(folder);
             var data = new ServiceData();
             data.Users.Add(new UserRecord { Login = "octo", Password = "secret", Email = "octo@example.com" });
             data.Save(Path.Combine(folder, "data.json"));
-            server = new HostingServer(folder, HostAddress.GitHubDotComHostAddress.WebUri.Port);
+            var server = new HostingServer(folder, HostAddress.GitHubDotComHostAddress.WebUri.Port);
             server.Start();
             var blobCaches = new CacheTests.TempBlobCacheFactory(Path.Combine(root, "caches"));
-            sharedCache = new SharedCache(blobCaches);
+            var sharedCache = new SharedCache(blobCaches);
             var loginCache = new LoginCache(sharedCache);
-            hosts = new RepositoryHosts(new RepositoryHostFactory(new ApiClientFactory(), new HostCacheFactory(blobCaches), loginCache, null), sharedCache, loginCache);
+            var hosts = new RepositoryHosts(new RepositoryHostFactory(new ApiClientFactory(), new HostCacheFactory(blobCaches), loginCache, null), sharedCache, loginCache);
             Assert.Equal(AuthenticationResult.Success, hosts.GitHubHost.LogIn("octo", "secret").Wait());
-            return hosts.GitHubHost;
+            return (server, sharedCache, hosts);
         }
 
         // As the sync button does: pull with rebase (a conflict aborts it and merges), then push.
