@@ -204,18 +204,17 @@ namespace GitHub.Tests
             }
         }
 
-        // Opens the cache files under the test's temp folder instead of the application-data folder.
         // Staff mode (job B): toggled on, it is kept for the next start, and it counts only while a staff
         // account is signed in.
         [Fact]
         public void StaffModeIsKeptForTheNextStartAndCountsOnlyForASignedInStaffAccount()
         {
             var factory = new TempBlobCacheFactory(root);
-            Func<bool, GitHub.ViewModels.IDashboardAccountsListViewModel> accounts = isStaff => WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IDashboardAccountsListViewModel>(
-                ("get_GitHubHost", _ => WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IDashboardHostTileViewModel>(("get_Model", __ => WorkspaceJobTests.Fake.Of<IRepositoryHost>(
+            Func<bool, IDashboardAccountsListViewModel> accounts = isStaff => WorkspaceJobTests.Fake.Of<IDashboardAccountsListViewModel>(
+                ("get_GitHubHost", _ => WorkspaceJobTests.Fake.Of<IDashboardHostTileViewModel>(("get_Model", __ => WorkspaceJobTests.Fake.Of<IRepositoryHost>(
                     ("get_IsLoggedIn", ___ => true), ("get_User", ___ => WorkspaceJobTests.Fake.Of<IAccount>(("get_IsGitHubStaff", ____ => isStaff))))))));
-            Func<SharedCache, bool, GitHub.ViewModels.FeaturePreview> start = (cache, isStaff) => new GitHub.ViewModels.FeaturePreview(
-                WorkspaceJobTests.Fake.Of<GitHub.ViewModels.IAppContext>(("GetService", args => (Type)args[0] == typeof(ISharedCache) ? cache : (object)accounts(isStaff))));
+            Func<SharedCache, bool, FeaturePreview> start = (cache, isStaff) => new FeaturePreview(
+                WorkspaceJobTests.Fake.Of<IAppContext>(("GetService", args => (Type)args[0] == typeof(ISharedCache) ? cache : (object)accounts(isStaff))));
 
             using (var cache = new SharedCache(factory))
             {
@@ -232,6 +231,7 @@ namespace GitHub.Tests
             }
         }
 
+        // Opens the cache files under the test's temp folder instead of the application-data folder.
         internal sealed class TempBlobCacheFactory : IBlobCacheFactory
         {
             readonly string root;
