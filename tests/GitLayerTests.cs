@@ -343,9 +343,7 @@ namespace GitHub.Tests
         [Fact]
         public void LocalRepositoryIsPublishedToTheHostUnderItsSafeName()
         {
-            var host = SignedInHost();
-            // git asks the program's credential helper for the signed-in account; here a helper gives it.
-            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
+            var host = SignedInToPush();
             var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
             var workspace = WorkspaceJobTests.Fake.Of<IRepositoryViewModel>(("get_Model", _ => repository), ("get_HidePopups", _ => ReactiveCommand.Create()),
                 ("get_Branches", _ => WorkspaceJobTests.Fake.Of<IBranchesViewModel>(("get_CurrentBranch", __ => branch))),
@@ -415,13 +413,18 @@ namespace GitHub.Tests
         // The work repository published to the signed-in public service as octo/work.
         IRepositoryHost Published()
         {
-            var host = SignedInHost();
-            // git asks the program's credential helper for the signed-in account; here a helper gives it.
-            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
-
+            var host = SignedInToPush();
             // As the publish popup does: the current branch, a new repository for the signed-in user.
             var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
             repository.PublishToHost(host, branch, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
+            return host;
+        }
+
+        IRepositoryHost SignedInToPush()
+        {
+            var host = SignedInHost();
+            // git asks the program's credential helper for the signed-in account; here a helper gives it.
+            Git(work, "config credential.helper \"!f() { echo username=octo; echo password=secret; }; f\"");
             return host;
         }
 

@@ -16,9 +16,9 @@ using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.IO;
 using GitHub.Models;
-using GitHub.PortableGit.Helpers;
 using GitHub.Models.Repositories;
 using GitHub.Plugins;
+using GitHub.PortableGit.Helpers;
 using GitHub.Services;
 using GitHub.ViewModels;
 using HostingService;
@@ -34,7 +34,8 @@ namespace GitHub.Tests
     // prompt, sign out; E3: the accounts' repositories listed for cloning; publishing under a taken name;
     // B: the post-login tasks; an added repository takes its details from the signed-in host and is
     // registered with Visual Studio's Team Explorer) through RepositoryHosts and the sign-in view models,
-    // against stand-in servers on 127.0.0.1. The public service is the stand-in at GITHUB_HOST_URL (./test.sh sets it).
+    // against stand-in servers on 127.0.0.1. The public service is the stand-in at GITHUB_HOST_URL
+    // (./test.sh sets it).
     public class SignInTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "signin-" + Guid.NewGuid().ToString("N"));
