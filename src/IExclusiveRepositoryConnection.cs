@@ -139,6 +139,8 @@ namespace GitHub
         /// </summary>
         IObservable<Unit> AbortMerge();
 
+        IObservable<Unit> AbortRebaseOrMerge();
+
         IObservable<Unit> SetRemoteOriginUrl(UriString url);
 
         IObservable<Unit> FixUpBadProxyConfig();

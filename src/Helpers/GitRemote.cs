@@ -124,7 +124,7 @@ namespace GitHub.Helpers
                 mergeInsteadOfRebase = true;
 
                 return queue.EnqueueObservableOperation(remoteKeyPrefix + repository.LocalDotGitPath,
-                        () => localGit.AbortRebaseOrMerge(repository))
+                        () => repository.CreateExclusiveConnection(conn => conn.AbortRebaseOrMerge()))
                     .SelectMany(_ => doSync);
             });
         }

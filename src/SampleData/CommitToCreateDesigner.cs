@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;
 using GitHub.Models;
+using GitHub.RepositoryConnections;
 using GitHub.ViewModels;
 using ReactiveUI;
 
@@ -11,7 +12,7 @@ namespace GitHub.SampleData
     /// Design-time pending commit with five changed files that cover the unchanged, renamed, new
     /// and deleted states.
     /// </summary>
-    public class CommitToCreateDesigner : ReactiveObject, ICommitToCreate
+    public class CommitToCreateDesigner : ReactiveObject, ICommitToCreate, ICommitIdentity
     {
         public CommitToCreateDesigner(IRepositoryViewModel repositoryViewModel)
         {
@@ -47,10 +48,10 @@ namespace GitHub.SampleData
         }
 
         public int ParentCount { get; private set; }
-        public string Sha { get; private set; }
+        public Sha Sha { get; private set; }
         public IRepositoryViewModel RepositoryViewModel { get; private set; }
         public IRepositoryModel Repository { get; private set; }
-        public FileCollection Files { get; private set; }
+        public IReadOnlyList<IStageable> Files { get; private set; }
         public bool CanCreateCommit { get; private set; }
         public FilesContextMenu ContextMenu { get; set; }
         public bool HasChangesInWorkingDirectory { get; set; }

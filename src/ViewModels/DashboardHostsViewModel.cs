@@ -24,7 +24,7 @@ namespace GitHub.ViewModels
             Model = model;
             // Only github.com hosts get tiles; the local host and enterprise hosts are filtered
             // out before the derived collection is built.
-            HostTiles = model.Where(host => host.IsGitHubHost()).CreateDerivedCollection<IRepositoryHost, IDashboardHostTileViewModel>(host => new DashboardHostTileViewModel(host, appContext));
+            HostTiles = model.Where(host => host.IsGitHub).CreateDerivedCollection<IRepositoryHost, IDashboardHostTileViewModel>(host => new DashboardHostTileViewModel(host, appContext));
         }
 
         /// <inheritdoc/>

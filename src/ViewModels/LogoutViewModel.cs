@@ -20,9 +20,9 @@ namespace GitHub.ViewModels
             Ensure.ArgumentNotNull(appContext, "appContext");
 
             AppContext = appContext;
-            // Any host that IsGitHubHost does not accept is named as the enterprise service in the
+            // Any host that is not IsGitHub is named as the enterprise service in the
             // message.
-            string host = (AppContext.CurrentHost.IsGitHubHost()) ? "GitHub" : "GitHub:Enterprise";
+            string host = (AppContext.Get<IRepositoryHosts>().GitHubHost.IsGitHub) ? "GitHub" : "GitHub:Enterprise";
             LogoutMessage = String.Format(CultureInfo.InvariantCulture, "Are you sure you want to log out of your {0} account? By default your user data is cached so that you don't have to log in again the next time you run the app.", new object[] { host });
         }
 
@@ -42,7 +42,7 @@ namespace GitHub.ViewModels
         {
             // Blocks the calling thread until logout finishes. If LogOut fails, Wait throws and
             // the dialog stays open.
-            AppContext.CurrentHost.LogOut().Wait();
+            AppContext.Get<IRepositoryHosts>().GitHubHost.LogOut().Wait();
             TryClose(true);
         }
     }
