@@ -15,7 +15,6 @@ using System.Security;
 using System.Text;
 using GitHub.Extensions;
 using GitHub.IO;
-using IFile = GitHub.Models.IFile;
 using GitHub.Models;
 using GitHub.PortableGit.Helpers;
 using GitHub.ViewModels;
@@ -26,6 +25,7 @@ using File = System.IO.File;
 
 namespace GitHub.Helpers
 {
+    [Export(typeof(IGitClient))]
     public class Git : IGitClient
     {
         static readonly Logger log = LogManager.GetCurrentClassLogger();
@@ -264,14 +264,13 @@ namespace GitHub.Helpers
                 {
                     // Only files marked for inclusion are staged before the commit. Changes that
                     // were already staged in the index are committed too.
-                    Commands.Stage(repository, commit.Files.Items
+                    repository.Index.Stage(commit.Files.Items
                                                 .Where(p => p.IncludeInCommit)
                                                 .Select(f => f.RelativePath));
 
                     log.Info("Creating new commit with {0} file(s). {1}", commit.SelectedFileCount, commit.Message);
 
-                    var signature = repository.Config.BuildSignature(DateTimeOffset.Now);
-                    var newCommit = repository.Commit(commit.Message, signature, signature);
+                    var newCommit = repository.Commit(commit.Message);
                     return newCommit.ToCommitModel(commit.RepositoryViewModel);
                 }
             });
@@ -397,16 +396,16 @@ namespace GitHub.Helpers
                 {
                     // An empty repository has no HEAD to walk from, so an empty list is returned
                     // instead of querying.
-                    if (repository.Info.IsHeadUnborn)
+                    if (repository.Info.IsEmpty)
                     {
                         return Enumerable.Empty<ICommitModel>().ToArray();
                     }
 
-                    var f = new LibGit2Sharp.CommitFilter
+                    var f = new LibGit2Sharp.Filter
                     {
-                        SortBy = CommitSortStrategies.Time,
-                        IncludeReachableFrom = filter.IncludeGlob == null ? (object)filter.Include : repository.Refs.FromGlob(filter.IncludeGlob),
-                        ExcludeReachableFrom = filter.HideGlob == null ? (object)filter.Hide : repository.Refs.FromGlob(filter.HideGlob)
+                        SortBy = GitSortOptions.Time,
+                        Since = filter.IncludeGlob == null ? (object)filter.Include : repository.Refs.FromGlob(filter.IncludeGlob),
+                        Until = filter.HideGlob == null ? (object)filter.Hide : repository.Refs.FromGlob(filter.HideGlob)
                     };
             
                     return repository.Commits.QueryBy(f)
@@ -801,7 +800,7 @@ namespace GitHub.Helpers
                 using (var r = repositoryFactory.CreateRepository(repo.LocalDotGitPath))
                 {
                     var branch = r.Head;
-                    return new Tuple<string, string>(branch.FriendlyName, branch.CanonicalName);
+                    return new Tuple<string, string>(branch.Name, branch.CanonicalName);
                 }
             });
             return x.SelectMany(tuple =>

@@ -43,7 +43,7 @@ namespace GitHub.Models
             // nothing.
             return Observable.Start(() =>
             {
-                var host = RepositoryHosts.OnlyOrDefault(h => Url.Equals(h.ApiBaseUri));
+                var host = RepositoryHosts.OnlyOrDefault(h => Url.Equals(h.Address.ApiUri));
 
                 if (host != null)
                 {

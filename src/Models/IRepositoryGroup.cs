@@ -36,7 +36,7 @@ namespace GitHub.Models
         /// </summary>
         [SuppressMessage("Microsoft.Usage", "CA2227:CollectionPropertiesShouldBeReadOnly",
             Justification = "We'll fix this as we need to make changes.")]
-        ReactiveUI.ReactiveList<IRepositoryModel> Items { get; }
+        ReactiveUI.ReactiveCollection<IRepositoryModel> Items { get; }
         IRepositoryModel SelectedItem { get; set; }
 
         /// <summary>

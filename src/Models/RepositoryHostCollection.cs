@@ -1,6 +1,5 @@
 using Akavache;
 using GitHub.Api;
-using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Helpers;
 using GitHub.ViewModels;

@@ -1,5 +1,4 @@
 using GitHub.Api;
-using GitHub.Cache;
 using GitHub.Extensions;
 using GitHub.Extensions.Caliburn;
 using GitHub.Models;
