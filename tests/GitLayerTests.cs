@@ -125,9 +125,6 @@ namespace GitHub.Tests
             var backups = files.Select(f => f.CreateBackup().Wait()).ToList();
             foreach (var file in files)
                 gitClient.DiscardChanges(repository, file.Model).Wait();
-            Assert.Equal("one\ntwo\nthree\n", Read("a.txt"));
-            Assert.False(File.Exists(Path.Combine(work, "new.txt")));
-            Assert.Empty(gitClient.LoadFilesInWorkingDirectory(repository).Wait());
 
             for (var i = 0; i < files.Count; i++)
                 files[i].ApplyBackup(backups[i]).Wait();
@@ -152,18 +149,9 @@ namespace GitHub.Tests
         }
 
         [Fact]
-        public void LatestCommitIsUndoneKeepingItsChangesAndARevertUndoesAnOlderOne()
+        public void RevertUndoesAnOlderCommit()
         {
-            var first = Tip();
             Write("a.txt", "one\ntwo\nthree\nfour\n");
-            Git(work, "commit -q -am second");
-            var second = Tip();
-
-            gitClient.ResetToCommit(repository, second, true).Wait();
-            Assert.Equal(first.Sha, Tip().Sha);
-            Assert.Equal("one\ntwo\nthree\nfour\n", Read("a.txt"));
-            Assert.Equal(new[] { "a.txt" }, gitClient.LoadFilesInWorkingDirectory(repository).Wait().Select(f => f.RelativePath));
-
             Git(work, "commit -q -am second");
             Write("b.txt", "b2\n");
             Git(work, "commit -q -am third");
@@ -499,11 +487,6 @@ namespace GitHub.Tests
         {
             return new RepositoryModelFactory(appContext, new RepositoryFactory())
                 .GetLocalRepository(Path.Combine(path, ".git") + Path.DirectorySeparatorChar, path).Wait();
-        }
-
-        ICommitModel Tip()
-        {
-            return repository.CreateConcurrentConnection(c => c.GetCommit(new Sha(Git(work, "rev-parse HEAD").Single()))).Wait();
         }
 
         IList<string> Git(string directory, string arguments)

@@ -234,7 +234,7 @@ namespace GitHub.Tests
         }
 
         [Fact]
-        public async Task AccountsListTheirRepositoriesForCloningAndATakenNameIsRefused()
+        public async Task AccountsListTheirRepositoriesForCloningAndATakenNameOrAPrivateOneOverThePlanIsRefused()
         {
             var host = StartHosts().GitHubHost;
             Assert.Equal(AuthenticationResult.Success, await host.LogIn("octo", "secret"));
@@ -267,6 +267,10 @@ namespace GitHub.Tests
             }
             Assert.IsType<PublishRepositoryUserError>(shown);
             Assert.Contains("already a repository with this name", shown.ErrorCauseOrResolution);
+
+            await host.ApiClient.CreateRepository(new GitHubRepository("secret1", null, true, true, true, true), "octo", true);
+            await Assert.ThrowsAsync<PrivateRepositoryQuotaExceededException>(async () =>
+                await host.ApiClient.CreateRepository(new GitHubRepository("secret2", null, true, true, true, true), "octo", true));
         }
 
         [Fact]

@@ -177,7 +177,7 @@ namespace GitHub.ViewModels
                         .ToReadOnlyList();
 
                     // Only the first five recent branch names are taken, so a branch counts as
-                    // Recent only if it is among those five; any others fall into BranchGroup.All.
+                    // Recent only if it is among those five; any others fall into BranchGroup.Normal.
                     var orderedRecentTen = conn.GetRecentBranchNames().Take(5).ToList();
                     var local = localBranchesObs;
                     var recents = Observable.CombineLatest(local,

@@ -98,11 +98,6 @@ namespace Akavache
             return cache.GetObject<T>(key).Catch<T, Exception>(_ =>
                 fetchFunc().SelectMany(value => cache.InsertObject(key, value, absoluteExpiration).Select(__ => value)));
         }
-
-        public static IObservable<Unit> InvalidateObject<T>(this IBlobCache cache, string key)
-        {
-            return cache.Invalidate(key);
-        }
     }
 
     public static class LoginMixin

@@ -21,7 +21,6 @@ namespace Caliburn.Micro
     public interface IEventAggregator
     {
         void Subscribe(object subscriber);
-        void Unsubscribe(object subscriber);
         void Publish(object message);
     }
 
@@ -35,14 +34,6 @@ namespace Caliburn.Micro
             {
                 if (subscribers.All(x => x.Target != subscriber))
                     subscribers.Add(new WeakReference(subscriber));
-            }
-        }
-
-        public void Unsubscribe(object subscriber)
-        {
-            lock (subscribers)
-            {
-                subscribers.RemoveAll(x => x.Target == subscriber || !x.IsAlive);
             }
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the hosting service: an HTTP server on 127.0.0.1 that answers the REST calls the program makes under
 // /api/v3/ (the signed-in user, e-mails, organizations, repositories, creating a repository, pull requests,
-// assignees, SSH keys; basic sign-in with a two-factor challenge), the enterprise probe (/site/sha, /api/v3/meta),
+// assignees, SSH keys; basic sign-in with a two-factor challenge), the enterprise probe (/site/sha),
 // avatars (/avatars/<login>, and a user's by e-mail address at /avatars/u/e?email=), and git over HTTP for the repositories it keeps (/<owner>/<name>.git, served by
 // git http-backend as a CGI; pushing needs a user's basic credentials).
 using System;
@@ -159,9 +159,6 @@ namespace HostingService
             var post = request.HttpMethod == "POST";
             var user = Authenticate(request, true);
             var segments = path.Split('/');
-
-            if (path == "meta" && get)
-                return new { VerifiablePasswordAuthentication = true };
 
             if (segments[0] == "user")
             {

@@ -175,14 +175,10 @@ namespace Octokit
         Task<T> Get<T>(Uri uri);
         Task<IReadOnlyList<T>> GetAll<T>(Uri uri);
         Task<T> Post<T>(Uri uri, object data);
-        Task<T> Patch<T>(Uri uri, object data);
-        Task Delete(Uri uri);
     }
 
     public class ApiConnection : IApiConnection
     {
-        static readonly HttpMethod patch = new HttpMethod("PATCH");
-
         public ApiConnection(IConnection connection)
         {
             Connection = connection;
@@ -212,16 +208,6 @@ namespace Octokit
         public async Task<T> Post<T>(Uri uri, object data)
         {
             return (await Connection.Send<T>(HttpMethod.Post, uri, data).ConfigureAwait(false)).Body;
-        }
-
-        public async Task<T> Patch<T>(Uri uri, object data)
-        {
-            return (await Connection.Send<T>(patch, uri, data).ConfigureAwait(false)).Body;
-        }
-
-        public Task Delete(Uri uri)
-        {
-            return Connection.Send<object>(HttpMethod.Delete, uri, null);
         }
     }
 }

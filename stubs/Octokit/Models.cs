@@ -77,7 +77,7 @@ namespace Octokit
         public bool Primary { get; set; }
     }
 
-    // The body of an error response: {"message": ..., "errors": [{"message", "code", "field", "resource"}]}.
+    // The body of an error response: {"message": ..., "errors": [{"message"}]}.
     public class ApiError
     {
         public string Message { get; set; }
@@ -87,9 +87,6 @@ namespace Octokit
     public class ApiErrorDetail
     {
         public string Message { get; set; }
-        public string Code { get; set; }
-        public string Field { get; set; }
-        public string Resource { get; set; }
     }
 
     public enum TwoFactorType

@@ -10,7 +10,6 @@ namespace ReactiveUI
     public interface IMessageBus
     {
         IObservable<T> Listen<T>(string contract = null);
-        IDisposable RegisterMessageSource<T>(IObservable<T> source, string contract = null);
         void SendMessage<T>(T message, string contract = null);
     }
 
@@ -29,12 +28,6 @@ namespace ReactiveUI
         public IObservable<T> Listen<T>(string contract = null)
         {
             return SubjectFor<T>(Key<T>(contract)).ObserveOn(RxApp.MainThreadScheduler);
-        }
-
-        public IDisposable RegisterMessageSource<T>(IObservable<T> source, string contract = null)
-        {
-            var subject = SubjectFor<T>(Key<T>(contract));
-            return source.Subscribe(subject.OnNext);
         }
 
         public void SendMessage<T>(T message, string contract = null)

@@ -1,9 +1,8 @@
 // Stand-in for ReactiveUI's API as the program calls it: the 4.x ReactiveAsyncCommand (reached by
-// callers through ReactiveUI.Xaml) with RegisterAsyncObservable / RegisterAsyncAction, and its
+// callers through ReactiveUI.Xaml) with RegisterAsyncObservable, and its
 // interface in ReactiveUI.Legacy. Executing pushes the parameter to every registered function;
 // the command cannot execute while maximumConcurrent runs are in flight.
 using System;
-using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -13,9 +12,7 @@ namespace ReactiveUI.Legacy
 {
     public interface IReactiveAsyncCommand : IReactiveCommand, IObservable<object>
     {
-        IObservable<int> ItemsInflight { get; }
         IObservable<TResult> RegisterAsyncObservable<TResult>(Func<object, IObservable<TResult>> calculationFunc, Action<Exception> onError = null);
-        IObservable<Unit> RegisterAsyncAction(Action<object> action);
     }
 }
 
@@ -60,11 +57,6 @@ namespace ReactiveUI.Xaml
         public IObservable<bool> IsExecuting
         {
             get { return inflight.Select(x => x > 0).DistinctUntilChanged(); }
-        }
-
-        public IObservable<int> ItemsInflight
-        {
-            get { return inflight.DistinctUntilChanged(); }
         }
 
         public IObservable<Exception> ThrownExceptions
@@ -120,11 +112,6 @@ namespace ReactiveUI.Xaml
                     () => ChangeInflight(-1));
             });
             return results;
-        }
-
-        public IObservable<Unit> RegisterAsyncAction(Action<object> action)
-        {
-            return RegisterAsyncObservable(x => Observable.Start(() => action(x), RxApp.TaskpoolScheduler));
         }
 
         public void Dispose()

@@ -1,7 +1,7 @@
 // Stand-in for ReactiveUI's API as the program calls it: ReactiveList<T> (and the 4.x name
 // ReactiveCollection<T>) with its collection interfaces. A list raises CollectionChanged and
 // PropertyChanged like ObservableCollection, and exposes the same changes as observables
-// (before/after add and remove, Changed, CountChanged, ShouldReset, and ItemChanged for items that
+// (after add, before/after remove, Changed, CountChanged, ShouldReset, and ItemChanged for items that
 // implement INotifyPropertyChanged while ChangeTrackingEnabled is on).
 using System;
 using System.Collections;
@@ -20,14 +20,12 @@ namespace ReactiveUI
     public interface IReactiveCollection<T> : IReadOnlyCollection<T>, INotifyCollectionChanged, INotifyPropertyChanged
     {
         bool ChangeTrackingEnabled { get; set; }
-        IObservable<T> BeforeItemsAdded { get; }
         IObservable<T> ItemsAdded { get; }
         IObservable<T> BeforeItemsRemoved { get; }
         IObservable<T> ItemsRemoved { get; }
         IObservable<NotifyCollectionChangedEventArgs> Changing { get; }
         IObservable<NotifyCollectionChangedEventArgs> Changed { get; }
         IObservable<int> CountChanged { get; }
-        IObservable<int> CollectionCountChanged { get; }
         IObservable<Unit> ShouldReset { get; }
         IObservable<IReactivePropertyChangedEventArgs<T>> ItemChanged { get; }
         IDisposable SuppressChangeNotifications();
@@ -44,7 +42,6 @@ namespace ReactiveUI
     {
         new int Count { get; }
         void AddRange(IEnumerable<T> collection);
-        void InsertRange(int index, IEnumerable<T> collection);
         void RemoveAll(IEnumerable<T> items);
         void RemoveRange(int index, int count);
         void Move(int oldIndex, int newIndex);
@@ -60,7 +57,6 @@ namespace ReactiveUI
         const int ResetThreshold = 10;
 
         readonly List<T> items = new List<T>();
-        readonly Subject<T> beforeItemsAdded = new Subject<T>();
         readonly Subject<T> itemsAdded = new Subject<T>();
         readonly Subject<T> beforeItemsRemoved = new Subject<T>();
         readonly Subject<T> itemsRemoved = new Subject<T>();
@@ -86,7 +82,6 @@ namespace ReactiveUI
         public event NotifyCollectionChangedEventHandler CollectionChanged;
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public IObservable<T> BeforeItemsAdded { get { return beforeItemsAdded; } }
         public IObservable<T> ItemsAdded { get { return itemsAdded; } }
         public IObservable<T> BeforeItemsRemoved { get { return beforeItemsRemoved; } }
         public IObservable<T> ItemsRemoved { get { return itemsRemoved; } }
@@ -97,11 +92,6 @@ namespace ReactiveUI
         public IObservable<int> CountChanged
         {
             get { return countChanged; }
-        }
-
-        public IObservable<int> CollectionCountChanged
-        {
-            get { return CountChanged; }
         }
 
         public IObservable<Unit> ShouldReset
@@ -211,11 +201,7 @@ namespace ReactiveUI
 
         public void AddRange(IEnumerable<T> collection)
         {
-            InsertRange(items.Count, collection);
-        }
-
-        public void InsertRange(int index, IEnumerable<T> collection)
-        {
+            var index = items.Count;
             var toAdd = collection.ToList();
             using (toAdd.Count > ResetThreshold ? SuppressChangeNotifications() : Disposable.Empty)
             {
@@ -272,7 +258,6 @@ namespace ReactiveUI
             var args = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index);
             if (NotificationsEnabled)
             {
-                beforeItemsAdded.OnNext(item);
                 changing.OnNext(args);
             }
 
@@ -315,7 +300,6 @@ namespace ReactiveUI
             if (NotificationsEnabled)
             {
                 beforeItemsRemoved.OnNext(old);
-                beforeItemsAdded.OnNext(item);
                 changing.OnNext(args);
             }
 

@@ -26,7 +26,6 @@ namespace ReactiveUI.Xaml
 
     public interface IRecoveryCommand : IReactiveCommand<object>
     {
-        string CommandName { get; }
         bool IsDefault { get; }
         bool IsCancel { get; }
         RecoveryOptionResult? RecoveryResult { get; }
@@ -39,11 +38,9 @@ namespace ReactiveUI.Xaml
         public RecoveryCommand(string commandName, Func<object, RecoveryOptionResult> handler = null)
             : base(null, null, System.Reactive.Concurrency.Scheduler.Immediate)
         {
-            CommandName = commandName;
             this.handler = handler;
         }
 
-        public string CommandName { get; protected set; }
         public bool IsDefault { get; set; }
         public bool IsCancel { get; set; }
         public RecoveryOptionResult? RecoveryResult { get; set; }
@@ -76,14 +73,11 @@ namespace ReactiveUI.Xaml
             Exception innerException = null)
         {
             RecoveryOptions = new ReactiveCollection<IRecoveryCommand>(recoveryOptions ?? Enumerable.Empty<IRecoveryCommand>());
-            ContextInfo = contextInfo ?? new Dictionary<string, object>();
             ErrorMessage = errorMessage;
             ErrorCauseOrResolution = errorCauseOrResolution;
             InnerException = innerException;
             UserErrorIcon = StockUserErrorIcon.Warning;
         }
-
-        public Dictionary<string, object> ContextInfo { get; private set; }
 
         public ReactiveCollection<IRecoveryCommand> RecoveryOptions { get; private set; }
 
@@ -136,7 +130,7 @@ namespace ReactiveUI.Xaml
                 return replayed;
             }
 
-            return Observable.Throw<RecoveryOptionResult>(new UnhandledUserErrorException(error));
+            return Observable.Throw<RecoveryOptionResult>(new InvalidOperationException(error.ErrorMessage, error.InnerException));
         }
 
         public static IDisposable RegisterHandler(Func<UserError, IObservable<RecoveryOptionResult>> errorHandler)
@@ -156,16 +150,5 @@ namespace ReactiveUI.Xaml
         {
             return RegisterHandler(error => error is TException ? errorHandler((TException)error) : null);
         }
-    }
-
-    public class UnhandledUserErrorException : Exception
-    {
-        public UnhandledUserErrorException(UserError error)
-            : base(error.ErrorMessage, error.InnerException)
-        {
-            ReportedError = error;
-        }
-
-        public UserError ReportedError { get; private set; }
     }
 }
