@@ -326,6 +326,31 @@ namespace GitHub.Tests
             Assert.Equal(Git(seed, "rev-parse HEAD"), Git(clone, "rev-parse HEAD"));
         }
 
+        // A fork cloned as the dashboard does gets the repository it was forked from as a remote named after
+        // that one's owner, and lists the open pull requests of both (jobs E3, F13).
+        [Fact]
+        public void ForkIsClonedWithItsUpstreamAndListsTheOpenPullRequestsOfBoth()
+        {
+            var host = SignedInHost(data =>
+            {
+                data.Repositories.Add(new RepositoryRecord { Owner = "hubot", Name = "tool" });
+                data.Repositories.Add(new RepositoryRecord { Owner = "octo", Name = "tool", Parent = "hubot/tool" });
+                data.PullRequests.Add(new PullRequestRecord { Number = 1, Repository = "octo/tool", HeadRepository = "octo/tool", Head = "feature", Base = "master" });
+                data.PullRequests.Add(new PullRequestRecord { Number = 2, Repository = "hubot/tool", HeadRepository = "octo/tool", Head = "fix", Base = "master" });
+            });
+            var cloneUrl = new UriString(new Uri(server.BaseUri, "octo/tool.git").ToString());
+            var fork = new RepositoryModelFactory(appContext, new RepositoryFactory())
+                .CreateInstance(host.ApiClient.GetRepository(cloneUrl).Wait(), host);
+            fork.Clone(Path.Combine(root, "clones"), null, null).Wait();
+
+            Assert.Equal(new[] { new Uri(server.BaseUri, "hubot/tool.git").ToString() }, Git(Path.Combine(root, "clones", "tool"), "remote get-url hubot"));
+            Assert.Equal("master", fork.UpstreamDefaultBranch);
+            var newPullRequest = WorkspaceJobTests.Fake.Of<INewPullRequestViewModel>(
+                ("get_Create", _ => ReactiveCommand.CreateAsyncObservable(__ => Observable.Return<PullRequest>(null))));
+            new PullRequestViewModel(fork, newPullRequest).RefreshOpenPullRequests().Wait();
+            Assert.Equal(new[] { "1 feature", "2 fix" }, fork.OpenPullRequests.Select(p => p.Id + " " + p.CompareBranch).OrderBy(x => x));
+        }
+
         // Publish (job F12) from the publish form: the name is made safe, the repository is created for the
         // signed-in account, the current branch is pushed there, and the form is cleared.
         [Fact]
@@ -416,9 +441,9 @@ namespace GitHub.Tests
             return host;
         }
 
-        IRepositoryHost SignedInHost()
+        IRepositoryHost SignedInHost(Action<ServiceData> seed = null)
         {
-            var started = SignInToPublicService(root);
+            var started = SignInToPublicService(root, seed);
             server = started.Server;
             sharedCache = started.Cache;
             hosts = started.Hosts;
@@ -426,13 +451,15 @@ namespace GitHub.Tests
         }
 
         // The public service (the stand-in at GITHUB_HOST_URL, ./test.sh sets it) with its data in the
-        // folder's "server", and the program's hosts with their caches in its "caches", signed in to as octo.
-        internal static (HostingServer Server, SharedCache Cache, RepositoryHosts Hosts) SignInToPublicService(string root)
+        // folder's "server" (with what seed adds), and the program's hosts with their caches in its "caches",
+        // signed in to as octo.
+        internal static (HostingServer Server, SharedCache Cache, RepositoryHosts Hosts) SignInToPublicService(string root, Action<ServiceData> seed = null)
         {
             var folder = Path.Combine(root, "server");
             Directory.CreateDirectory(folder);
             var data = new ServiceData();
             data.Users.Add(new UserRecord { Login = "octo", Password = "secret", Email = "octo@example.com" });
+            seed?.Invoke(data);
             data.Save(Path.Combine(folder, "data.json"));
             var server = new HostingServer(folder, HostAddress.GitHubDotComHostAddress.WebUri.Port);
             server.Start();

@@ -438,7 +438,7 @@ namespace GitHub.Models
                 }
 
                 HasDeployedGitIgnore |= repositoryModel.HasDeployedGitIgnore;
-                return Observable.Return<IRepositoryModel>(this);
+                return AddUpstreamRemote().Select(_ => (IRepositoryModel)this);
             });
         }
 
@@ -506,7 +506,8 @@ namespace GitHub.Models
                                 DefaultBranch = RepositoryModelFactory.GetDefaultBranch(repository);
                             }
                         }
-                    });
+                    })
+                    .ContinueAfter(AddUpstreamRemote);
 
                 if (string.IsNullOrEmpty(prRef))
                 {
@@ -562,6 +563,21 @@ namespace GitHub.Models
             return CreateExclusiveConnection(conn => conn.SetRemoteUpstream(url))
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Do(_ => UpstreamCloneUrl = url);
+        }
+
+        /// <summary>
+        /// Gives the clone of a fork its upstream remote; a failure is logged and stops nothing.
+        /// </summary>
+        IObservable<Unit> AddUpstreamRemote()
+        {
+            if (UpstreamCloneUrl == null || !HasLocal || IsLostOnDisk)
+                return Observable.Return(Unit.Default);
+            return UpdateRemoteUpstream(UpstreamCloneUrl).AsCompletion()
+                .Catch<Unit, Exception>(ex =>
+                {
+                    log.Warn("Could not add the upstream remote", ex);
+                    return Observable.Return(Unit.Default);
+                });
         }
 
         /// <summary>
@@ -762,6 +778,8 @@ namespace GitHub.Models
             CloneUrl = repository.CloneUrl;
             IsPrivate = repository.Private;
             IsFork = repository.Fork;
+            UpstreamCloneUrl = repository.Parent?.CloneUrl;
+            UpstreamDefaultBranch = repository.Parent?.DefaultBranch;
             HostUri = repository.HostUri;
             WebPageUrl = repository.HtmlUrl != null ? new Uri(repository.HtmlUrl) : null;
         }
