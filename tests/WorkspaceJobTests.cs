@@ -118,6 +118,29 @@ namespace GitHub.Tests
             Assert.Equal("second", newCommit.MessageTitle);
         }
 
+        // A repository with no commits yet opens: its head is read, its new file listed, and the first
+        // commit made as the commit form makes it.
+        [Fact]
+        public void NewRepositoryWithoutCommitsOpensListsItsFileAndTakesTheFirstCommit()
+        {
+            var path = Path.Combine(root, "new");
+            Directory.CreateDirectory(path);
+            Git(path, "init -q -b master");
+            Git(path, "config user.name Test");
+            Git(path, "config user.email test@example.com");
+            File.WriteAllText(Path.Combine(path, "n.txt"), "n\n");
+            var fresh = repositories.GetLocalRepository(Path.Combine(path, ".git") + Path.DirectorySeparatorChar, path).Wait();
+
+            Assert.Equal("master", fresh.RefreshHead().Wait().Branch.Name);
+            var newCommit = NewCommit(Workspace(("get_Model", _ => fresh), ("RefreshHead", _ => fresh.RefreshHead().Select(h => Unit.Default))));
+            newCommit.RefreshWorkingDirectory().Wait();
+            Assert.Equal(new[] { "n.txt" }, newCommit.Files.Items.Select(f => f.RelativePath));
+            var files = newCommit.Files.GetFilesSelectedForCommit();
+            fresh.CreateExclusiveConnection(conn => conn.Commit(files, "first")).Wait();
+            Assert.Equal("first", Git(path, "log -1 --format=%s").Single());
+            fresh.Shutdown().Wait();
+        }
+
         [Fact]
         public void NewBranchIsCreatedAndCheckedOutThenTheSwitcherGoesBack()
         {

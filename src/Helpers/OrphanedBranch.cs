@@ -3,8 +3,8 @@ using LibGit2Sharp;
 namespace GitHub.Helpers
 {
     /// <summary>
-    /// Wraps a branch but reports no tip, no tracking and zero ahead and behind counts; only names
-    /// and head status come from the wrapped branch.
+    /// Wraps a branch but reports no tip, no tracking and zero ahead and behind counts; only names,
+    /// the reference and head status come from the wrapped branch.
     /// </summary>
     public class OrphanedBranch : Branch
     {
@@ -28,6 +28,16 @@ namespace GitHub.Helpers
         public override string FriendlyName
         {
             get { return source.FriendlyName; }
+        }
+
+        public override string RemoteName
+        {
+            get { return source.RemoteName; }
+        }
+
+        public override Reference Reference
+        {
+            get { return source.Reference; }
         }
 
         public override BranchTrackingDetails TrackingDetails
