@@ -72,7 +72,8 @@ namespace GitHub.Tests
             var shell = WorkspaceJobTests.Fake.Of<IShellViewModel>(("get_ProgressDialog", _ => progress));
             var shellSetup = new GitHubShellSetupHelper(portableGit, new PoshGitPackageManager(os, program, new ZipFileArchive()),
                 new GitLfsManager(portableGit, os), os, new AppEmbeddedResources(), program, new DeveloperEnvironment(os));
-            var extraction = new GitExtractionVisualHelper(new Lazy<IShellViewModel>(() => shell), os, portableGit, shellSetup);
+            var gitClient = WorkspaceJobTests.Fake.Of<IGitClient>(("SetUpGlobalGitLfsFilters", _ => Observable.Empty<System.Reactive.Unit>()));
+            var extraction = new GitExtractionVisualHelper(new Lazy<IShellViewModel>(() => shell), os, portableGit, shellSetup, gitClient);
 
             Assert.False(portableGit.IsExtracted());
             extraction.EnsureExtracted().Wait();

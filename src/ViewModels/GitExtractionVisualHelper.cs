@@ -18,7 +18,7 @@ namespace GitHub.ViewModels
 {
     /// <summary>
     /// Shared helper that extracts the bundled Git once per instance and writes the shell script
-    /// after extraction completes.
+    /// and sets up the Git LFS filters after extraction completes.
     /// </summary>
     [Export(typeof(GitExtractionVisualHelper))]
     [SuppressMessage("Microsoft.Design", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable", Justification = "Observables are automatically disposed OnComplete")]
@@ -29,6 +29,7 @@ namespace GitHub.ViewModels
         readonly Lazy<IShellViewModel> shell;
         readonly IOperatingSystem os;
         readonly IGitHubShellSetupHelper shellSetupHelper;
+        readonly IGitClient gitClient;
         /// <summary>
         /// A boxed integer used only as the lock object.
         /// </summary>
@@ -37,17 +38,19 @@ namespace GitHub.ViewModels
         AsyncSubject<Unit> ret;
 
         [ImportingConstructor]
-        public GitExtractionVisualHelper(Lazy<IShellViewModel> shell, IOperatingSystem os, IPortableGitManager portableGitManager, IGitHubShellSetupHelper shellSetupHelper)
+        public GitExtractionVisualHelper(Lazy<IShellViewModel> shell, IOperatingSystem os, IPortableGitManager portableGitManager, IGitHubShellSetupHelper shellSetupHelper, IGitClient gitClient)
         {
             Ensure.ArgumentNotNull(shell, "shell");
             Ensure.ArgumentNotNull(os, "os");
             Ensure.ArgumentNotNull(portableGitManager, "portableGitManager");
             Ensure.ArgumentNotNull(shellSetupHelper, "shellSetupHelper");
+            Ensure.ArgumentNotNull(gitClient, "gitClient");
 
             this.shell = shell;
             this.os = os;
             this.pgit = portableGitManager;
             this.shellSetupHelper = shellSetupHelper;
+            this.gitClient = gitClient;
         }
 
         /// <summary>
@@ -85,11 +88,13 @@ namespace GitHub.ViewModels
                         observable.Connect();
                     }, RxApp.TaskpoolScheduler);
                 }
-                // The script is written on completion, whether extraction was already done or had
-                // to run first. It is not written if extraction errors.
+                // The script is written and the Git LFS filters are set up on completion, whether
+                // extraction was already done or had to run first; neither happens if extraction
+                // errors. A failing LFS set-up (no git-lfs) is only logged.
                 ret.Subscribe(_ => {}, () =>
                 {
                     shellSetupHelper.WriteScriptIfNeeded();
+                    gitClient.SetUpGlobalGitLfsFilters().Subscribe(_ => { }, ex => log.Warn("Could not set up the Git LFS filters", ex));
                 });
                 return ret;
             }
