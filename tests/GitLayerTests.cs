@@ -161,6 +161,25 @@ namespace GitHub.Tests
             Assert.StartsWith("Revert \"second\"", Git(work, "log -1 --format=%s").Single());
         }
 
+        // A revert that conflicts stops as a merge does: it fails as a merge conflict (which the workspace's
+        // revert hands to its merge-failed step), the conflicted file is listed, and the revert's message is
+        // the merge message that step puts in the commit form. (The workspace itself needs WPF.)
+        [Fact]
+        public void ConflictingRevertStopsAsAMergeWithTheRevertsMessage()
+        {
+            Write("a.txt", "one\ntwo\nthree\nfour\n");
+            Git(work, "commit -q -am second");
+            Write("a.txt", "one\ntwo\nthree\nFOUR\n");
+            Git(work, "commit -q -am third");
+            var second = repository.CreateConcurrentConnection(c => c.GetCommit(new Sha(Git(work, "rev-parse HEAD~1").Single()))).Wait();
+
+            Assert.Throws<MergeConflictsGitException>(() => gitClient.RevertCommit(repository, second).Wait());
+
+            Assert.True(gitClient.IsMerging(repository).Wait());
+            Assert.StartsWith("Revert \"second\"", gitClient.GetMergeMessage(repository).Wait());
+            Assert.Contains("a.txt", gitClient.LoadFilesInWorkingDirectory(repository).Wait().Select(f => f.RelativePath));
+        }
+
         [Fact]
         public void HistoryShowsACommitsFilesAndDiff()
         {

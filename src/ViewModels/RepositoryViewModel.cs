@@ -170,9 +170,11 @@ namespace GitHub.ViewModels
 
             selectedCommit = new SelectedCommitViewModel(repository, appContext.Get<IWindows>(), InlineTextProvider,
                 appContext.Get<IDiffViewModelFactory>(), browser);
-            // The commit view's revert button reverts the selected commit on the current branch.
+            // The commit view's revert button reverts the selected commit on the current branch; a
+            // revert that stops on conflicts is shown as a stopped merge is.
             var revert = ReactiveCommand.CreateAsyncObservable(selectedCommit.WhenAny(x => x.SelectedCommit, x => x.Value != null),
-                _ => GitClient.RevertCommit(repository, selectedCommit.SelectedCommit.Model).ContinueAfter(RefreshHead));
+                _ => GitClient.RevertCommit(repository, selectedCommit.SelectedCommit.Model).ContinueAfter(RefreshHead)
+                    .Catch<Unit, MergeConflictsGitException>(ex => ShowMergeFailed.ExecuteAsync()));
             revert.ThrownExceptions.Subscribe(ex => ex.ShowUserErrorMessage(ErrorType.Global));
             selectedCommit.Revert = revert;
             this.WhenAny(x => x.Head, x => x.Value)
@@ -472,8 +474,8 @@ namespace GitHub.ViewModels
         }
 
         /// <summary>
-        /// After a sync or update that stopped on conflicts: the changes list shows the conflicted
-        /// files and the commit form gets the merge's message.
+        /// After a sync, update or revert that stopped on conflicts: the changes list shows the
+        /// conflicted files and the commit form gets the merge's message.
         /// </summary>
         IObservable<Unit> ShowMergeFailedImpl()
         {
