@@ -82,7 +82,6 @@ namespace GitHub.Helpers
             if (errored != null)
                 return errored;
 
-            var localGit = IoC.Get<IGitClient>();
             // Operations keyed by the same "remote:" and .git path run one after another, so
             // fetch, pull, push and count reads on one repository don't interleave.
             IObservable<Tuple<int, string>> doSync = Observable.Defer(() => queue.EnqueueObservableOperation<Tuple<int, string>>(remoteKeyPrefix + repository.LocalDotGitPath,
