@@ -138,6 +138,7 @@ namespace GitHub.Tests
             var files = newCommit.Files.GetFilesSelectedForCommit();
             fresh.CreateExclusiveConnection(conn => conn.Commit(files, "first")).Wait();
             Assert.Equal("first", Git(path, "log -1 --format=%s").Single());
+            Assert.Equal(Git(path, "rev-parse HEAD").Single(), fresh.RefreshHead().Wait().TipSha.FullSha);
             fresh.Shutdown().Wait();
         }
 

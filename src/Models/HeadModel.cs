@@ -25,8 +25,8 @@ namespace GitHub.Models
         static System.Collections.IStructuralEquatable GetStructuralEquatable(IHeadModel model)
         {
             // Equality and hash use full SHA, branch and detached flag; DisplayName is derived
-            // from these, so it is left out. Both sides need a non-null TipSha.
-            return Tuple.Create(model.TipSha.FullSha, model.Branch, model.IsDetached);
+            // from these, so it is left out. An unborn head has no TipSha and compares by a null SHA.
+            return Tuple.Create(model.TipSha?.FullSha, model.Branch, model.IsDetached);
         }
 
         public override int GetHashCode()
