@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using Caliburn.Micro;
 using GitHub.Api;
@@ -29,51 +27,21 @@ namespace GitHub.Tests
     // the repository model and its connections as the view models call them; a hosted repository
     // cloned (E3), a local one published (F12) and a pull request opened from it (F13) with the
     // stand-in host.
-    public class GitLayerTests : IDisposable
+    public class GitLayerTests : TemporaryRepositories
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "git-layer-" + Guid.NewGuid().ToString("N"));
-        readonly GitShell shell;
-        readonly GitClient gitClient;
-        readonly TestAppContext appContext;
-        readonly string work;
-        readonly IRepositoryModel repository;
         HostingServer server;
         SharedCache sharedCache;
         RepositoryHosts hosts;
 
-        public GitLayerTests()
+        public GitLayerTests() : base(("a.txt", "one\ntwo\nthree\n"), ("b.txt", "b\n"))
         {
-            var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
-            var portableGit = new PortableGitManager(os, new ProgramInfo(), new ZipFileArchive());
-            shell = new GitShell(portableGit);
-            var usageTracker = (IUsageTracker)new NullObject(typeof(IUsageTracker)).GetTransparentProxy();
-            var diffViewModels = (IDiffViewModelFactory)new NullObject(typeof(IDiffViewModelFactory)).GetTransparentProxy();
-            gitClient = new GitClient(shell, os, usageTracker, new Lazy<IDiffViewModelFactory>(() => diffViewModels), new GitLfsFilter(portableGit));
-            appContext = new TestAppContext(gitClient, os)
-            {
-                { typeof(IGitProcessExecutor), shell },
-                { typeof(IGitLfsSmudgeTail), new SmudgeTail() },
-                { typeof(IKeyedOperationQueue), new KeyedOperationQueue() },
-                { typeof(IRepositoryFactory), new RepositoryFactory() },
-                { typeof(IUsageTracker), usageTracker }
-            };
-
-            work = NewRepository("work");
-            Write("a.txt", "one\ntwo\nthree\n");
-            Write("b.txt", "b\n");
-            Git(work, "add -A");
-            Git(work, "commit -q -m first");
-            repository = Open(work);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            repository.Shutdown().Wait();
             server?.Dispose();
             sharedCache?.Dispose();
-            foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
-                File.SetAttributes(file, FileAttributes.Normal);
-            Directory.Delete(root, true);
+            base.Dispose();
         }
 
         [Fact]
@@ -335,8 +303,7 @@ namespace GitHub.Tests
             // As the dashboard does for a clone link: the host for the URL, the repository from its API, then Clone.
             var cloneUrl = new UriString(hosted.CloneUrl);
             Assert.Same(host, hosts.GetHostForUrl(cloneUrl));
-            var model = new RepositoryModelFactory(appContext, new RepositoryFactory())
-                .CreateInstance(host.ApiClient.GetRepository(cloneUrl).Wait(), host);
+            var model = repositories.CreateInstance(host.ApiClient.GetRepository(cloneUrl).Wait(), host);
             model.Clone(Path.Combine(root, "clones"), null, null).Wait();
 
             var clone = Path.Combine(root, "clones", "code");
@@ -358,13 +325,12 @@ namespace GitHub.Tests
                 data.PullRequests.Add(new PullRequestRecord { Number = 2, Repository = "hubot/tool", HeadRepository = "octo/tool", Head = "fix", Base = "master" });
             });
             var cloneUrl = new UriString(new Uri(server.BaseUri, "octo/tool.git").ToString());
-            var fork = new RepositoryModelFactory(appContext, new RepositoryFactory())
-                .CreateInstance(host.ApiClient.GetRepository(cloneUrl).Wait(), host);
+            var fork = repositories.CreateInstance(host.ApiClient.GetRepository(cloneUrl).Wait(), host);
             fork.Clone(Path.Combine(root, "clones"), null, null).Wait();
 
             Assert.Equal(new[] { new Uri(server.BaseUri, "hubot/tool.git").ToString() }, Git(Path.Combine(root, "clones", "tool"), "remote get-url hubot"));
             Assert.Equal("master", fork.UpstreamDefaultBranch);
-            var newPullRequest = WorkspaceJobTests.Fake.Of<INewPullRequestViewModel>(
+            var newPullRequest = Fake.Of<INewPullRequestViewModel>(
                 ("get_Create", _ => ReactiveCommand.CreateAsyncObservable(__ => Observable.Return<PullRequest>(null))));
             new PullRequestViewModel(fork, newPullRequest).RefreshOpenPullRequests().Wait();
             Assert.Equal(new[] { "1 feature", "2 fix" }, fork.OpenPullRequests.Select(p => p.Id + " " + p.CompareBranch).OrderBy(x => x));
@@ -376,11 +342,11 @@ namespace GitHub.Tests
         public void LocalRepositoryIsPublishedToTheHostUnderItsSafeName()
         {
             var host = SignedInToPush();
-            var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
-            var workspace = WorkspaceJobTests.Fake.Of<IRepositoryViewModel>(("get_Model", _ => repository), ("get_HidePopups", _ => ReactiveCommand.Create()),
-                ("get_Branches", _ => WorkspaceJobTests.Fake.Of<IBranchesViewModel>(("get_CurrentBranch", __ => branch))),
-                ("get_History", _ => WorkspaceJobTests.Fake.Of<IHistoryViewModel>(("get_Commits", __ => new CommitListViewModel()))));
-            var form = new PublishToHostViewModel(workspace, host, (IBrowser)new NullObject(typeof(IBrowser)).GetTransparentProxy());
+            var branch = new OldBranchModel(Fake.Of<IRepositoryViewModel>()) { Name = "master" };
+            var workspace = Fake.Of<IRepositoryViewModel>(("get_Model", _ => repository), ("get_HidePopups", _ => ReactiveCommand.Create()),
+                ("get_Branches", _ => Fake.Of<IBranchesViewModel>(("get_CurrentBranch", __ => branch))),
+                ("get_History", _ => Fake.Of<IHistoryViewModel>(("get_Commits", __ => new CommitListViewModel()))));
+            var form = new PublishToHostViewModel(workspace, host, Fake.Of<IBrowser>());
 
             form.RepositoryName = "my work";
             Assert.Equal("Will be published as my-work", form.RepositoryNameWarningText);
@@ -397,7 +363,7 @@ namespace GitHub.Tests
         public void PullRequestIsCreatedForTheBranchAfterPushingIt()
         {
             var host = Published();
-            var nothing = (IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy();
+            var nothing = Fake.Of<IRepositoryViewModel>();
             Git(work, "checkout -q -b feature");
             Write("f.txt", "f\n");
             Git(work, "add -A");
@@ -405,12 +371,11 @@ namespace GitHub.Tests
             repository.RefreshHead().Wait();
 
             // As the workspace builds it: its sync command for the current branch and its base-branch chooser.
-            var usageTracker = (IUsageTracker)new NullObject(typeof(IUsageTracker)).GetTransparentProxy();
             var sync = new BranchSynchronizer(repository, hosts, nothing, usageTracker) { Branch = new OldBranchModel(nothing) { Name = "feature" } };
             sync.SetSynchronizeCommandCanExecute(repository.WhenAny(x => x.HasRemote, x => x.Value));
             var baseSelector = new BranchSelectionViewModel(repository, Observable.Return(true));
-            var newPullRequest = new NewPullRequestViewModel(repository, gitClient, (IInlineTextProvider)new NullObject(typeof(IInlineTextProvider)).GetTransparentProxy(),
-                Observable.Return(false), sync.Synchronize, baseSelector, (IBrowser)new NullObject(typeof(IBrowser)).GetTransparentProxy(), usageTracker);
+            var newPullRequest = new NewPullRequestViewModel(repository, gitClient, Fake.Of<IInlineTextProvider>(),
+                Observable.Return(false), sync.Synchronize, baseSelector, Fake.Of<IBrowser>(), usageTracker);
             baseSelector.RefreshBranches.ExecuteAsync().Wait();
             newPullRequest.Title = "Add f";
             Assert.True(SpinWait.SpinUntil(() => newPullRequest.Create.CanExecute(null), TimeSpan.FromSeconds(10)));
@@ -429,10 +394,10 @@ namespace GitHub.Tests
         public void SelectingAHostedRepositoryPrefetchesWhoCanBeMentioned()
         {
             var host = Published();
-            var tracked = new TrackedRepositories(WorkspaceJobTests.Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(System.Reactive.Unit.Default))));
+            var tracked = new TrackedRepositories(Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(System.Reactive.Unit.Default))));
             tracked.Merge(repository).Wait();
-            var menu = new SourceListContextMenu(WorkspaceJobTests.Fake.Of<IGitShellLauncher>(), WorkspaceJobTests.Fake.Of<IBrowser>(), tracked);
-            var sourceList = new SourceListViewModel(tracked, menu, WorkspaceJobTests.Fake.Of<ISharedCache>(), new IAutoCompleteSourceCache[] { new MentionsCache() });
+            var menu = new SourceListContextMenu(Fake.Of<IGitShellLauncher>(), Fake.Of<IBrowser>(), tracked);
+            var sourceList = new SourceListViewModel(tracked, menu, Fake.Of<ISharedCache>(), new IAutoCompleteSourceCache[] { new MentionsCache() });
 
             Assert.True(sourceList.SelectRepository(repository));
 
@@ -447,7 +412,7 @@ namespace GitHub.Tests
         {
             var host = SignedInToPush();
             // As the publish popup does: the current branch, a new repository for the signed-in user.
-            var branch = new OldBranchModel((IRepositoryViewModel)new NullObject(typeof(IRepositoryViewModel)).GetTransparentProxy()) { Name = "master" };
+            var branch = new OldBranchModel(Fake.Of<IRepositoryViewModel>()) { Name = "master" };
             repository.PublishToHost(host, branch, new GitHubRepository("work", "d", false, true, true, true), host.User).Wait();
             return host;
         }
@@ -497,93 +462,9 @@ namespace GitHub.Tests
                 .Concat(conn.PushBranchToRemote("master"))).Wait();
         }
 
-        string NewRepository(string name)
-        {
-            var path = Path.Combine(root, name);
-            Directory.CreateDirectory(path);
-            Git(path, "init -q -b master");
-            SetIdentity(path);
-            return path;
-        }
-
-        string AddOrigin()
-        {
-            var origin = Path.Combine(root, "origin.git");
-            Directory.CreateDirectory(origin);
-            Git(origin, "init -q --bare -b master");
-            Git(work, "remote add origin \"" + origin + "\"");
-            return origin;
-        }
-
-        string Clone(string origin, string name)
-        {
-            Git(root, "clone -q \"" + origin + "\" " + name);
-            var path = Path.Combine(root, name);
-            SetIdentity(path);
-            return path;
-        }
-
-        void SetIdentity(string path)
-        {
-            Git(path, "config user.name Test");
-            Git(path, "config user.email test@example.com");
-        }
-
-        IRepositoryModel Open(string path)
-        {
-            return new RepositoryModelFactory(appContext, new RepositoryFactory())
-                .GetLocalRepository(Path.Combine(path, ".git") + Path.DirectorySeparatorChar, path).Wait();
-        }
-
-        IList<string> Git(string directory, string arguments)
-        {
-            var process = shell.Execute(arguments, directory, false);
-            return process.TryReparseProcessException().TakeLast(1).SelectMany(_ => process.Output.ToList()).Wait();
-        }
-
         string Show(string objectName)
         {
             return string.Join("\n", Git(work, "show " + objectName)) + "\n";
-        }
-
-        void Write(string relativePath, string text)
-        {
-            var path = Path.Combine(work, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-        }
-
-        string Read(string relativePath)
-        {
-            return File.ReadAllText(Path.Combine(work, relativePath));
-        }
-
-        // The program's services that the repository model asks its context for.
-        class TestAppContext : Dictionary<Type, object>, IAppContext
-        {
-            public TestAppContext(IGitClient gitClient, IOperatingSystem operatingSystem)
-            {
-                GitClient = gitClient;
-                OperatingSystem = operatingSystem;
-            }
-
-            public IEventAggregator Events { get { return null; } }
-            public IGitClient GitClient { get; private set; }
-            public IOperatingSystem OperatingSystem { get; private set; }
-            public IFeaturePreview FeaturePreview { get { return null; } }
-            public bool IsDebuggerAttached { get { return false; } }
-            public Uri ActivationUri { get { return null; } }
-
-            public object GetService(Type serviceType)
-            {
-                object service;
-                return TryGetValue(serviceType, out service) ? service : null;
-            }
-
-            public bool CanCreate(Type type)
-            {
-                return ContainsKey(type);
-            }
         }
 
         // The task pool with every delay made 3000 times shorter.
@@ -604,21 +485,6 @@ namespace GitHub.Tests
             public IDisposable Schedule<TState>(TState state, DateTimeOffset dueTime, Func<IScheduler, TState, IDisposable> action)
             {
                 return Schedule(state, dueTime - Now, action);
-            }
-        }
-
-        // Implements any interface with members that do nothing (the usage counters and the diff
-        // view models, which these jobs don't look at).
-        class NullObject : RealProxy
-        {
-            public NullObject(Type type) : base(type)
-            {
-            }
-
-            public override IMessage Invoke(IMessage message)
-            {
-                var call = (IMethodCallMessage)message;
-                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
             }
         }
     }

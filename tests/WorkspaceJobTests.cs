@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using Caliburn.Micro;
 using GitHub.Api;
@@ -29,41 +27,13 @@ namespace GitHub.Tests
     // prompt) driven through the view models that RepositoryViewModel composes, on temporary repositories. RepositoryViewModel itself can't be
     // built under Mono (the selected commit's avatar is a WPF image), so a stand-in for it hands
     // each view model what the workspace hands it.
-    public class WorkspaceJobTests : IDisposable
+    public class WorkspaceJobTests : TemporaryRepositories
     {
-        readonly string root = Path.Combine(Path.GetTempPath(), "workspace-" + Guid.NewGuid().ToString("N"));
-        readonly GitShell shell;
-        readonly GitClient gitClient;
-        readonly IUsageTracker usageTracker = Fake.Of<IUsageTracker>();
-        readonly string work;
-        readonly IRepositoryModel repository;
-        readonly RepositoryModelFactory repositories;
         readonly List<UserError> userErrors = new List<UserError>();
         readonly IDisposable errorHandler;
 
-        public WorkspaceJobTests()
+        public WorkspaceJobTests() : base(("a.txt", "a\n"))
         {
-            var os = new OperatingSystemFacade(new GitHubEnvironment(new OperatingSystemInfo()));
-            var portableGit = new PortableGitManager(os, new ProgramInfo(), new ZipFileArchive());
-            shell = new GitShell(portableGit);
-            var diffViewModels = Fake.Of<IDiffViewModelFactory>();
-            gitClient = new GitClient(shell, os, usageTracker, new Lazy<IDiffViewModelFactory>(() => diffViewModels), new GitLfsFilter(portableGit));
-            var appContext = Fake.Of<IAppContext>(
-                ("get_GitClient", _ => gitClient),
-                ("get_OperatingSystem", _ => os),
-                ("GetService", args => Service((Type)args[0])));
-
-            work = Path.Combine(root, "work");
-            Directory.CreateDirectory(work);
-            Git(work, "init -q -b master");
-            Git(work, "config user.name Test");
-            Git(work, "config user.email test@example.com");
-            Write("a.txt", "a\n");
-            Git(work, "add -A");
-            Git(work, "commit -q -m first");
-            repositories = new RepositoryModelFactory(appContext, new RepositoryFactory());
-            repository = repositories.GetLocalRepository(Path.Combine(work, ".git") + Path.DirectorySeparatorChar, work).Wait();
-
             // The undo banner and the error dialogs are user errors; the tests answer them with
             // cancel and look at what was asked.
             errorHandler = UserError.RegisterHandler(error =>
@@ -73,13 +43,10 @@ namespace GitHub.Tests
             });
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             errorHandler.Dispose();
-            repository.Shutdown().Wait();
-            foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
-                File.SetAttributes(file, FileAttributes.Normal);
-            Directory.Delete(root, true);
+            base.Dispose();
         }
 
         [Fact]
@@ -123,13 +90,9 @@ namespace GitHub.Tests
         [Fact]
         public void NewRepositoryWithoutCommitsOpensListsItsFileAndTakesTheFirstCommit()
         {
-            var path = Path.Combine(root, "new");
-            Directory.CreateDirectory(path);
-            Git(path, "init -q -b master");
-            Git(path, "config user.name Test");
-            Git(path, "config user.email test@example.com");
+            var path = NewRepository("new");
             File.WriteAllText(Path.Combine(path, "n.txt"), "n\n");
-            var fresh = repositories.GetLocalRepository(Path.Combine(path, ".git") + Path.DirectorySeparatorChar, path).Wait();
+            var fresh = Open(path);
 
             Assert.Equal("master", fresh.RefreshHead().Wait().Branch.Name);
             var newCommit = NewCommit(Workspace(("get_Model", _ => fresh), ("RefreshHead", _ => fresh.RefreshHead().Select(h => Unit.Default))));
@@ -166,15 +129,9 @@ namespace GitHub.Tests
         [Fact]
         public void SyncPushesTheBranchsCommitsAndPullsTheirs()
         {
-            var origin = Path.Combine(root, "origin.git");
-            Directory.CreateDirectory(origin);
-            Git(origin, "init -q --bare -b master");
-            Git(work, "remote add origin \"" + origin + "\"");
+            var origin = AddOrigin();
             Git(work, "push -q -u origin master");
-            Git(root, "clone -q \"" + origin + "\" other");
-            var other = Path.Combine(root, "other");
-            Git(other, "config user.name Test");
-            Git(other, "config user.email test@example.com");
+            var other = Clone(origin, "other");
             File.WriteAllText(Path.Combine(other, "theirs.txt"), "theirs\n");
             Git(other, "add -A");
             Git(other, "commit -q -m theirs");
@@ -285,7 +242,7 @@ namespace GitHub.Tests
         {
             var tools = Path.Combine(root, "tools");
             Git(root, "init -q tools");
-            var toolsModel = repositories.GetLocalRepository(Path.Combine(tools, ".git") + Path.DirectorySeparatorChar, tools).Wait();
+            var toolsModel = Open(tools);
             var tracked = new TrackedRepositories(Fake.Of<IRepositoryCache>(("SaveToCache", _ => Observable.Return(Unit.Default))));
             tracked.Merge(repository).Wait();
             tracked.Merge(toolsModel).Wait();
@@ -375,64 +332,9 @@ namespace GitHub.Tests
             return new NewCommitViewModel(workspace, Fake.Of<GitHub.UI.IAutoCompleteAdvisor>(), commitCreator, gitClient, usageTracker);
         }
 
-        object Service(Type type)
-        {
-            if (type == typeof(IGitProcessExecutor)) return shell;
-            if (type == typeof(IGitLfsSmudgeTail)) return new SmudgeTail();
-            if (type == typeof(IKeyedOperationQueue)) return queue;
-            if (type == typeof(IRepositoryFactory)) return new RepositoryFactory();
-            if (type == typeof(IUsageTracker)) return usageTracker;
-            return null;
-        }
-        readonly KeyedOperationQueue queue = new KeyedOperationQueue();
-
         static ReactiveCommand<Unit> Command()
         {
             return ReactiveCommand.CreateAsyncObservable(_ => Observable.Return(Unit.Default));
-        }
-
-        IList<string> Git(string directory, string arguments)
-        {
-            var process = shell.Execute(arguments, directory, false);
-            return process.TryReparseProcessException().TakeLast(1).SelectMany(_ => process.Output.ToList()).Wait();
-        }
-
-        void Write(string relativePath, string text)
-        {
-            File.WriteAllText(Path.Combine(work, relativePath), text);
-        }
-
-        string Read(string relativePath)
-        {
-            return File.ReadAllText(Path.Combine(work, relativePath));
-        }
-
-        // Implements an interface with the given members (by method name, "get_X" for a property);
-        // every other member does nothing and returns the default of its type.
-        internal class Fake : RealProxy
-        {
-            readonly Dictionary<string, Func<object[], object>> members;
-
-            Fake(Type type, IEnumerable<(string, Func<object[], object>)> members) : base(type)
-            {
-                this.members = members.GroupBy(m => m.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
-            }
-
-            public static T Of<T>(params (string, Func<object[], object>)[] members)
-            {
-                return (T)new Fake(typeof(T), members).GetTransparentProxy();
-            }
-
-            public override IMessage Invoke(IMessage message)
-            {
-                var call = (IMethodCallMessage)message;
-                var method = (System.Reflection.MethodInfo)call.MethodBase;
-                Func<object[], object> member;
-                var result = members.TryGetValue(method.Name, out member)
-                    ? member(call.Args)
-                    : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
-            }
         }
     }
 }
