@@ -275,9 +275,9 @@ namespace GitHub
                 .ContinueAfter(() => CheckoutTreeish(safeTreeish))
                 .Select(_ => 
                 {
-                    // The lookup uses localName as given, not safeLocalName, so a name still
-                    // holding "%2F" is looked up unescaped.
-                    var branch = Repository.GetBranchSafe(localName);
+                    // The lookup uses safeLocalName, the same unescaped name the branch was
+                    // created under.
+                    var branch = Repository.GetBranchSafe(safeLocalName);
                     if (branch is null)
                     {
                         throw new InvalidOperationException($"Branch '{treeish}' not found");
@@ -448,8 +448,8 @@ namespace GitHub
             {
                 Ensure.NotOnUIThread();
 
-                // Submodules are walked depth-first through an explicit stack. Each repository,
-                // including the top one, is disposed once it has been processed.
+                // Submodules are walked depth-first through an explicit stack. Each submodule
+                // repository is disposed once it has been processed; the top one is kept.
                 var repoStack = new Stack<IRepository>();
                 repoStack.Push(Repository);
 
@@ -485,9 +485,12 @@ namespace GitHub
                     }
                     finally
                     {
-                        // The top-level Repository is disposed here too, once it is popped from
-                        // the stack.
-                        repo?.Dispose();
+                        // The top-level Repository belongs to this connection and is not
+                        // disposed here.
+                        if (repo != Repository)
+                        {
+                            repo?.Dispose();
+                        }
                     } 
                 }
             })
