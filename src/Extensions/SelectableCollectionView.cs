@@ -75,17 +75,16 @@ namespace GitHub.Extensions {
 				return this.Items.Count;
 			}
 
-			// IndexOf searches by equality, not by the sort order, so a missing item gives -1 and
-			// ends up at index 0 below.
-			var index = this.Items.IndexOf(item);
+			// BinarySearch uses the sort order, so a missing item gives the bitwise complement of
+			// its insertion point.
+			var index = this.Items.ToList().BinarySearch(item, order);
 
 			// Item exists in current order.
 			if (index >= 0) {
 				return index;
 			}
 
-			// For a missing item index is -1, so this yields 0 and the item is inserted at the
-			// front.
+			// For a missing item this yields the insertion point that keeps the sort order.
 			var inverted = Math.Abs(index + 1);
 			return inverted;
 		}
@@ -129,10 +128,10 @@ namespace GitHub.Extensions {
 		/// </summary>
 		void WireNotificationHandlers() {
 			var incc = source as INotifyCollectionChanged;
-			// A source without change notifications raises a single Reset, which reloads once and
-			// never again.
+			// A source without change notifications raises nothing; its items come from the first
+			// load only.
 			var notifications = incc == null
-				? Observable.Return(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset))
+				? Observable.Empty<NotifyCollectionChangedEventArgs>()
 				: Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(x => incc.CollectionChanged += x, x => incc.CollectionChanged -= x)
 					.Select(x => x.EventArgs);
 
