@@ -51,7 +51,7 @@ namespace GitHub.Extensions
             browser.ExecuteScriptAsync("try{"
                     + source
                     + "}catch(e){alert(''+e.name+': '+e.message); throw new Error('' + e.message + ' (in source:\\n"
-                    + source.Replace('\\', ' ').Replace('\'', '"')
+                    + source.Replace('\\', ' ').Replace('\'', '"').Replace('\r', ' ').Replace('\n', ' ')
                     + "\\n)');}");
         }
 
