@@ -181,9 +181,10 @@ namespace GitHub.Tests
                 shells.ComposeExportedValue(WorkspaceJobTests.Fake.Of<IUsageTracker>());
                 services = new object[] { hosts, sshManager, shells.GetExportedValue<IGitShellLauncher>() };
 
+                // The set-up has ended when the command exits.
                 Assert.Equal(0, Run(null, "--set-up-ssh").ExitCode);
-                var publicKey = Eventually(() => File.ReadAllText(Path.Combine(root, ".ssh", "github_rsa.pub")).Trim());
-                Assert.Equal(publicKey, Eventually(() => hosts.GitHubHost.ApiClient.GetSshKeys().Wait()).Key);
+                var publicKey = File.ReadAllText(Path.Combine(root, ".ssh", "github_rsa.pub")).Trim();
+                Assert.Equal(publicKey, hosts.GitHubHost.ApiClient.GetSshKeys().Wait().Key);
                 var agentKeys = Process.Start(new ProcessStartInfo("ssh-add", "-L") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd();
                 Assert.Contains(publicKey.Split(' ')[1], agentKeys);
 

@@ -160,10 +160,16 @@ namespace GitHub.Helpers
 
         public void SetUpSshKeys(bool exit = true)
         {
-            // Subscribe starts the agent without waiting for it, so with exit true the process may
-            // end before it finishes.
-            commandHandlerContext.GitHubSshManager.InitializeAndStartSshAgent(commandHandlerContext.RepositoryHosts.GitHubHost.ApiClient).Subscribe();
-            if (exit) Environment.Exit(0);
+            // With exit false the agent is started without waiting for it; with exit true the
+            // process waits for it to finish before ending.
+            var sshAgentSetup = commandHandlerContext.GitHubSshManager.InitializeAndStartSshAgent(commandHandlerContext.RepositoryHosts.GitHubHost.ApiClient);
+            if (!exit)
+            {
+                sshAgentSetup.Subscribe();
+                return;
+            }
+            sshAgentSetup.LastOrDefaultAsync().Wait();
+            Environment.Exit(0);
         }
 
         public void OpenShell(string workingDirectory)
