@@ -38,11 +38,10 @@ namespace GitHub.Helpers
 
             if (!startAtFirstSectionDiff.Any() && diffLines.Any())
             {
-                // Throws if every line is null or empty, since Last with a predicate needs a
-                // match.
-                var last = diffLines.Last(l => !string.IsNullOrEmpty(l));
+                // Null if every line is null or empty, since LastOrDefault finds no match.
+                var last = diffLines.LastOrDefault(l => !string.IsNullOrEmpty(l));
 
-                if (binaryRegex.IsMatch(last))
+                if (last != null && binaryRegex.IsMatch(last))
                 {
                     return new ParsedDiff(relativeFilePath) { IsBinary = true };
                 }
