@@ -131,7 +131,7 @@ namespace GitHub.Helpers
             var args = new CommandArguments();
             // A rebase in progress is checked before a merge, so when both markers exist the
             // rebase is aborted. With neither marker present, this completes without running git.
-            if (os.FileExists(Path.Combine(repo.LocalDotGitPath, "rebase-merge")))
+            if (os.DirectoryExists(Path.Combine(repo.LocalDotGitPath, "rebase-merge")))
             {
                 args.AddArg("rebase");
                 args.AddArg("--abort");
@@ -983,7 +983,7 @@ namespace GitHub.Helpers
                         return Observable.Return<string>(null);
                     }
 
-                    return Observable.Return(retrievedBranch.CanonicalName);
+                    return Observable.Return(retrievedBranch.IsTracking && retrievedBranch.TrackedBranch != null ? retrievedBranch.TrackedBranch.CanonicalName : retrievedBranch.CanonicalName);
                 }
             });
         }
