@@ -48,7 +48,7 @@ namespace GitHub.Helpers
             where TRet : class
         {
             Ensure.ArgumentNotNull(transform, "transform");
-            return SelectMany(x => Optional.Some(transform(x)));
+            return SelectMany(x => new Optional<TRet>(transform(x)));
         }
 
         public Optional<TRet> SelectMany<TRet>(Func<T, Optional<TRet>> transform)
