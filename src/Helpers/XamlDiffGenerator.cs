@@ -60,8 +60,8 @@ namespace GitHub.Helpers
             if (!sectionedDiffLines.Any() && diffLines.Any())
             {
                 // NB: If we have no hunk line, check if this is a binary file
-                var lastLine = diffLines.Last(l => !String.IsNullOrEmpty(l));
-                if (lastLine.StartsWith("Binary files", StringComparison.Ordinal) && lastLine.EndsWith("differ", StringComparison.Ordinal))
+                var lastLine = diffLines.LastOrDefault(l => !String.IsNullOrEmpty(l));
+                if (lastLine != null && lastLine.StartsWith("Binary files", StringComparison.Ordinal) && lastLine.EndsWith("differ", StringComparison.Ordinal))
                     return new Diff() { IsBinary = true };
             }
 
