@@ -177,9 +177,10 @@ namespace GitHub.Models
         [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope", Justification="Automatically disposed when the observable completes.")]
         IObservable<Unit> GetLoginAndSynchronize()
         {
-            // Unlike publishing, the login result is not checked; synchronization runs for every
-            // value it yields.
+            // As with publishing, a declined login yields false, which is filtered out, so nothing
+            // is synchronized.
             return repositoryHosts.LogInToRepository(repository)
+                .Where(loggedIn => loggedIn)
                 .SelectMany(_ => SynchronizeImplementation())
                 .Catch<Unit, Exception>(ex =>
                 {
