@@ -116,7 +116,11 @@ namespace GitHub.Models
             
             // Due to the way the insertion works, its reversed and takes elements from the back of
             // sequence until it encounters the first duplicate element.
-            commits.TakeWhile(c => !Contains(c)).Reverse().ForEach(commit => Items.Insert(0, commit));
+            commits.TakeWhile(c => !Contains(c)).Reverse().ForEach(commit =>
+            {
+                commitIndex[commit.Sha] = commit;
+                Items.Insert(0, commit);
+            });
         }
 
         /// <summary>
