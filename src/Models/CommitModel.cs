@@ -209,7 +209,7 @@ namespace GitHub.Models
         /// </summary>
         public bool Equals(CommitModel other)
         {
-            return other != null && Sha.Equals(other.Sha);
+            return other != null && Sha == other.Sha;
         }
 
         public override int GetHashCode()
