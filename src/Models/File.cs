@@ -170,11 +170,11 @@ namespace GitHub.Models
         /// </summary>
         public IObservable<object> ParseXaml(string xaml)
         {
-            var subject = new Subject<object>();
+            var subject = new AsyncSubject<Unit>();
 
             var reader = new XamlReader();
             var stream = new MemoryStream(Encoding.UTF8.GetBytes(xaml));
-            var diff = reader.LoadAsync(stream);
+            object diff = null;
 
             // XamlReader doesn't support being disposed async, so we wait for the
             // load operation to complete before disposing the stream.
@@ -185,12 +185,13 @@ namespace GitHub.Models
             {
                 // The stream stays open until here because disposing it during an async load is
                 // not supported.
-                subject.OnNext(diff);
+                subject.OnNext(Unit.Default);
                 subject.OnCompleted();
                 stream.Dispose();
             };
+            diff = reader.LoadAsync(stream);
 
-            return subject;
+            return subject.Select(_ => diff);
         }
         
         public IObservable<string> CreateBackup()
