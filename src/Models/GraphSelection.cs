@@ -51,7 +51,10 @@ namespace GitHub.Models
 
         public override int GetHashCode()
         {
-            return Type.GetHashCode() ^ Commits.GetHashCode() ^ Branch.GetHashCode();
+            var commitsHash = Commits.HasValue
+                ? Commits.Value.Aggregate(17, (h, c) => unchecked(h * 31 + (c == null ? 0 : c.GetHashCode())))
+                : 0;
+            return Type.GetHashCode() ^ commitsHash ^ Branch.GetHashCode();
         }
 
         public bool Equals(GraphSelection other)
