@@ -61,9 +61,8 @@ namespace GitHub.Models
             TogglePublishStateCommand = ReactiveCommand.CreateAsyncObservable(
                 canTogglePublish,
                 y => IsPublished ? DeleteRemoteBranch() : PublishBranch());
-            // The helper this returns is not stored, and IsPublishing is a plain settable
-            // property, so its value is separate from this executing stream.
-            TogglePublishStateCommand.IsExecuting.ToProperty(this, x => x.IsPublishing);
+            // IsPublishing is a plain settable property, so it is set from this executing stream.
+            TogglePublishStateCommand.IsExecuting.Subscribe(x => { IsPublishing = x; });
 
             DeleteCommand = ReactiveCommand.CreateAsyncObservable(_ => Delete());
 
