@@ -101,7 +101,8 @@ namespace GitHub.Models
 
 
 				//Work out how many lines we're going to miss out due to user input
-				var missingLinesCount = diffLines.Take(entryStart).Count(x => !x.Include && x.Style == DiffLineStyle.Deleted);
+				var missingLinesCount = diffLines.Take(entryStart).Count(x => !x.Include && x.Style == DiffLineStyle.Deleted)
+					- diffLines.Take(entryStart).Count(x => !x.Include && x.Style == DiffLineStyle.Added);
 
 				// Takes the first "+N" in the header, the start line on the new side; "@@ -10,4
 				// +12,5 @@" gives 12.
@@ -148,7 +149,7 @@ namespace GitHub.Models
 			var lines = diffLines.GetEditableLines().Where(x => x.Include).ToList();
 
 			diffBuilder.WriteFormat("diff --git a/{0} b/{0}", relativePath);
-			diffBuilder.Write("new file mode 10064");
+			diffBuilder.Write("new file mode 100644");
 			diffBuilder.Write("--- /dev/null");
 			diffBuilder.WriteFormat("+++ b/{0}", relativePath);
 			// With three included lines this writes "@@ -0,0 +1,3 @@".
