@@ -81,7 +81,7 @@ namespace GitHub.Models
             // history.
             needsSync = this.WhenAny(x => x.BehindBy, y => y.AheadBy, z => z.IsRefreshing,
                     (behind, ahead, refreshing) => (behind.Value > 0 || ahead.Value > 0) && !refreshing.Value)
-                .Merge(history.WhenAny(x => x.HasLocalOnlyCommits, x => x.Value))
+                .CombineLatest(history.WhenAny(x => x.HasLocalOnlyCommits, x => x.Value), (counts, localOnly) => counts || localOnly)
                 .Select(x => x || history.HasLocalOnlyCommits)
                 .ToProperty(this, x => x.NeedsSync, false, null, false);
 
