@@ -88,7 +88,7 @@ namespace GitHub.ViewModels
                 // When the head changes, we need to refresh our branch list
                 this.WhenAny(x => x.repo.Head, x => x.Value).SelectUnit(),
 
-                this.WhenAny(x => x.IsPopupVisible, x => x.Value).Where(x => x).AsCompletion());
+                this.WhenAny(x => x.IsPopupVisible, x => x.Value).Where(x => x).SelectUnit());
             // Switch drops a refresh still in flight when a newer trigger arrives, so results from
             // an older load never overwrite a newer one.
             commands.Select(x => RefreshBranches()).Switch().Subscribe();
