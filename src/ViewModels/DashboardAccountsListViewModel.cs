@@ -93,7 +93,7 @@ namespace GitHub.ViewModels
             this.WhenAny(x => x.GitHubHost.Accounts, x => x.Value)
                 .Select(x => x.BeforeItemsRemoved)
                 .Switch()
-                .Subscribe(x => { if (x.Model == SelectedAccount.Model) { SelectLocalRepositoriesAccount(); } });
+                .Subscribe(x => { if (SelectedAccount != null && x.Model == SelectedAccount.Model) { SelectLocalRepositoriesAccount(); } });
 
             // Revert back to localhost if selection goes away
             Observable.Merge(
