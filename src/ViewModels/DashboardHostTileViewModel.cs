@@ -127,7 +127,9 @@ namespace GitHub.ViewModels
 
                             // Added after removals, so with user A and orgs B, C going to A, C, D
                             // the list ends as A, C, D with one reset notification.
-                            Accounts.AddRange(toAdd);
+                            var accountList = accounts.ToList();
+                            foreach (var tile in toAdd)
+                                Accounts.Insert(accountList.FindIndex(a => object.ReferenceEquals(a, tile.Model)), tile);
                         }
                     });
         }
