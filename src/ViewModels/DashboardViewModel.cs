@@ -839,7 +839,8 @@ namespace GitHub.ViewModels
                     return; // If the file isn't there, there's nothing we can do.
 
                 // We need to make sure that the file lies within the repository, for security reasons.
-                if (!file.FullName.StartsWith(repo.LocalWorkingDirectory, StringComparison.OrdinalIgnoreCase))
+                var repoRoot = Path.GetFullPath(repo.LocalWorkingDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!file.FullName.StartsWith(repoRoot, StringComparison.OrdinalIgnoreCase))
                     return;
 
                 appContext.Get<IProcessStarter>().Start(file.FullName);
