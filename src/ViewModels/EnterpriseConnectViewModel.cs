@@ -47,9 +47,10 @@ namespace GitHub.ViewModels
                     host => !host.IsGitHubHost() && !(host is LocalRepositoriesHost),
                     (first, second) => String.Compare(first.Url.Host, second.Url.Host, StringComparison.OrdinalIgnoreCase));
 
-            // HasExistingServers updates only when the count changes, so it shows no value until
-            // the first add or remove after construction.
+            // HasExistingServers starts from the current count and then updates whenever the
+            // count changes.
             hasExistingServers = EnterpriseServers.CollectionCountChanged
+                .StartWith(EnterpriseServers.Count)
                 .Select(x => x > 0)
                 .ToProperty(this, x => x.HasExistingServers);
 
