@@ -26,6 +26,7 @@ namespace GitHub.ViewModels
         /// the write while it is false.
         /// </summary>
         bool hasBeenModified = false;
+        bool loadFailed = false;
         ReactiveList<GitLfsAttributeEntry> lfsAttributes;
         string newAttributeFilePattern;
 
@@ -111,9 +112,11 @@ namespace GitHub.ViewModels
 
         protected override IObservable<Unit> UpdateView(RepositorySettings settings)
         {
+            var failed = false;
             return GitClient.LoadGitLfsAttributeEntries(Repository)
                 .Catch<GitLfsAttributeEntry, Exception>(ex => {
                     log.Warn("Failed loading Git LFS attributes", ex);
+                    failed = true;
                     return Observable.Empty<GitLfsAttributeEntry>();
                 })
                 .ToList()
@@ -121,6 +124,7 @@ namespace GitHub.ViewModels
                 .Do(attributes => {
                     NewAttributeFilePattern = "";
                     hasBeenModified = false;
+                    loadFailed = failed;
 
                     // Clear and refill under one suppression so bound views see a single reset
                     // rather than one change per entry.
@@ -135,7 +139,7 @@ namespace GitHub.ViewModels
         public override IObservable<Unit> SaveSettings()
         {
             return Observable.Defer(() => {
-                if (hasBeenModified) {
+                if (hasBeenModified && !loadFailed) {
                     return GitClient.SaveGitLfsAttributes(Repository, LfsAttributes).Do(_ => {
                         // Runs only on success; after a failed save the flag stays set so a later
                         // save tries again.
