@@ -104,7 +104,9 @@ namespace GitHub.ViewModels
                         }
                         else if (firstReached)
                         {
-                            var last = newList[i];
+                            if (i >= commits.Count)
+                                break;
+                            var last = commits[i];
                             if (last.Equals(newList[i]) && commits.Count - 1 == i)
                                 return new { replaceAll = false, commits = newList, commitsToAppend = newList.Skip(i + 1).ToList() };
 
