@@ -49,9 +49,14 @@ namespace GitHub.ViewModels
             AddDefaultGitIgnore = ReactiveCommand.Create();
             // Each run replaces whatever rules are being edited with the default rules.
             AddDefaultGitIgnore
-                .SelectMany(x => configProvider.GetDefaultGitIgnore())
+                .SelectMany(x => Observable.Defer(() => configProvider.GetDefaultGitIgnore())
+                    .Catch<string, Exception>(ex =>
+                    {
+                        log.Error("Could not read default git ignore file");
+                        return Observable.Empty<string>();
+                    }))
                 .Subscribe(x => GitIgnore = x);
-            // A failed read is only logged here, and GitIgnore keeps its current text.
+            // A failed read is only logged, and GitIgnore keeps its current text.
             AddDefaultGitIgnore.ThrownExceptions
                 .Subscribe(x => log.Error("Could not read default git ignore file"));
 
