@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq.Expressions;
+using System.Reactive;
 using System.Reactive.Linq;
 using GitHub.Extensions;
 using GitHub.Helpers;
@@ -141,9 +142,9 @@ namespace GitHub.ViewModels
 
             var canLogout = this.WhenAny(x => x.IsLoggingOut, x => !x.Value);
             LogoutCommand = ReactiveCommand.Create(canLogout);
-            // SelectMany runs each logout and flattens its result; IsLoggingOut is reset only when
-            // that logout yields a value. canLogout keeps the command disabled meanwhile, so
-            // logouts do not overlap.
+            // SelectMany runs each logout and flattens its result; IsLoggingOut is reset when
+            // that logout ends, and a failed logout ends the run without an error. canLogout keeps
+            // the command disabled meanwhile, so logouts do not overlap.
             LogoutCommand.SelectMany(_ =>
             {
                 IsLoggingOut = true;
@@ -156,7 +157,9 @@ namespace GitHub.ViewModels
                     {
                         repositoryHosts.EnterpriseHost = null;
                     }
-                });
+                    IsLoggingOut = false;
+                })
+                .Catch(Observable.Empty<Unit>());
             })
             .Subscribe(x => IsLoggingOut = false);
 
