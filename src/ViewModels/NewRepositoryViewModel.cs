@@ -263,7 +263,11 @@ namespace GitHub.ViewModels
                 }
                 Finish();
             },
-            ex => StandardUserErrors.ShowUserErrorMessage(ex, ErrorType.RepoCreationOnGitHubFailed));
+            ex =>
+            {
+                StandardUserErrors.ShowUserErrorMessage(ex, ErrorType.RepoCreationOnGitHubFailed);
+                Finish();
+            });
 
             return repositoryObs.SelectUnit();
         }
