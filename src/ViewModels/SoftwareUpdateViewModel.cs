@@ -155,8 +155,9 @@ namespace GitHub.ViewModels
             // for example, 2 h is 7,200,000 ms.
             timer.Interval = TimeSpan.FromHours(2).TotalMilliseconds;
             UpdateCheckStatus = "Checking for update…";
-            // Stays true through the download and is cleared only by a completion handler, so a
-            // second check cannot start while ClickOnce is still busy.
+            // Stays true through the download and is cleared by a completion handler or when an
+            // operation fails to start, so a second check cannot start while ClickOnce is still
+            // busy.
             IsUpdateCheckInProgress = true;
             log.Info("Checking for new version");
 
@@ -173,6 +174,8 @@ namespace GitHub.ViewModels
             catch (Exception ex)
             {
                 UpdateFailed = true;
+                IsUpdateCheckInProgress = false;
+                UpdateCheckStatus = "Checking for update failed.";
                 log.Error("Failed to check for sw update", ex);
 
                 // Clean up because we can't do it in our completion event handler.
@@ -263,6 +266,8 @@ namespace GitHub.ViewModels
                 catch (Exception ex)
                 {
                     UpdateFailed = true;
+                    IsUpdateCheckInProgress = false;
+                    UpdateCheckStatus = "Downloading update failed.";
                     log.Error("Failed to update", ex);
 
                     // Clean up because we can't do it in our completion event handler.
