@@ -31,13 +31,13 @@ namespace GitHub.Views.Controls
             this.WhenActivated(d =>
             {
                 d(this.WhenAny(x => x.ViewModel, x => x.Value?.FilteredRepositories).BindTo(this, x => x.repositoryList.ItemsSource));
-                // Each view model's CountChanged is merged in and never unsubscribed when
-                // ViewModel changes, so an earlier view model's count changes can still drive the
-                // panes. StartWith seeds the current count so the panes get a value before the
-                // first change.
+                // Each view model's CountChanged replaces the previous one when ViewModel changes,
+                // so only the current view model's count changes drive the panes. StartWith seeds
+                // the current count so the panes get a value before the first change.
                 var repositoriesExist = this.WhenAny(x => x.ViewModel, x => x.Value)
                     .WhereNotNull()
-                    .SelectMany(x => x.Repositories.CountChanged.StartWith(x.Repositories.Count))
+                    .Select(x => x.Repositories.CountChanged.StartWith(x.Repositories.Count))
+                    .Switch()
                     .Select(x => x > 0);
                 // The clone pane shows only when repositories exist and the view model asks for
                 // it; the fallback hides it.
