@@ -31,7 +31,7 @@ namespace GitHub.Views.Controls
             // left out of d keeps running afterwards.
             this.WhenActivated(d =>
             {
-                d(this.OneWayBindSkipOne(ViewModel, vm => vm.UsernameOrEmail, v => v.userNameOrEmail.Text));
+                d(this.Bind(ViewModel, vm => vm.UsernameOrEmail, v => v.userNameOrEmail.Text));
                 // Both input fields are disabled while IsLoggingIn is true, so the values cannot
                 // change during a sign-in.
                 d(this.OneWayBind(ViewModel, vm => vm.IsLoggingIn, v => v.userNameOrEmail.IsEnabled, x => !x));
