@@ -40,7 +40,7 @@ namespace GitHub.Views.Controls
                     backingRect.X = xAxis;
                     backingRect.Y = ActualHeight - group.NonOwner;
                     // One unit is subtracted to leave a gap between bars.
-                    backingRect.Width = barWidth - 1;
+                    backingRect.Width = System.Math.Max(0, barWidth - 1);
                     backingRect.Height = group.NonOwner;
                     drawingContext.DrawRectangle(NonOwnerBarBrush, nullPen, backingRect);
                 }
@@ -48,7 +48,7 @@ namespace GitHub.Views.Controls
                 if (group.Owner > 0) {
                     backingRect.X = xAxis;
                     backingRect.Y = ActualHeight - group.Owner;
-                    backingRect.Width = barWidth - 1;
+                    backingRect.Width = System.Math.Max(0, barWidth - 1);
                     backingRect.Height = group.Owner;
                     drawingContext.DrawRectangle(OwnerBarBrush, nullPen, backingRect);
                 }
