@@ -117,11 +117,10 @@ namespace GitHub.Views.Controls
                 .Where(e => e.Key == Key.Up || e.Key == Key.Prior)
                 .Subscribe(x =>
                 {
-                    var listBox = (ListBox)x.Source;
                     // Up or PageUp on the first row returns focus to the filter box rather than
                     // staying in the list. On any other row the key is left for the ListBox to
                     // handle.
-                    if (listBox.SelectedIndex == 0)
+                    if (branchesList.SelectedIndex == 0)
                     {
                         filterTextBox.Focus();
                         x.Handled = true;
