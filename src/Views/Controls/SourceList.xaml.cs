@@ -222,7 +222,8 @@ namespace GitHub.Views.Controls
                 .Where(e => e.Key == Key.Up)
                 .Subscribe(x =>
                 {
-                    var lb = (ListBox)x.Source;
+                    // The event's source is the focused row, so the list is the one holding focus.
+                    var lb = repositoryList.IsKeyboardFocusWithin ? repositoryList : filteredRepositoryList;
                     // Up on the first row goes back to the filter box instead of leaving the list.
                     if (lb.SelectedIndex == 0)
                     {
@@ -235,13 +236,14 @@ namespace GitHub.Views.Controls
                 .Where(x => x.Key == Key.Return || x.Key == Key.Escape)
                 .Subscribe(x =>
                 {
-                    // The filter is cleared before the selection is checked. The chosen item is
-                    // only selected again when it differs from the current selection.
+                    // The filtered selection is captured before the filter is cleared. The chosen
+                    // item is only selected again when it differs from the current selection.
+                    var chosen = ViewModel.SelectedFilteredRepositoryItem;
                     ViewModel.ClearFilterCommand.Execute(null);
-                    if (ViewModel.SelectedFilteredRepositoryItem != null
-                            && ViewModel.SelectedFilteredRepositoryItem != ViewModel.SelectedRepositoryItem)
+                    if (chosen != null
+                            && chosen != ViewModel.SelectedRepositoryItem)
                     {
-                        ViewModel.SelectRepository(ViewModel.SelectedFilteredRepositoryItem.Model);
+                        ViewModel.SelectRepository(chosen.Model);
                     }
                     x.Handled = true;
                 }));
