@@ -31,6 +31,8 @@ namespace GitHub.Views
         private const int maximumSourceListWidth = 300;
         private const int minimumSourceListWidth = 100;
 
+        CompositeDisposable dragDropSubscriptions;
+
         [SuppressMessage("Microsoft.Maintainability", "CA1505:AvoidUnmaintainableCode")]
         public DashboardView()
         {
@@ -192,6 +194,7 @@ namespace GitHub.Views
                 d(this.OneWayBind(ViewModel, vm => vm.IsLoadingRepositories, v => v.sourceList.IsEnabled, loading => !loading));
 
                 WireUpDragAndDrop();
+                d(dragDropSubscriptions);
             });
         }
 
@@ -289,7 +292,8 @@ namespace GitHub.Views
         {
             // A drag is accepted only if the drop view model's CanDrop yields true. Popups are
             // hidden first so they do not cover the drop target.
-            this.Events().PreviewDragEnter
+            dragDropSubscriptions = new CompositeDisposable();
+            dragDropSubscriptions.Add(this.Events().PreviewDragEnter
                 .SelectMany(e =>
                 {
                     var dragDropViewModel = GetDropRepositoryViewModel();
@@ -307,9 +311,9 @@ namespace GitHub.Views
                     // moved.
                     x.ev.Effects = DragDropEffects.Link;
                     x.ev.Handled = true;
-                });
+                }));
 
-            this.Events().PreviewDragOver
+            dragDropSubscriptions.Add(this.Events().PreviewDragOver
                 .SelectMany(e =>
                 {
                     var viewModel = GetDropRepositoryViewModel();
@@ -321,21 +325,21 @@ namespace GitHub.Views
                 {
                     e.Effects = DragDropEffects.Link;
                     e.Handled = true;
-                });
+                }));
 
-            this.Events().PreviewDragLeave.Subscribe(e =>
+            dragDropSubscriptions.Add(this.Events().PreviewDragLeave.Subscribe(e =>
             {
                 GetDropRepositoryViewModel().IsAnticipatingDrop = false;
                 ReleaseMouseCapture();
                 e.Handled = true;
-            });
+            }));
 
-            this.Events().PreviewDrop.Subscribe(e =>
+            dragDropSubscriptions.Add(this.Events().PreviewDrop.Subscribe(e =>
             {
                 GetDropRepositoryViewModel().OnDrop(e);
                 ReleaseMouseCapture();
                 e.Handled = true;
-            });
+            }));
         }
 
         IDisposable EnableSourceListShield()
