@@ -392,7 +392,7 @@ namespace GitHub.Views.Diffs
                                                  .Select(_ => CurrentHighlightedPoint.GetValueOrDefault())
                                                  .Select(point => pointsToLines(Observable.Return(point)).Select(l => new { Line = l, IsDragging = false })
                                                                                                          .Concat(pointsToLines(mouseMovementsObs).Select(l => new { Line = l, IsDragging = true }))
-                                                                                                         .DistinctUntilChanged()
+                                                                                                         .DistinctUntilChanged(x => x.Line)
                                                                                                          .TakeUntil(mouseUpEvents.SelectUnit()))
                                                  .Switch();
 
