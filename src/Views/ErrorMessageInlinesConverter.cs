@@ -21,9 +21,9 @@ namespace GitHub.Views
         const string contactSupportText = "contact our support team";
         /// <summary>
         /// Lazy "before" takes the text up to the first occurrence of the phrase; greedy "after"
-        /// takes everything following it, newlines excluded.
+        /// takes everything following it, newlines included.
         /// </summary>
-        const string regex = @"(?<before>.*?)contact our support team(?<after>.*)";
+        const string regex = @"(?s)(?<before>.*?)contact our support team(?<after>.*)";
         readonly IBrowser browser = IoC.Get<IBrowser>();
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
