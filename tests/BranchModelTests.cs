@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Branch lists (jobs F7, F8): a branch's display name drops "origin/" but keeps another upstream's name.
+    // Branch lists: a branch's display name drops "origin/" but keeps another upstream's name.
     public class BranchModelTests
     {
         [Fact]

@@ -159,7 +159,7 @@ namespace GitHub.Tests
             }
         }
 
-        // Migrate old caches (job B, the start-up's PrepareUserSettings step): the shared caches of an
+        // Migrate old caches (the start-up's PrepareUserSettings step): the shared caches of an
         // older version become the public host's, and its cached repositories get the host's address.
         [Fact]
         public void OldSharedCachesMoveToThePublicHostWhoseRepositoriesGetItsAddress()
@@ -204,7 +204,7 @@ namespace GitHub.Tests
             }
         }
 
-        // Staff mode (job B): toggled on, it is kept for the next start, and it counts only while a staff
+        // Staff mode: toggled on, it is kept for the next start, and it counts only while a staff
         // account is signed in.
         [Fact]
         public void StaffModeIsKeptForTheNextStartAndCountsOnlyForASignedInStaffAccount()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Cloning from a link (command line / URL protocol, drag and drop, clone tab: jobs A and E3, E6)
+    // Cloning from a link (command line / URL protocol, drag and drop, clone tab)
     // reads the host, owner, name and the branch, pull request and file parts from the link.
     public class CloneLinkTests
     {

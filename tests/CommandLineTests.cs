@@ -20,7 +20,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Command-line jobs (job A): the arguments go through CommandLineHandler and the options to the
+    // Command-line jobs: the arguments go through CommandLineHandler and the options to the
     // CommandHandler, which opens a repository by path, takes a clone link, prints the help, shows and
     // sets the config, and answers git as its credential helper over stdin and stdout.
     public class CommandLineTests : IDisposable
@@ -152,7 +152,7 @@ namespace GitHub.Tests
             Assert.True(StoredSettings().DeveloperPathsEnabled);
         }
 
-        // Set up SSH keys, then open the Git Shell there (job A): the key is made once, added to an agent
+        // Set up SSH keys, then open the Git Shell there: the key is made once, added to an agent
         // that this process starts and uploaded to the signed-in account once; the chosen shell starts in
         // the folder. The public service is the stand-in at GITHUB_HOST_URL.
         [Fact]
@@ -203,7 +203,7 @@ namespace GitHub.Tests
             }
         }
 
-        // Install and uninstall the URL protocol (job A), in the current user's registry (Mono keeps it
+        // Install and uninstall the URL protocol, in the current user's registry (Mono keeps it
         // under the home folder): links of the scheme open this executable with the link as -u.
         [Fact]
         public void InstallRegistersTheUrlProtocolToOpenThisProgramAndUninstallRemovesIt()
@@ -227,7 +227,7 @@ namespace GitHub.Tests
             }
         }
 
-        // Reinstall shortcuts (job A): the program's ClickOnce shortcut to the activation address is
+        // Reinstall shortcuts: the program's ClickOnce shortcut to the activation address is
         // written to the program's folder and copied to the Start menu and the desktop.
         [Fact]
         public void ReinstallShortcutsWritesTheProgramsShortcutAndCopiesItToTheStartMenuAndDesktop()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // The commit form (job F2) and "undo most recent commit" (F4) split a message into summary and details.
+    // The commit form and "undo most recent commit" split a message into summary and details.
     public class CommitMessageTests
     {
         [Fact]

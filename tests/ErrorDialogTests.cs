@@ -16,9 +16,9 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Error / message dialogs (job D): the SSH error dialog shows a user error until one of its options
+    // Error / message dialogs: the SSH error dialog shows a user error until one of its options
     // answers; the untrusted-certificate dialog trusts a self-signed certificate for the user and for
-    // git, whose certificate bundle the start-up also builds (job B).
+    // git, whose certificate bundle the start-up also builds.
     public class ErrorDialogTests : IDisposable
     {
         // Self-signed, valid 2020-2120 and 2000-2001.
@@ -93,7 +93,7 @@ namespace GitHub.Tests
             Assert.False(dialog.IsShowing);
         }
 
-        // Install the certificate bundle for git (job B, a start-up step): the bundle holds the
+        // Install the certificate bundle for git (a start-up step): the bundle holds the
         // trusted certificates still valid, and git's system config points at it.
         [Fact]
         public void GitsCertificateBundleHoldsTheValidTrustedCertificatesAndGitsConfigNamesIt()
@@ -108,7 +108,7 @@ namespace GitHub.Tests
             Assert.Equal("/ssl/certs/ca-bundle-ghfw.crt", GitsSystemConfig("http.sslCAinfo"));
         }
 
-        // Untrusted certificate (job D): a self-signed host certificate may be installed; it goes
+        // Untrusted certificate: a self-signed host certificate may be installed; it goes
         // into the user's root store and git's bundle, and the failed operation is retried.
         [Fact]
         public void UntrustedSelfSignedCertificateIsTrustedForTheUserAndGitThenRetried()

@@ -23,9 +23,9 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // The repository workspace's git jobs (F1-F11) on temporary repositories, through GitClient,
+    // The repository workspace's git jobs on temporary repositories, through GitClient,
     // the repository model and its connections as the view models call them; a hosted repository
-    // cloned (E3), a local one published (F12) and a pull request opened from it (F13) with the
+    // cloned, a local one published and a pull request opened from it with the
     // stand-in host.
     public class GitLayerTests : TemporaryRepositories
     {
@@ -313,7 +313,7 @@ namespace GitHub.Tests
         }
 
         // A fork cloned as the dashboard does gets the repository it was forked from as a remote named after
-        // that one's owner, and lists the open pull requests of both (jobs E3, F13).
+        // that one's owner, and lists the open pull requests of both.
         [Fact]
         public void ForkIsClonedWithItsUpstreamAndListsTheOpenPullRequestsOfBoth()
         {
@@ -336,7 +336,7 @@ namespace GitHub.Tests
             Assert.Equal(new[] { "1 feature", "2 fix" }, fork.OpenPullRequests.Select(p => p.Id + " " + p.CompareBranch).OrderBy(x => x));
         }
 
-        // Publish (job F12) from the publish form: the name is made safe, the repository is created for the
+        // Publish from the publish form: the name is made safe, the repository is created for the
         // signed-in account, the current branch is pushed there, and the form is cleared.
         [Fact]
         public void LocalRepositoryIsPublishedToTheHostUnderItsSafeName()
@@ -388,7 +388,7 @@ namespace GitHub.Tests
             Assert.Equal(Git(work, "rev-parse HEAD"), Git(Path.Combine(root, "server", "repositories", "octo", "work.git"), "rev-parse feature"));
         }
 
-        // Prefetch the @mention suggestions (job B): selecting a hosted repository in the source list fetches
+        // Prefetch the @mention suggestions: selecting a hosted repository in the source list fetches
         // who can be mentioned there into the host's cache, which answers later even without the server.
         [Fact]
         public void SelectingAHostedRepositoryPrefetchesWhoCanBeMentioned()

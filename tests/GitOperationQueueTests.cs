@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Git work on one repository (checkout, commit, branch, fetch/pull/push in jobs F2, F7-F11) goes
+    // Git work on one repository (checkout, commit, branch, fetch/pull/push) goes
     // through the keyed queue: one repository's operations run one after another, other
     // repositories' operations do not wait, and a failure does not block what was queued after it.
     public class GitOperationQueueTests

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Creating or publishing a repository (jobs E2, F12) offers the signed-in accounts as owners
+    // Creating or publishing a repository offers the signed-in accounts as owners
     // through SelectableCollectionView: local items are left out, the first account is selected,
     // accounts added later appear, and the selection moves through the list (null past the end
     // unless the selection is to be kept).

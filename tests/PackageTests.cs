@@ -52,7 +52,7 @@ namespace GitHub.Tests
             Assert.Equal("kept", File.ReadAllText(Path.Combine(destination, "VisualStudio.gitignore")));
         }
 
-        // Extract PortableGit and write the Git Shell script (job B): the shipped package is extracted once
+        // Extract PortableGit and write the Git Shell script: the shipped package is extracted once
         // while the progress dialog shows it, then shell.ps1 is written with the package's folder in it.
         [Fact]
         public void PortableGitIsExtractedWithProgressThenTheGitShellScriptIsWritten()

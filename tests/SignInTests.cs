@@ -30,9 +30,9 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Signing in to and out of the public service and an enterprise server (jobs C: sign in, two-factor
-    // prompt, sign out; E3: the accounts' repositories listed for cloning; publishing under a taken name;
-    // B: the post-login tasks; an added repository takes its details from the signed-in host and is
+    // Signing in to and out of the public service and an enterprise server (sign in, two-factor
+    // prompt, sign out; the accounts' repositories listed for cloning; publishing under a taken name;
+    // the post-login tasks; an added repository takes its details from the signed-in host and is
     // registered with Visual Studio's Team Explorer) through RepositoryHosts and the sign-in view models,
     // against stand-in servers on 127.0.0.1. The public service is the stand-in at GITHUB_HOST_URL
     // (./test.sh sets it).
@@ -174,7 +174,7 @@ namespace GitHub.Tests
             Assert.False(dialog.IsShowing);
         }
 
-        // The signed-in account in the options (jobs C: manage plan, sign out): its plan use is shown, Manage
+        // The signed-in account in the options (manage plan, sign out): its plan use is shown, Manage
         // opens the account's billing page and Sign out signs the host out.
         [Fact]
         public async Task SignedInAccountShowsItsPlanOpensBillingAndSignsOut()
@@ -320,7 +320,7 @@ namespace GitHub.Tests
             }
         }
 
-        // Register added repos with Team Explorer (job B): the source list hands the added repository
+        // Register added repos with Team Explorer: the source list hands the added repository
         // to the plugin manager's handlers; one writes it under each installed IDE version's key in
         // the current user's registry (Mono keeps it under the home folder), the other fills in what
         // the signed-in host knows of it.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Single-instance forwarding (job A): the first instance becomes the master and listens; a later one
+    // Single-instance forwarding: the first instance becomes the master and listens; a later one
     // hands its request to the master (and brings the master's window forward) instead of starting.
     public class SingleInstanceTests : IDisposable
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Error / message dialogs (job D): a failure is shown with its error type's heading, filled with the
+    // Error / message dialogs: a failure is shown with its error type's heading, filled with the
     // caller's arguments, and the best cause for the exception; the handler's answer comes back to the caller.
     public class UserErrorTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GitHub.Tests
 {
-    // Add a local repository and the options (jobs E1, D): paths are checked rule by rule as they are typed,
+    // Add a local repository and the options: paths are checked rule by rule as they are typed,
     // and the options' path attributes check what their named arguments ask for.
     public class ValidationTests
     {
