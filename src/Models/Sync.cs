@@ -76,13 +76,11 @@ namespace GitHub.Models
                                                .ToProperty(this, x => x.IsBranchPublished, false, null, false);
 
             // NeedsSync is true when there are commits to push or pull and no refresh is running,
-            // or whenever history reports local-only commits even during a refresh. The Select ORs
-            // in the current HasLocalOnlyCommits, so a count update cannot clear a true value from
-            // history.
+            // or whenever history reports local-only commits even during a refresh. Both inputs are
+            // combined, so a count update cannot clear a true value from history.
             needsSync = this.WhenAny(x => x.BehindBy, y => y.AheadBy, z => z.IsRefreshing,
                     (behind, ahead, refreshing) => (behind.Value > 0 || ahead.Value > 0) && !refreshing.Value)
                 .CombineLatest(history.WhenAny(x => x.HasLocalOnlyCommits, x => x.Value), (counts, localOnly) => counts || localOnly)
-                .Select(x => x || history.HasLocalOnlyCommits)
                 .ToProperty(this, x => x.NeedsSync, false, null, false);
 
             // The selector reads the IsRefreshing property directly instead of the refreshing

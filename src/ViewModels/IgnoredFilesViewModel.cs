@@ -47,18 +47,16 @@ namespace GitHub.ViewModels
                 .ToProperty(this, x => x.HasGitIgnore);
 
             AddDefaultGitIgnore = ReactiveCommand.Create();
-            // Each run replaces whatever rules are being edited with the default rules.
+            // Each run replaces whatever rules are being edited with the default rules. A failed
+            // read is only logged, and GitIgnore keeps its current text.
             AddDefaultGitIgnore
                 .SelectMany(x => Observable.Defer(() => configProvider.GetDefaultGitIgnore())
                     .Catch<string, Exception>(ex =>
                     {
-                        log.Error("Could not read default git ignore file");
+                        log.Error("Could not read default git ignore file", ex);
                         return Observable.Empty<string>();
                     }))
                 .Subscribe(x => GitIgnore = x);
-            // A failed read is only logged, and GitIgnore keeps its current text.
-            AddDefaultGitIgnore.ThrownExceptions
-                .Subscribe(x => log.Error("Could not read default git ignore file"));
 
             ViewExamples = ReactiveCommand.Create();
             ViewExamples.Subscribe(_ => OpenExamples());
