@@ -379,8 +379,12 @@ namespace GitHub.Tests
             baseSelector.RefreshBranches.ExecuteAsync().Wait();
             newPullRequest.Title = "Add f";
             Assert.True(SpinWait.SpinUntil(() => newPullRequest.Create.CanExecute(null), TimeSpan.FromSeconds(10)));
+            Assert.True(newPullRequest.ShowWillSyncText);
 
             newPullRequest.Create.ExecuteAsync().Wait();
+            // Once the branch is pushed there is nothing left to sync, so the notice goes.
+            repository.RefreshHead().Wait();
+            Assert.True(SpinWait.SpinUntil(() => !newPullRequest.ShowWillSyncText, TimeSpan.FromSeconds(10)));
 
             var pullRequest = ServiceData.Load(Path.Combine(root, "server", "data.json")).PullRequests.Single();
             Assert.Equal(new[] { "octo/work", "octo/work", "feature", "master", "Add f" },

@@ -256,8 +256,8 @@ namespace GitHub.ViewModels
                 });
 
 
-            // True whenever Create is idle, or while it runs and there are local commits to push.
-            showWillSyncText = hasLocalCommits.CombineLatest(Create.IsExecuting, (hasCommits, isExecuting) => hasCommits || !isExecuting)
+            // True while Create is idle and there are local commits that it would push.
+            showWillSyncText = hasLocalCommits.CombineLatest(Create.IsExecuting, (hasCommits, isExecuting) => hasCommits && !isExecuting)
                 .ToProperty(this, x => x.ShowWillSyncText);
 
             url = Create.Where(pr => pr != null).Select(pr => pr.HtmlUrl).ToProperty(this, x => x.Url);
